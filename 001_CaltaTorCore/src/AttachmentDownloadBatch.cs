@@ -69,7 +69,7 @@ public sealed class AttachmentDownloadBatch
     /// Only a missing, expired or forbidden media file, or an API 404, lets the run move on; any
     /// other error, including one of an unrelated type, pauses the batch.
     /// </summary>
-    private static bool PauseFor(Exception error) => error is MediaPlaybackException { Failure.Kind: not (MediaPlaybackFailureKind.NotFound or MediaPlaybackFailureKind.Expired or MediaPlaybackFailureKind.Forbidden) } or ApiException { Status: not 404 } or not (ApiException or MediaPlaybackException);
+    private static bool PauseFor(Exception error) => error is MediaPlaybackException { Failure.Kind: not (MediaPlaybackFailureKind.NotFound or MediaPlaybackFailureKind.AccessDenied) } or ApiException { Status: not 404 } or not (ApiException or MediaPlaybackException);
     public async Task<AttachmentDownloadResult> Run(Func<AttachmentDownloadItem, CancellationToken, Task<AttachmentDownloadSource>> acquire, Action<AttachmentDownloadProgress>? progress = null, CancellationToken cancellationToken = default)
     {
         // Only one Run may execute at a time; the flag is cleared in the finally block even when

@@ -62,7 +62,7 @@ public sealed class PublicationBatchUpload
         foreach (PublicationEditorItem item in recipe.Items)
         {
             PublicationEditorAsset asset = recipe.Assets.Single(a => a.Id == item.AssetId);
-            if (asset.Kind == PublicationAssetKind.Photo) expected.Add((item.Id, 0, asset.Kind, null));
+            if (asset.Kind == PublicationAssetKind.Image) expected.Add((item.Id, 0, asset.Kind, null));
             else
             {
                 ImmutableArray<PublicationVideoSegment> segments = PublicationEditorGeometry.Segments(item, asset, recipe.Destination);
@@ -76,7 +76,7 @@ public sealed class PublicationBatchUpload
     private static void ValidatePart(string item, int segment, PublicationAssetKind kind, double? expectedDuration, PublicationRenderedPart part, PublicationDestination destination)
     {
         Require(part.SourceItemId == item && part.SegmentIndex == segment && part.Kind == kind);
-        if (kind == PublicationAssetKind.Photo)
+        if (kind == PublicationAssetKind.Image)
         {
             bool image = part.Mime is "image/jpeg" or "image/png";
             Require(image && part.Duration is null && part.PosterBytes is null && part.PosterMime is null);
@@ -95,7 +95,7 @@ public sealed class PublicationBatchUpload
     }
     private string PathFor(string owner, string id, string mime, bool poster = false) => owner + "/windows-editor-" + id + (poster ? "-cover" : "") + "." + Extension(mime);
     private string UrlFor(string owner, string id, string mime, bool poster = false) => backend.Target("/storage/v1/object/public/stories-media/" + PathFor(owner, id, mime, poster), null).ToString();
-    private System.Text.Json.Nodes.JsonObject Row(PublicationEditorRecipe recipe, StoredPart part, long created) => Json.Obj(("id", part.Id), ("user_id", recipe.Owner), ("media_type", part.Kind == PublicationAssetKind.Photo ? "image" : "video"), ("story_kind", part.Kind == PublicationAssetKind.Photo ? "image" : "video"), ("content_kind", recipe.Destination == PublicationDestination.Reel ? "reel" : "story"), ("content", recipe.Caption.Length == 0 ? null : recipe.Caption), ("visibility", recipe.Audience), ("media_url", UrlFor(recipe.Owner, part.Id, part.Mime)), ("thumbnail_url", part.Kind == PublicationAssetKind.Photo ? UrlFor(recipe.Owner, part.Id, part.Mime) : part.PosterMime is null ? null : UrlFor(recipe.Owner, part.Id, part.PosterMime, true)), ("trim_start_pct", 0), ("trim_end_pct", 100), ("created_at", DateTimeOffset.FromUnixTimeMilliseconds(created).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture)), ("media_duration_seconds", part.Duration), ("background_color", "#000000"), ("text_color", "#FFFFFF"));
+    private System.Text.Json.Nodes.JsonObject Row(PublicationEditorRecipe recipe, StoredPart part, long created) => Json.Obj(("id", part.Id), ("user_id", recipe.Owner), ("media_type", part.Kind == PublicationAssetKind.Image ? "image" : "video"), ("story_kind", part.Kind == PublicationAssetKind.Image ? "image" : "video"), ("content_kind", recipe.Destination == PublicationDestination.Reel ? "reel" : "story"), ("content", recipe.Caption.Length == 0 ? null : recipe.Caption), ("visibility", recipe.Audience), ("media_url", UrlFor(recipe.Owner, part.Id, part.Mime)), ("thumbnail_url", part.Kind == PublicationAssetKind.Image ? UrlFor(recipe.Owner, part.Id, part.Mime) : part.PosterMime is null ? null : UrlFor(recipe.Owner, part.Id, part.PosterMime, true)), ("trim_start_pct", 0), ("trim_end_pct", 100), ("created_at", DateTimeOffset.FromUnixTimeMilliseconds(created).UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture)), ("media_duration_seconds", part.Duration), ("background_color", "#000000"), ("text_color", "#FFFFFF"));
     private static PublicationBatchIntent Summary(StoredIntent state, PublicationEditorRecipe recipe) => new(state.Owner, state.DraftId, state.RecipeSha256, recipe.Destination, state.Parts.Select(p => p.Id).ToImmutableArray(), state.Parts.Any(p => p.Attempted), state.Parts.Any(p => p.Unknown), state.Completed, state.Parts.Count(p => p.Confirmed));
     private PublicationEditorRecipe Validate(StoredIntent state, Lease lease)
     {

@@ -255,7 +255,7 @@ public static class PublicationEditorModel
                         !element.Points.IsDefault);
                 // Stroke kinds carry points and no text or asset. Arrows need at least two points,
                 // a start and an end.
-                if (element.Kind is PublicationElementKind.Draw or PublicationElementKind.Highlighter or PublicationElementKind.Eraser or PublicationElementKind.Arrow)
+                if (element.Kind is PublicationElementKind.Stroke or PublicationElementKind.Marker or PublicationElementKind.Pixelate or PublicationElementKind.Arrow)
                 {
                     Require(element.Text.Length == 0 &&
                             element.AssetId is null &&

@@ -177,6 +177,46 @@ public sealed class VoiceOnceService
         return first >= 16 && first <= (ulong)bytes.Length;
     }
 
+    /// <summary>
+    /// Reserve, upload once, publish. A reply that already carries the published message ends the
+    /// send, so a retry after a lost acknowledgement neither uploads nor publishes again. Only a
+    /// definite refusal of the reservation counts as rejected before publication.
+    /// </summary>
+    public async Task<Message> Send(Lease lease, VoiceOnceDraft draft, byte[] bytes)
+    {
+        this.accounts.Check(lease);
+        if (!await this.Capabilities(lease))
+        {
+            throw new VoiceOncePrePublicationRejected("Одноразовые записи пока недоступны на сервере.");
+        }
+        VoiceOnceService.ValidateDraft(lease, draft, bytes);
+        JsonNode? reserved;
+        try
+        {
+            reserved = await this.api.Rpc(lease, "caltator_voice_once", VoiceOnceService.Parameters(draft, "reserve"));
+        }
+        catch (ApiException error) when (error.Status >= 400 && error.Status < 500 && error.Status != 408 && error.Status != 429)
+        {
+            this.accounts.Check(lease);
+            throw new VoiceOncePrePublicationRejected("Сервер не принял одноразовую запись.");
+        }
+        this.accounts.Check(lease);
+        var reply = reserved as JsonObject ?? throw new ClientException("Сервер не подтвердил отправленную запись.");
+        var done = VoiceOnceService.Acknowledged(reply, draft);
+        if (done != null)
+        {
+            return done;
+        }
+        if (!VoiceOnceService.Uploaded(reply, draft))
+        {
+            await this.api.Upload(lease, "voice-once", draft.Owner + "/" + draft.Id + ".m4a", bytes, "audio/mp4");
+            this.accounts.Check(lease);
+        }
+        var published = await this.api.Rpc(lease, "caltator_voice_once", VoiceOnceService.Parameters(draft, "publish"));
+        this.accounts.Check(lease);
+        return (published is JsonObject answer ? VoiceOnceService.Acknowledged(answer, draft) : null) ?? throw new ClientException("Сервер не подтвердил отправленную запись.");
+    }
+
     private static JsonObject Parameters(VoiceOnceDraft draft, string action)
     {
         var values = new (string Name, object? Value)[] { ("p_action", action), ("p_id", draft.Id), ("p_conversation", draft.Chat), ("p_duration", draft.Duration), ("p_reply", draft.Reply), ("p_ttl", draft.Ttl) };

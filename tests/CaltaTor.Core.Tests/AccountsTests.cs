@@ -1,0 +1,36 @@
+using System.Text.Json;
+using CaltaTor.Core;
+
+namespace CaltaTor.Core.Tests;
+
+public sealed class AccountsTests
+{
+    internal sealed class MemoryVault : IVault
+    {
+        public readonly Dictionary<string, string> Data = [];
+        public T? Read<T>(string name) => Data.TryGetValue(name, out var json) ? JsonSerializer.Deserialize<T>(json) : default;
+        public void Write<T>(string name, T value) => Data[name] = JsonSerializer.Serialize(value);
+        public void Delete(string name) => Data.Remove(name);
+    }
+
+    internal static Session Account(string id = "10000000-0000-0000-0000-000000000001") =>
+        new(id, "+79990000000", new string('t', 32), new string('r', 32), DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600);
+
+    [Fact]
+    public void AcceptRetiresThePreviousGenerationAndPersistsTheSession()
+    {
+        var vault = new MemoryVault();
+        using var accounts = new Accounts(vault);
+        accounts.Accept(Account());
+        var first = accounts.Capture();
+        accounts.Check(first);
+
+        accounts.Accept(accounts.Current!);
+
+        Assert.True(first.Token.IsCancellationRequested);
+        Assert.Throws<OperationCanceledException>(() => accounts.Check(first));
+        accounts.Check(accounts.Capture());
+        using var restarted = new Accounts(vault);
+        Assert.Equal(accounts.Current, restarted.Current);
+    }
+}
