@@ -11,6 +11,14 @@ public sealed record ChatAlbum(string Key, IReadOnlyList<Message> Items)
     /// </summary>
     public int Overflow => Items.Count <= 5 ? 0 : Items.Count - 4;
     public IReadOnlyList<Message> DirectlyVisible => Items.Take(Items.Count > 5 ? 4 : 5).ToArray();
+    /// <summary>
+    /// The conversation the album belongs to, read from its first item.
+    /// </summary>
+    public string ChatId => Items.Count == 0 ? "" : Json.Text(Items[0].Data, "conversation_id", "");
+    /// <summary>
+    /// The caption the album carries: the first non-blank caption of its items, or "".
+    /// </summary>
+    public string Carrier => Items.Select(item => item.Content).FirstOrDefault(text => !string.IsNullOrWhiteSpace(text)) ?? "";
 }
 
 public static class ChatAlbums

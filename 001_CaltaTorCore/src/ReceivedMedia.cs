@@ -49,6 +49,44 @@ public sealed class ReceivedMediaService
         return ValidateSelection(lease, selection, new Message(rows[0]));
     }
 
+    /// <summary>
+    /// Selects the message's media again and re-reads its row, returning the current address. With
+    /// playbackOnly only videos qualify; otherwise any attachment does.
+    /// </summary>
+    public Task<string> RenderAsync(Lease lease, string chat, Message message, bool playbackOnly, CancellationToken cancellationToken)
+    {
+        var scoped = lease with { Token = cancellationToken };
+        return Refresh(scoped, playbackOnly ? Select(scoped, chat, message) : SelectAttachment(scoped, chat, message));
+    }
+
+    /// <summary>
+    /// Downloads a freshly authorised attachment of the given sender into a private temporary file.
+    /// The source re-validates the row before an export commits and deletes the file when disposed.
+    /// An expired or deleted message fails before any request; a photo or video must not be empty.
+    /// </summary>
+    public async Task<AttachmentDownloadSource> Get(Lease lease, Message message, string chat, string sender)
+    {
+        if (Json.Id(message.Sender) != Json.Id(sender)) throw Unavailable();
+        var selection = SelectAttachment(lease, chat, message);
+        var url = new Uri(await Refresh(lease, selection));
+        string path = Path.Combine(Path.GetTempPath(), "caltator-download-" + Guid.NewGuid().ToString("N") + ".tmp");
+        try
+        {
+            using (var response = await api.Stream(lease, url))
+            await using (var input = await response.Content.ReadAsStreamAsync(lease.Token))
+            await using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true))
+                await input.CopyToAsync(output, lease.Token);
+            if (new FileInfo(path).Length == 0 && message.Kind is "image" or "video" or "video_note") throw Unavailable();
+            return new AttachmentDownloadSource(path, token => Refresh(lease with { Token = token }, selection), new TemporaryFile(path));
+        }
+        catch { File.Delete(path); throw; }
+    }
+
+    private sealed class TemporaryFile(string path) : IDisposable
+    {
+        public void Dispose() { try { File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+    }
+
     public string ValidateSelection(Lease lease, ReceivedMediaSelection selection, Message row)
     {
         accounts.Check(lease);

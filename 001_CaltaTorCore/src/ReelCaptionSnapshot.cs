@@ -136,10 +136,10 @@ public sealed class ReelCaptionService(BackendClient api, Accounts accounts)
 {
     public const int CaptionLimit = 1000;
     private readonly SemaphoreSlim gate = new(1);
-    private static ClientException Invalid() => new("Не удалось подтвердить данные публикации.");
-    private static bool IsVersionOne(System.Text.Json.Nodes.JsonObject obj) =>
+    internal static ClientException Invalid() => new("Не удалось подтвердить данные публикации.");
+    internal static bool IsVersionOne(System.Text.Json.Nodes.JsonObject obj) =>
         obj["version"] is System.Text.Json.Nodes.JsonValue value && value.TryGetValue(out int n) && n == 1;
-    private static string RequiredString(System.Text.Json.Nodes.JsonObject obj, string key) =>
+    internal static string RequiredString(System.Text.Json.Nodes.JsonObject obj, string key) =>
         obj[key] is System.Text.Json.Nodes.JsonValue value && value.TryGetValue(out string? text) && text is not null ? text : throw Invalid();
     private static string? NullableString(System.Text.Json.Nodes.JsonObject obj, string key)
     {
@@ -148,9 +148,9 @@ public sealed class ReelCaptionService(BackendClient api, Accounts accounts)
         // no caption.
         return obj[key] is null ? null : RequiredString(obj, key);
     }
-    private static DateTimeOffset Date(string value) => DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture,
+    internal static DateTimeOffset Date(string value) => DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture,
         DateTimeStyles.RoundtripKind, out DateTimeOffset result) ? result : throw Invalid();
-    private static double Number(System.Text.Json.Nodes.JsonObject obj, string key, double fallback)
+    internal static double Number(System.Text.Json.Nodes.JsonObject obj, string key, double fallback)
     {
         if (obj[key] is null) return fallback;
         if (obj[key] is not System.Text.Json.Nodes.JsonValue value || !value.TryGetValue(out double result) || !double.IsFinite(result)) throw Invalid();
@@ -160,7 +160,7 @@ public sealed class ReelCaptionService(BackendClient api, Accounts accounts)
     /// The id is normalised to lowercase hyphenated "D" form, so later comparisons with backend ids
     /// are string equality; the empty GUID is rejected.
     /// </summary>
-    private static string Identifier(string value) => Guid.TryParseExact(value, "D", out Guid result) && result != Guid.Empty ? result.ToString() : throw Invalid();
+    internal static string Identifier(string value) => Guid.TryParseExact(value, "D", out Guid result) && result != Guid.Empty ? result.ToString() : throw Invalid();
     private void Check(Lease lease, Action? check = null)
     {
         // The lease is checked both before and after the caller's callback, so an account switch

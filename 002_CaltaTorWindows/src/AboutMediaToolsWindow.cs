@@ -27,7 +27,33 @@ public sealed class AboutMediaToolsWindow:Window
             stack.Children.Add(Ui.Button(title,async()=>{try{await ShowLicense(title,name);}catch(Exception exception){feedback.Text=Ui.Error(exception);}},false));
         stack.Children.Add(Ui.Button("Сохранить исходники штатного FFmpeg",()=>SaveSource(feedback),false));
         stack.Children.Add(Ui.Button("Сайт проекта FFmpeg",()=>{try{Process.Start(new ProcessStartInfo("https://ffmpeg.org/"){UseShellExecute=true});}catch{feedback.Text="Не удалось открыть браузер.";}},false));
+        // The selection the publication editor runs: the bundled build, or an own build approved here.
+        var choice=Ui.Label("",14,Ui.Text);
+        void ShowChoice(){var session=MediaToolSelection.Default.ReadSession();choice.Text=session.Error??(session.Profile is{}own?"Используется своя сборка: "+own.Directory:"Используется штатная сборка CaltaTor.");}
+        ShowChoice();
+        stack.Children.Add(choice);
+        stack.Children.Add(Ui.Button("Выбрать свою сборку FFmpeg…",async()=>{await Choose(feedback);ShowChoice();},false));
+        stack.Children.Add(Ui.Button("Вернуть штатную сборку",()=>{try{MediaToolSelection.Default.UseFactory();feedback.Text="";}catch(Exception exception){feedback.Text=Ui.Error(exception);}ShowChoice();},false));
+        Closed+=(_,_)=>closing.Cancel();
         stack.Children.Add(feedback);stack.Margin=new(24);Content=Ui.Scroll(stack);
+    }
+    private readonly CancellationTokenSource closing=new();
+    /// <summary>
+    /// An own build is inspected (hashes, required programs) and probed, and the user approves
+    /// running it before it is adopted.
+    /// </summary>
+    private async Task Choose(TextBlock feedback)
+    {
+        var dialog=new OpenFolderDialog{Title="Папка с ffmpeg.exe и ffprobe.exe"};
+        if(dialog.ShowDialog(this)!=true)return;
+        try{
+            feedback.Text="Проверяем выбранную сборку…";
+            var profile=await MediaToolSelection.Inspect(dialog.FolderName,closing.Token);
+            if(MessageBox.Show(this,$"Запускать программы из папки «{profile.Directory}» для обработки видео?","Своя сборка FFmpeg",MessageBoxButton.YesNo,MessageBoxImage.Warning)!=MessageBoxResult.Yes){feedback.Text="";return;}
+            await MediaToolSelection.Default.Adopt(profile,true,closing.Token);
+            feedback.Text="Своя сборка FFmpeg проверена и выбрана.";
+        }catch(OperationCanceledException){}
+        catch(Exception exception){feedback.Text=Ui.Error(exception);}
     }
     private async Task ShowLicense(string title,string name)
     {

@@ -41,7 +41,7 @@ internal sealed class CaptionEditingUiFixture {
         else if (path.EndsWith("/profiles")) {
             bool own = q.GetValueOrDefault("id", "").Contains("10000000-0000-0000-0000-000000000001");
             body = new JsonArray(Json.Obj(("id", own ? "10000000-0000-0000-0000-000000000001" : Peer),
-                ("display_name", "Тестовый собеседник"), ("public_key", own ? OwnPublicKey : PeerPublicKey)));
+                ("display_name", "Тестовый собеседник"), ("public_key", (own ? OwnPublicKey : PeerPublicKey)?.DeepClone())));
         }
         else if (path.EndsWith("/messages")) {
             // With no id filter every row is returned; an "in." filter matches by substring of the

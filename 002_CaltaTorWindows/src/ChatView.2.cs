@@ -148,7 +148,7 @@ public sealed partial class ChatView:Grid, IDisposable {
  }
  void ReplyTo(Message message) {
   // The reply preview keeps at most 70 characters; a 200-character message shows its first 70.
-  CancelEdit();reply=message.Id;string text=message.Content;replyLabel.Text="Ответ: "+text[..Math.Min(text.Length,70)];composer.Focus();
+  CancelEdit();reply=message.Id;string text=message.Content.Length>0?message.Content:Message.PreviewOf(message.Data);replyLabel.Text="Ответ: "+text[..Math.Min(text.Length,70)];composer.Focus();
  }
  async Task BeginEdit(Conversation chat,Message message) {
   if(disposed||current?.Id!=chat.Id||loading)return;

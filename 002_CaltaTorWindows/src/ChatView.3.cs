@@ -17,7 +17,7 @@ namespace CaltaTor.Windows;
 
 public sealed partial class ChatView : Grid, IDisposable
 {
-    internal async Task FocusMessage(Conversation chat,string id,CancellationToken cancellation)
+    internal async Task FocusMessage(Conversation chat,string id,CancellationToken cancellation=default)
     {
         if(loading||current?.Id!=chat.Id)throw new ClientException("Переписка изменилась. Повторите переход.");
         using var linked=CancellationTokenSource.CreateLinkedTokenSource(lease.Token,cancellation);
@@ -365,13 +365,13 @@ public sealed partial class ChatView : Grid, IDisposable
             // While the conversation list is hidden, conversation changes reload the list directly
             // so the shell stays up to date.
             if(!listVisible&&changes.HasFlag(ChatChange.Conversation))
-                ((Action)(async()=>
+                shell.Run(async()=>
                 {
                     var request=lease with{Token=chatLifetime?.Token??lease.Token};
                     var snapshot=await S.Chats.Load(request).ConfigureAwait(true);
                     S.Accounts.Check(request);
                     shell.UpdateConversations(snapshot);ELV.IsOpen=false;
-                }))();
+                });
             DrainRealtime();
         };
         // Status refreshes are delayed 80 ms so bursts of connection and activity events settle

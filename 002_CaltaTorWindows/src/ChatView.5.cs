@@ -95,7 +95,8 @@ public sealed partial class ChatView : Grid, IDisposable
         // The folder picker is modal and the chat may change meanwhile, so validate again before
         // starting.
         Check(lifetime.Token);
-        var batch = new AttachmentDownloadBatch(destinationFolder, messages.Select(m => new AttachmentDownloadItem(Json.Id(m.Id), Json.Text(Json.Obj(Json.Text(m.Data, "kind") == "video" ? m.Data["video"] : m.Data["photo"], "original", "file"), "name", Json.Text(Json.Obj(Json.Text(m.Data, "kind") == "video" ? m.Data["video"] : m.Data["photo"], "original", "file"), "file_name", "attachment")), async destination => (await source.Get(request, messages.Single(x => Json.Id(x.Id) == Json.Id(m.Id)), chat.Id, sender)).WriteToFile(destination))).ToArray());
+        // Each file is named by its kind and media extension; the batch numbers them, e.g. "Фото 001.png".
+        var batch = new AttachmentDownloadBatch(destinationFolder, messages.Select(m => new AttachmentDownloadItem(Json.Id(m.Id), (m.Kind == "video" ? "Видео" : "Фото") + Path.GetExtension(m.Media ?? ""))).ToArray());
         var summary = Ui.Label($"Сохранено 0 из {batch.Total}", 22, Ui.Text, true);
         summary.Tag = "album-download-summary";
         var detail = Ui.Label("Подготавливаем скачивание…", 14, Ui.Muted, false);
@@ -107,7 +108,8 @@ public sealed partial class ChatView : Grid, IDisposable
         CancellationTokenSource? attempt = null;
         Task? pending = null;
         AttachmentDownloadResult? result = null;
-        Button cancel = Ui.Button("Остановить", () => { attempt?.Cancel(); dialog.DialogResult = false; }, false);
+        // Stop ends only the running pass; the dialog stays open so the rest can be retried.
+        Button cancel = Ui.Button("Остановить", () => attempt?.Cancel(), false);
         Button close = Ui.Button("Закрыть", () => dialog.Close(), false);
         // Assigned later because RunPass refers to it before the button exists.
         Button retry = null!;
@@ -120,55 +122,51 @@ public sealed partial class ChatView : Grid, IDisposable
             // source is disposed before it is replaced.
             attempt?.Dispose();
             attempt = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
-            var outcome = "done";
             try
             {
                 // The progress callback is posted to the dispatcher and ignored once the dialog
-                // has closed.
-                await batch.Download((done, total, item) => Dispatcher.BeginInvoke(() =>
+                // has closed. Each item is read again by its exact id with the captured sender.
+                result = await batch.Run((item, token) => source.Get(request with { Token = token }, selectedRows[item.Id], chat.Id, sender), step => Dispatcher.BeginInvoke(() =>
                 {
                     if (closed) return;
-                    progress.Value = done;
-                    summary.Text = $"Сохранено {done} из {total}";
-                    detail.Text = item;
+                    progress.Value = step.Completed;
+                    summary.Text = $"Сохранено {step.Completed} из {step.Total}";
+                    detail.Text = step.Name;
                 }), attempt.Token);
-                detail.Text = batch.Failed.Count == 0 ? "Сохранение завершено" : "Можно повторить оставшиеся";
-            }
-            catch (OperationCanceledException)
-            {
-                outcome = "interrupted";
-                detail.Text = "Уже сохранённые вложения доступны в выбранной папке";
+                detail.Text = result.Cancelled ? "Уже сохранённые вложения доступны в выбранной папке"
+                    : result.Failed + result.Pending == 0 ? "Сохранение завершено" : "Можно повторить оставшиеся";
             }
             catch
             {
                 detail.Text = "Сохранение остановлено из-за ошибки подключения";
+                result = new AttachmentDownloadResult(batch.CompletedPaths.Count, batch.Failures.Count, batch.Total - batch.CompletedPaths.Count - batch.Failures.Count, false, true);
             }
             finally
             {
                 busy = false;
                 RefreshMenuEnabledState();
             }
-            // Built after every pass, including a cancelled one. Failed ids map back to the cloned
-            // rows, so a retry works with the same data.
-            result = new AttachmentDownloadResult(batch.Saved, batch.Failed.Select(id => selectedRows[id]).ToArray(), outcome);
-            progress.Value = result.Saved;
-            summary.Text = result.Failed.Count == 0 ? $"Сохранено {result.Saved} из {batch.Total}" : $"Сохранено {result.Saved} из {batch.Total}, ошибок {result.Failed.Count}";
-            retry.IsEnabled = !closed && result.Failed.Count > 0;
-            // With no failures the dialog closes itself and reports success.
-            if (!closed && result.Failed.Count == 0) dialog.DialogResult = true;
+            // Shown after every pass, including a cancelled one. The batch keeps the saved items,
+            // so a retry runs only the failed and unfinished ones with the same cloned rows.
+            progress.Value = result.Completed;
+            summary.Text = $"Сохранено {result.Completed} из {batch.Total}";
+            retry.IsEnabled = !closed && result.Completed < batch.Total;
         }
-        retry = Ui.Button("Повторить оставшиеся", () => { if (busy || closed || result is null || result.Failed.Count == 0) return; detail.Text = "Повторяем ошибочные вложения"; pending = RunPass(); }, true);
+        retry = Ui.Button("Повторить оставшиеся", () => { if (busy || closed || result is null || result.Completed == batch.Total) return; detail.Text = "Повторяем ошибочные вложения"; pending = RunPass(); }, true);
         retry.IsEnabled = false;
         var layout = Ui.Stack(Ui.Label("Скачать вложения", 25, Ui.Text, true), summary, detail, progress, retry, Ui.Row(cancel, close));
         layout.Margin = new Thickness(24);
         dialog.Content = layout;
         dialog.Loaded += (_, _) => { pending = RunPass(); };
         // Closing the dialog ends the whole lifetime, so no further pass can run.
-        dialog.Closed += (_, _) => { closed = true; lifetime.Cancel(); attempt?.Cancel(); };
+        var shown = new TaskCompletionSource();
+        dialog.Closed += (_, _) => { closed = true; lifetime.Cancel(); attempt?.Cancel(); shown.TrySetResult(); };
         // If the chat or lease ends while the dialog is open, close it on the UI thread.
         using var registration = lifetime.Token.Register(() => Dispatcher.BeginInvoke(() => dialog.Close()));
-        dialog.ShowDialog();
-        // ShowDialog can return while a pass is still finishing, so wait for it before reading the
+        // The dialog is modeless so the album window stays usable; the download ends when it closes.
+        dialog.Show();
+        await shown.Task;
+        // The dialog can close while a pass is still finishing, so wait for it before reading the
         // result.
         if (pending is not null) await pending;
         attempt?.Dispose();
@@ -210,7 +208,7 @@ public sealed partial class ChatView : Grid, IDisposable
                 var result = await DownloadAlbum(album.Items, OfflineAlbumDownloadFolder, dialog);
                 // A null result means the folder picker was cancelled, so the album dialog stays
                 // open.
-                if (result?.Result is "done" or "interrupted")
+                if (result is not null)
                 {
                     forward.IsEnabled = false;
                     dialog.Hide();
@@ -233,7 +231,7 @@ public sealed partial class ChatView : Grid, IDisposable
                 downloading = true;
                 UpdateDownloadActions();
                 var result = await DownloadAlbum(selected, OfflineAlbumDownloadFolder, dialog);
-                if (result?.Result is "done" or "interrupted")
+                if (result is not null)
                 {
                     forward.IsEnabled = false;
                     dialog.Hide();

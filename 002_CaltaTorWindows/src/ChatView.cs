@@ -110,7 +110,7 @@ public sealed partial class ChatView : Controls.Grid, IDisposable {
         if (current != null) S.Chats.Draft(lease, current.Id, editing is null ? composer.Text : draftBeforeEdit ?? "");
     }
     internal string? OfflineAlbumDownloadFolder { get; set; }
-    internal async Task<AttachmentDownloadResult> DownloadAlbum(
+    internal async Task<AttachmentDownloadResult?> DownloadAlbum(
         IReadOnlyList<Message> captured, Win.Window owner, string? destinationFolder = null) {
         var convertor = CreateVoiceConvertor();
         try {
@@ -121,10 +121,10 @@ public sealed partial class ChatView : Controls.Grid, IDisposable {
                 convertor, outputFolder: destinationFolder ?? OfflineAlbumDownloadFolder,
                 joinAtpEnvelopes: true, owner: owner);
             // A notice is shown only when something was saved. The wording differs when some items
-            // failed.
-            if (result.Saved.Count > 0)
-                shell.Notice(result.Failed.Count == 0 ? "Вложения сохранены в выбранный архив." :
-                             "Часть вложений сохранена в выбранный архив.");
+            // failed or were left.
+            if (result?.Completed > 0)
+                shell.Notice(result.Failed + result.Pending == 0 ? "Вложения сохранены в выбранную папку." :
+                             "Часть вложений сохранена в выбранную папку.");
             return result;
         } finally {
             // The convertor is disposed even when the download throws.
@@ -248,7 +248,7 @@ public sealed partial class ChatView : Controls.Grid, IDisposable {
         }
         actions.Margin = new Win.Thickness(0, 7, 0, 0);
         content.Children.Add(actions);
-        var viewAll = Ui.Button($"Все вложения · {album.Items.Count}", () => AlbumActions(album), primary: false);
+        var viewAll = Ui.Button($"Все вложения · {album.Items.Count}", () => shell.Run(() => ShowContents(album, "")), primary: false);
         viewAll.Margin = new Win.Thickness(0, 2, 0, 0); viewAll.MinHeight = 32;
         viewAll.Padding = new Win.Thickness(8, 3, 8, 3);
         content.Children.Add(viewAll);
@@ -325,10 +325,8 @@ public sealed partial class ChatView : Controls.Grid, IDisposable {
                     nextId = items[index - 1].Id; viewer?.Close();
                 } : null, index + 1 < items.Count ? () => {
                     nextId = items[index + 1].Id; viewer?.Close();
-                } : null, MessageMenu(item), () => {
-                    // Closing without navigating leaves nextId null, which ends the loop.
-                    nextId = null; viewer?.Close();
-                });
+                } : null, MessageMenu(item), () => ObserveMediaItem(item));
+            // Closing without navigating leaves nextId null, which ends the loop.
             viewer = new MediaViewer(shell, mediaStore, S.Accounts, request, item.Media, item.Kind, item.Content,
                 null, null, ct => source.RenderAsync(request, chat.Id, item, false, ct),
                 items.Count > 1 ? navigation : null) { Uid = item.Id };

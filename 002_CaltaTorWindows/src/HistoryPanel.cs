@@ -130,6 +130,7 @@ internal sealed class HistoryPanel : UserControl, IDisposable
     // updatingFilters is set while Render rebuilds the sender list so that rebuild cannot start a
     // new search.
     kind.SelectionChanged += (_, _) => { if (IsLoaded && !updatingFilters) _ = Start(); };
+    sender.SelectionChanged += (_, _) => { if (IsLoaded && !updatingFilters) _ = Start(); };
     Loaded += async (_, _) =>
     {
       timer.Start();

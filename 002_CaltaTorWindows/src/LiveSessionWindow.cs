@@ -259,7 +259,7 @@ public sealed class LiveSessionWindow : Window
         UpdateInteractions();
         // A closed session, or one that is unavailable and cannot be retried, has nothing left to
         // finish, so the host may close without the end-broadcast prompt.
-        if (value.Phase is LivePhase.Closed || value.Phase is LivePhase.Unavailable && !value.CanRetry)
+        if (value.Phase is LivePhase.Closed || value.Phase is LivePhase.Failed && !value.CanRetry)
         {
             allowClose = true;
             leave.Content = "Закрыть";

@@ -58,13 +58,13 @@ internal sealed class LiveStatusCard : Border
         Presentation = presentation;
         heading.Text = presentation.Title;
         detail.Text = presentation.Detail;
-        // Idle and Connected hide the whole card; every other phase shows it.
-        Visibility = presentation.Phase is LivePhase.Idle or LivePhase.Connected ? Visibility.Collapsed : Visibility.Visible;
+        // Closed and Connected hide the whole card; every other phase shows it.
+        Visibility = presentation.Phase is LivePhase.Closed or LivePhase.Connected ? Visibility.Collapsed : Visibility.Visible;
         retry.Visibility = presentation.CanRetry ? Visibility.Visible : Visibility.Collapsed;
         // The button is disabled as well as hidden, so keyboard or automation cannot invoke retry
         // when it is not allowed.
         retry.IsEnabled = presentation.CanRetry;
-        glyph.Text = presentation.Phase == LivePhase.Offline ? "!" : presentation.Phase == LivePhase.StreamEnded ? "✓" : "…";
+        glyph.Text = presentation.Phase == LivePhase.Failed ? "!" : presentation.Phase == LivePhase.Ended ? "✓" : "…";
         glyph.Visibility = presentation.Busy ? Visibility.Collapsed : Visibility.Visible;
         arc.Visibility = presentation.Busy ? Visibility.Visible : Visibility.Collapsed;
         // Screen readers get the title and detail as one name, whatever the ring or symbol shows.

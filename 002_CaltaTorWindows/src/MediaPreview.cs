@@ -229,4 +229,10 @@ public sealed class MediaPreview : Button
     /// </summary>
     void StopPlayer(VideoSurface player) { player.Dispose(); frame.Children.Remove(player); if (inline == player) { inline = null; AutoPlaying = false; state.Text = label; } }
     void StopInline() { var player = inline; if (player != null) StopPlayer(player); else AutoPlaying = false; }
+    static T? Ancestor<T>(DependencyObject node) where T : DependencyObject
+    {
+        for (var parent = VisualTreeHelper.GetParent(node); parent != null; parent = VisualTreeHelper.GetParent(parent))
+            if (parent is T match) return match;
+        return null;
+    }
 }

@@ -21,7 +21,7 @@ internal static partial class OfflineUiChecks
         CheckPublicationWorkingDirectories(checks);
         var vault = new EditorTestVault();
         using var accounts = new Accounts(vault);
-        accounts.Accept(TestAccount("10000000-0000-0000-0000-000000000001"));
+        accounts.Accept(Session("10000000-0000-0000-0000-000000000001"));
         var lease = accounts.Capture();
         var folder = Path.Combine(AppContext.BaseDirectory, "editor-native-check");
         Directory.CreateDirectory(folder);
@@ -50,7 +50,7 @@ internal static partial class OfflineUiChecks
             new(
                 0,
                 false,
-                PublicationFit.Horizontal,
+                PublicationFit.Fit,
                 1,
                 0,
                 0,
@@ -161,7 +161,7 @@ internal static partial class OfflineUiChecks
 
         // The earlier lease belongs to a retired account, so a new account and lease are needed
         // for the next step.
-        accounts.Accept(TestAccount("10000000-0000-0000-0000-000000000001"));
+        accounts.Accept(Session("10000000-0000-0000-0000-000000000001"));
         lease = accounts.Capture();
         // Here the account is retired after the write, so Save must not appear to succeed.
         vault.AfterWrite = _ => accounts.CloseActive();
@@ -174,7 +174,7 @@ internal static partial class OfflineUiChecks
             checks
            );
 
-        accounts.Accept(TestAccount("10000000-0000-0000-0000-000000000001"));
+        accounts.Accept(Session("10000000-0000-0000-0000-000000000001"));
         lease = accounts.Capture();
         // Discard removed the source and draft, so both are stored again before rendering.
         store.PutSource(lease, draft.DraftId, asset, "png", bytes);
@@ -264,7 +264,7 @@ internal static partial class OfflineUiChecks
                         0,
                         0.5625
                        ),
-                    Filter = new(PublicationEditorFilter.Noir, .8),
+                    Filter = new(PublicationEditorFilter.Mono, .8),
                     Elements = [text, strokeMask]
                 }
             ]

@@ -30,10 +30,10 @@ internal static partial class OfflineUiChecks
         // stored source and its description agree.
         byte[] red=PublicationCanvas.Png(EditorPattern(320,240)); var redAsset=new PublicationEditorAsset(Guid.NewGuid().ToString(),PublicationAssetKind.Image,Convert.ToHexStringLower(SHA256.HashData(red)),red.LongLength,320,240,0);
         store.PutSource(lease,expected.DraftId,redAsset,"png",red);
-        var drawing=new PublicationOverlay(Guid.NewGuid().ToString(),PublicationElementKind.Drawing,"",null,"#FFFFFF",.03,.3,.3,1,0,[new(.2,.3),new(.4,.3)],1); var savedRed=new PublicationEditorItem(Guid.NewGuid().ToString(),redAsset.Id,new PublicationCrop(0,false,PublicationFit.Contain,1,0,0,9/16.0),new PublicationFilter(PublicationEditorFilter.Original,.7),new PublicationVideoEdit(0,0,false),[drawing]);
-        // The second item shares the same asset but uses a square crop, the yellow filter and no
+        var drawing=new PublicationOverlay(Guid.NewGuid().ToString(),PublicationElementKind.Stroke,"",null,"#FFFFFF",.03,.3,.3,1,0,[new(.2,.3),new(.4,.3)],1); var savedRed=new PublicationEditorItem(Guid.NewGuid().ToString(),redAsset.Id,new PublicationCrop(0,false,PublicationFit.Fit,1,0,0,9/16.0),new PublicationFilter(PublicationEditorFilter.Original,.7),new PublicationVideoEdit(0,0,false),[drawing]);
+        // The second item shares the same asset but uses a square crop, the cool filter and no
         // layers, so switching media shows different control values.
-        var yellowReplacement=savedRed with{Id=Guid.NewGuid().ToString(),Crop=new PublicationCrop(0,false,PublicationFit.Contain,1,0,0,1),Filter=new PublicationFilter(PublicationEditorFilter.Yellow,.7),Elements=[]};
+        var yellowReplacement=savedRed with{Id=Guid.NewGuid().ToString(),Crop=new PublicationCrop(0,false,PublicationFit.Fit,1,0,0,1),Filter=new PublicationFilter(PublicationEditorFilter.Cool,.7),Elements=[]};
         var saved=expected with{Items=[savedRed,yellowReplacement],Assets=[redAsset],CurrentItemId=savedRed.Id,Caption="Черновик истории",Audience="contacts"};
         // The previous recipe is passed as the expected base, so this save replaces the empty
         // draft saved just before.
@@ -41,22 +41,22 @@ internal static partial class OfflineUiChecks
         PublicationEditor editor=shell.EditPublication(); object? editorFailure=null;
         try
         {
-            await Until(()=>Button(editor,"Добавить фото или видео").IsEnabled&&Descendants<Image>(editor).Any(i=>i.Width==360&&i.Source!=null),"()=>Button(editor,\"Добавить фото или видео\").IsEnabled&&Descendants<Image>(editor).Any(i=>i.Width==360&&i.Source!=null)");
+            await Until(()=>Native(editor,"Добавить фото или видео").IsEnabled&&Descendants<Image>(editor).Any(i=>i.Width==360&&i.Source!=null),"()=>Native(editor,\"Добавить фото или видео\").IsEnabled&&Descendants<Image>(editor).Any(i=>i.Width==360&&i.Source!=null)");
             Assert(Descendants<TextBox>(editor).Single(t=>AutomationProperties.GetName(t)=="Подпись публикации").Text==saved.Caption,"Native editor restores saved caption and rendered canvas",checks);
             // Rotation writes the draft at once, yet publishing stays disabled until the tool is
             // applied or canceled.
             Click(editor,"↻ Поворот"); var cropSaved=store.Load(lease,PublicationDestination.Story).Items;
-            Assert(cropSaved[0].Crop.QuarterTurns==1&&!Button(editor,"Опубликовать").IsEnabled,"Crop edit saves draft but requires explicit tool Apply before publication",checks);
+            Assert(cropSaved[0].Crop.QuarterTurns==1&&!Native(editor,"Опубликовать").IsEnabled,"Crop edit saves draft but requires explicit tool Apply before publication",checks);
             Click(editor,"Отменить инструмент");
             cropSaved=store.Load(lease,PublicationDestination.Story).Items;
             Assert(cropSaved[0].Crop.QuarterTurns==0,"Tool Cancel restores entry recipe and persistence",checks);
-            var filterChoice=Selector(editor,"Оригинал");
-            // Index 5 is expected to map to the Enhanced filter.
+            var filterChoice=InstalledReferenceSelector(editor,"Оригинал");
+            // Index 5 is expected to map to the Vivid filter.
             filterChoice.SelectedIndex=5;
             var filterSaved=store.Load(lease,PublicationDestination.Story).Items;
-            Assert(filterSaved[0].Filter.Kind==PublicationEditorFilter.Enhanced,"Filter selection changes the persisted preview recipe",checks);
+            Assert(filterSaved[0].Filter.Kind==PublicationEditorFilter.Vivid,"Filter selection changes the persisted preview recipe",checks);
             Click(editor,"Отменить инструмент");
-            Assert(Selector(editor,"Оригинал").SelectedIndex==0,"Tool Cancel restores the visible filter control",checks);
+            Assert(InstalledReferenceSelector(editor,"Оригинал").SelectedIndex==0,"Tool Cancel restores the visible filter control",checks);
             Descendants<ComboBox>(editor).Single(c=>c.Items.Contains("Центр")).SelectedIndex=0;
             Descendants<Slider>(editor).Single(s=>AutomationProperties.GetName(s)=="Слой: X").Value=.5;
             // The layer starts with points at X .2 and .4; setting X to .5 with the first anchor
@@ -66,8 +66,8 @@ internal static partial class OfflineUiChecks
             Click(editor,"Отменить инструмент");
             Assert(store.Load(lease,PublicationDestination.Story).Items[0].Elements.Single().Points[0].X==.2,"Canceling a layer move restores its original path",checks);
             Click(editor,"2");
-            // The second item has the yellow filter at index 2 and the square crop at index 1.
-            Assert(Selector(editor,"Оригинал").SelectedIndex==2 && Selector(editor,"9:16").SelectedIndex==1,"Switching media synchronizes filter and crop controls",checks);
+            // The second item has the cool filter at index 2 and the square crop at index 1.
+            Assert(InstalledReferenceSelector(editor,"Оригинал").SelectedIndex==2 && InstalledReferenceSelector(editor,"9:16").SelectedIndex==1,"Switching media synchronizes filter and crop controls",checks);
             Click(editor,"← Раньше");
             // After moving the second item earlier, it must be first in the stored order.
             Assert(store.Load(lease,PublicationDestination.Story).Items[0].Id==yellowReplacement.Id,"Reordering the strip persists explicit publication order",checks);
@@ -81,22 +81,22 @@ internal static partial class OfflineUiChecks
             Click(editor,"Отменить"); Assert(Math.Abs(zoom.Value-1)<1e-3,"One Undo reverses the entire slider gesture",checks);
             Click(editor,"Применить инструмент");
             var captionBox=Descendants<TextBox>(editor).Single(t=>AutomationProperties.GetName(t)=="Подпись публикации");
-            captionBox.Text="Сохранённый текст 🟦";Selector(editor,"Мои контакты").SelectedIndex=1;
+            captionBox.Text="Сохранённый текст 🟦";InstalledReferenceSelector(editor,"Мои контакты").SelectedIndex=1;
             var savedText=store.Load(lease,PublicationDestination.Story);
             Assert(savedText.Caption==captionBox.Text&&savedText.Audience=="close_friends","Caption and story audience persist independently of publication",checks);
             editor.Width=1080;editor.Height=820;editor.UpdateLayout();Snapshot(editor,"ui-publication-editor-wide.png");
             editor.Width=800;editor.Height=680;editor.UpdateLayout();Snapshot(editor,"ui-publication-editor-compact.png");
             // In the compact size the tool button must be narrower than the add button while the
             // 360-wide canvas still has a nonzero width.
-            Assert(((FrameworkElement)Button(editor,"Применить инструмент")).ActualWidth<((FrameworkElement)Button(editor,"Добавить фото или видео")).ActualWidth &&
+            Assert(((FrameworkElement)Native(editor,"Применить инструмент")).ActualWidth<((FrameworkElement)Native(editor,"Добавить фото или видео")).ActualWidth &&
                 ((FrameworkElement)Descendants<Image>(editor).Single(i=>i.Width==360)).ActualWidth>0,"Compact editor retains accessible tool controls and a visible media canvas",checks);
             // The rendered canvas is encoded to PNG so the reopened editor can be compared byte
             // for byte.
             byte[] visible=PublicationCanvas.Png((BitmapSource)Descendants<Image>(editor).Single(i=>i.Width==360).Source);
             editor.Close();editor=shell.EditPublication();
-            await Until(()=>Button(editor,"Добавить фото или видео").IsEnabled&&Descendants<Image>(editor).Any(i=>i.Width==360&&i.Source!=null),"()=>Button(editor,\"Добавить фото или видео\").IsEnabled&&Descendants<Image>(editor).Any(i=>i.Width==360&&i.Source!=null)");
+            await Until(()=>Native(editor,"Добавить фото или видео").IsEnabled&&Descendants<Image>(editor).Any(i=>i.Width==360&&i.Source!=null),"()=>Native(editor,\"Добавить фото или видео\").IsEnabled&&Descendants<Image>(editor).Any(i=>i.Width==360&&i.Source!=null)");
             byte[] again=PublicationCanvas.Png((BitmapSource)Descendants<Image>(editor).Single(i=>i.Width==360).Source);
-            Assert(visible.SequenceEqual(again)&&Selector(editor,"Мои контакты").SelectedIndex==1,"Close and reopen reproduces the exact rendered preview and audience",checks);
+            Assert(visible.SequenceEqual(again)&&InstalledReferenceSelector(editor,"Мои контакты").SelectedIndex==1,"Close and reopen reproduces the exact rendered preview and audience",checks);
             // Accepting the current session again is expected to retire the lease the editor
             // holds, so the open editor must close on its own.
             shell.Services.Accounts.Accept(shell.Services.Accounts.Current!);

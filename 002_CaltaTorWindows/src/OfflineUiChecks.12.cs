@@ -35,7 +35,7 @@ internal static partial class OfflineUiChecks
             source.Media="chat-media/streaming-h264.mp4"; streaming.FailOpenOnce=true; var failed=open(); failed.Show();
             try{
                 await Until(()=>failed.CanRetry,"()=>failed.CanRetry");
-                var originalFailure=failed.Failure; Assert(originalFailure!=null&&originalFailure.Kind==MediaPlaybackFailureKind.Status&&originalFailure.Status==503,"Received HTTP503 retains its real status instead of a codec diagnosis",checks);
+                var originalFailure=failed.Failure; Assert(originalFailure!=null&&originalFailure.Kind==MediaPlaybackFailureKind.Unavailable&&originalFailure.Status==503,"Received HTTP503 retains its real status instead of a codec diagnosis",checks);
                 // The wait lets any later error raised by the browser source arrive, so the next
                 // assertion sees whether it overwrote the recorded 503 status.
                 await Task.Delay(250);
@@ -60,7 +60,7 @@ internal static partial class OfflineUiChecks
                 // The position is read after a 250 ms pause so it is settled; the body is failed
                 // only once, and opening the gate delivers that failure mid-stream.
                 var before=interrupted.PositionSeconds; var firstSurface=Enumerable.Single(Descendants<VideoSurface>(interrupted)); streaming.FailBodyOnce=true; streaming.Gate.TrySetResult();
-                await Until(()=>interrupted.CanRetry,"()=>interrupted.CanRetry"); Assert(interrupted.Failure?.Kind==MediaPlaybackFailureKind.Broken&&firstSurface.Source==null,"Received midstream failure stops old transport and exposes Retry",checks);
+                await Until(()=>interrupted.CanRetry,"()=>interrupted.CanRetry"); Assert(interrupted.Failure?.Kind==MediaPlaybackFailureKind.Network&&firstSurface.Source==null,"Received midstream failure stops old transport and exposes Retry",checks);
                 streaming.HoldBody=false; await interrupted.RetryAsync(); await Until(()=>interrupted.Ready,"()=>interrupted.Ready"); await Task.Delay(300); var replacement=Enumerable.Single(Descendants<VideoSurface>(interrupted));
                 // A new surface instance with a position within 0.25 s of the paused one shows the
                 // retry rebuilt the player and resumed without playing.
@@ -79,7 +79,7 @@ internal static partial class OfflineUiChecks
                 // The count is taken before waiting, so any download attempted while the deleted
                 // message loads would show as a difference.
                 var deletedBefore=streaming.OpenRequests;await Until(()=>deleted.Failure!=null&&!deleted.Loading,"()=>deleted.Failure!=null&&!deleted.Loading");
-                Assert(deleted.Failure?.Kind==MediaPlaybackFailureKind.Deleted&&!deleted.CanRetry&&deletedBefore==streaming.OpenRequests,"Deleted received message is rejected before any video download",checks);
+                Assert(deleted.Failure?.Kind==MediaPlaybackFailureKind.NotFound&&!deleted.CanRetry&&deletedBefore==streaming.OpenRequests,"Deleted received message is rejected before any video download",checks);
             }finally{deleted.Close();source.Deleted=false;}
             // The authorization read is held so the viewer can be closed while it is still
             // pending.

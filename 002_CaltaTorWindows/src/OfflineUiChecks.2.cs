@@ -144,7 +144,7 @@ static partial class OfflineUiChecks
 			Assert(Descendants<TextBlock>(manage).Any(t => t.Text == "Никого не найдено"),
 				"Channel member search filters the native list", checks);
 			search.Text = "";
-			FindButton(manage, "").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+			Native(manage, "").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
 			await Until(() => Descendants<Button>(manage).Any(b => b.Content as string == "Снять администратора" && b.IsEnabled));
 			Assert(server.RoleWrites == 1 && server.Role == "admin",
 				"Confirmed role update refreshes the list without duplicate UI children", checks);
@@ -154,13 +154,13 @@ static partial class OfflineUiChecks
 			invites.Show();
 			await Until(() => Descendants<ComboBox>(invites).All(c => c.IsEnabled)
 				&& Descendants<ComboBox>(invites).Count() == 2);
-			Assert(!FindButton(invites, "").IsEnabled,
+			Assert(!Native(invites, "").IsEnabled,
 				"No private invitation is copyable before creation", checks);
 			ComboBox[] selectors = Descendants<ComboBox>(invites).ToArray();
 			selectors[0].SelectedIndex = 1;
 			selectors[1].SelectedIndex = 1;
-			FindButton(invites, "").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-			await Until(() => FindButton(invites, "").IsEnabled);
+			Native(invites, "").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+			await Until(() => Native(invites, "").IsEnabled);
 			Assert(server.Replacements == 1 && server.Days == 30 && server.Limit == 10,
 				"Native invitation controls submit the selected expiry and limit", checks);
 			Assert(Descendants<TextBlock>(invites).Any(t => t.Text.Contains("Сохраните ссылку")),
@@ -169,13 +169,13 @@ static partial class OfflineUiChecks
 			invites.Width = 440;
 			invites.Height = 540;
 			invites.UpdateLayout();
-			Assert(selectors.All(c => c.ActualWidth > 220) && FindButton(invites, "").ActualHeight >= 40,
+			Assert(selectors.All(c => c.ActualWidth > 220) && Native(invites, "").ActualHeight >= 40,
 				"Invitation controls remain usable in a compact desktop window", checks);
 			Snapshot(invites, "ui-channel-invites-compact.png");
-			FindButton(invites, "").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+			Native(invites, "").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
 			await Until(() => Descendants<TextBlock>(invites).Any(t =>
 				t.Text == "Все ссылки отозваны. Подписчики остались в канале."));
-			Assert(server.Revocations == 1 && !FindButton(invites, "").IsEnabled,
+			Assert(server.Revocations == 1 && !Native(invites, "").IsEnabled,
 				"Revoke acknowledgement removes the copy action", checks);
 			shell.Services.Accounts.Accept(shell.Services.Accounts.Current);
 			await Until(() => !invites.IsVisible && !manage.IsVisible);

@@ -10,7 +10,7 @@ using WinMouse = System.Windows.Input.Mouse;
 
 namespace CaltaTor.Windows;
 
-internal static class OfflineUiChecks
+internal static partial class OfflineUiChecks
 {
     private static async Task CheckContentSave(Shell shell, List<string> checks)
     {
@@ -172,41 +172,41 @@ internal static class OfflineUiChecks
             window = new HistoryWindow(shell, chat, HistoryKind.All,
                 (id, ct) => view.FocusMessage(chat, id, ct));
             window.Show();
-            await Until(() => Count(window) == 80 && Text(window, "Найдено: 80"));
-            Assert(Button(window, "Загрузить ещё").IsEnabled,
+            await Until(() => Rows(window) == 80 && Text(window, "Найдено: 80"));
+            Assert(History(window, "Продолжить поиск").IsEnabled,
                 "History search exposes explicit continuation for older results", checks);
             TextBox box = Descendants<TextBox>(window).Single(t => t.MaxLength == 300);
             ComboBox filter = Descendants<ComboBox>(window).Single(c => c.Tag as string == "history-kind");
             box.Text = "План поездки"; Click(window, "");
-            await Until(() => Count(window) == 1 && Text(window, "Найдено: 1"));
+            await Until(() => Rows(window) == 1 && Text(window, "Найдено: 1"));
             await Until(() => Text(window, "План поездки на выходные"));
             Assert(Text(window, "План поездки на выходные"), "Text search finds a message beyond the initially visible history", checks);
             Click(window, "");
             await Until(() => fixture.Stars.Contains(HistoryUiFixture.Id(11)) &&
                 Descendants<Button>(window).Any(b => AutomationProperties.GetName(b) == "Убрать звёздочку"));
             box.Text = ""; filter.SelectedIndex = 8; Click(window, "");
-            await Until(() => Count(window) == 1 && Text(window, "Найдено: 1"));
+            await Until(() => Rows(window) == 1 && Text(window, "Найдено: 1"));
             Assert(fixture.Stars.Count == 1, "Starred filter uses the acknowledged account mark", checks);
             Click(window, "");
-            await Until(() => Count(window) == 0 && fixture.Stars.Count == 0);
+            await Until(() => Rows(window) == 0 && fixture.Stars.Count == 0);
             Assert(true, "Removing a star also removes the result from the starred filter", checks);
             filter.SelectedIndex = 3; Click(window, "");
-            await Until(() => Count(window) == 1 && Text(window, "Видео прогулки"));
+            await Until(() => Rows(window) == 1 && Text(window, "Видео прогулки"));
             Assert(!Text(window, "Фото заката"), "Video filter excludes photos and other message types", checks);
             CheckBox dates = Descendants<CheckBox>(window).Single();
             dates.IsChecked = true;
             Descendants<TextBox>(window).First(t => t != box).Text = "31.02.2026"; Click(window, "");
             await Until(() => Text(window, "Укажите даты"));
-            Assert(Count(window) == 0, "Invalid calendar dates clear stale results and show a useful error", checks);
+            Assert(Rows(window) == 0, "Invalid calendar dates clear stale results and show a useful error", checks);
             dates.IsChecked = false; filter.SelectedIndex = 0; Click(window, "");
-            await Until(() => Count(window) == 80);
+            await Until(() => Rows(window) == 80);
             Snapshot(window, "ui-history-wide.png");
             window.Width = 540; window.Height = 680; window.UpdateLayout();
-            Assert(box.ActualWidth > 360 && filter.ActualWidth > 150 && Button(window, "Найти").ActualHeight >= 40,
+            Assert(box.ActualWidth > 360 && filter.ActualWidth > 150 && History(window, "Найти").ActualHeight >= 40,
                 "Search and filter controls fit a compact desktop window", checks);
             Snapshot(window, "ui-history-compact.png");
             box.Text = "План поездки"; Click(window, "");
-            await Until(() => Count(window) == 1);
+            await Until(() => Rows(window) == 1);
             Descendants<Button>(window).Single(b => b.Tag as string == "history-result").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await Until(() => !window.IsVisible && Descendants<Border>(shell).Any(b => b.Tag as string == HistoryUiFixture.Id(11)));
             Assert(Descendants<Border>(shell).Any(b => b.Tag as string == HistoryUiFixture.Id(10)) &&
@@ -216,16 +216,16 @@ internal static class OfflineUiChecks
             Assert(Descendants<Border>(shell).Any(b => b.Tag as string == HistoryUiFixture.Id(11)) &&
                 !Descendants<Border>(shell).Any(b => b.Tag as string == HistoryUiFixture.Id(90)),
                 "Background refresh preserves the opened history location", checks);
-            Click(shell, "Актуальная переписка");
+            Click(shell, "К последним сообщениям");
             await Until(() => Descendants<Border>(shell).Any(b => b.Tag as string == HistoryUiFixture.Id(90)));
             Assert(!Descendants<Border>(shell).Any(b => b.Tag as string == HistoryUiFixture.Id(11)),
                 "Return to latest restores the current conversation tail", checks);
             window = new HistoryWindow(shell, chat, HistoryKind.All, (_, _) => Task.CompletedTask);
-            window.Show(); await Until(() => Count(window) == 80);
+            window.Show(); await Until(() => Rows(window) == 80);
             var expiring = fixture.Rows.Single(r => Json.Text(r, "id") == HistoryUiFixture.Id(90));
             expiring["expires_at"] = DateTimeOffset.UtcNow.AddSeconds(2).ToString("O");
-            Click(window, ""); await Until(() => Count(window) == 80);
-            await Until(() => Count(window) == 79);
+            Click(window, ""); await Until(() => Rows(window) == 80);
+            await Until(() => Rows(window) == 79);
             Assert(true, "Visible results disappear when their access deadline expires", checks);
             shell.Services.Accounts.Accept(shell.Services.Accounts.Current);
             await Until(() => !window.IsVisible);

@@ -261,17 +261,7 @@ internal static partial class OfflineUiChecks
     private static void Snapshot(Window shell, string name)
     {
         shell.UpdateLayout();
-        var area = new System.Windows.Rect(0, 0, shell.ActualWidth, shell.ActualHeight);
-        var visual = new WpfMedia.DrawingVisual();
-        using (var context = visual.RenderOpen())
-        {
-            context.DrawRectangle(Ui.Background, null, area);
-            context.DrawRectangle(new WpfMedia.VisualBrush(shell) { ViewboxUnits = WpfMedia.BrushMappingMode.Absolute, Viewbox = area, Stretch = WpfMedia.Stretch.Fill }, null, area);
-        }
-        // Size is rounded up so fractional widths do not clip the last pixel column; 96 DPI keeps
-        // one pixel per device-independent unit, so 840.4 wide becomes 841 pixels.
-        var bitmap = new WpfMedia.Imaging.RenderTargetBitmap((int)Math.Ceiling(area.Width), (int)Math.Ceiling(area.Height), 96, 96, WpfMedia.PixelFormats.Pbgra32);
-        bitmap.Render(visual);
+        var bitmap = Rendered(shell);
         var encoder = new WpfMedia.Imaging.PngBitmapEncoder();
         encoder.Frames.Add(WpfMedia.Imaging.BitmapFrame.Create(bitmap));
         using var stream = File.Create(Path.Combine(AppContext.BaseDirectory, name));
@@ -286,7 +276,7 @@ internal static partial class OfflineUiChecks
     {
         var stack = new StackPanel();
         stack.Children.Add(new Border { Height = 700 });
-        var preview = new MediaPreview(store, "chat-media/scroll-test.mp4", true, "0:02", () => { }, autoPlay: true);
+        var preview = new MediaPreview(store, "chat-media/scroll-test.mp4", true, "0:02", () => { }, autoplay: true);
         stack.Children.Add(preview);
         ScrollViewer scroll = Ui.Scroll(stack);
         Window window = new() { Owner = shell, Title = "Проверка автопоказа", Width = 540, Height = 440, Content = scroll, Background = Ui.Background };

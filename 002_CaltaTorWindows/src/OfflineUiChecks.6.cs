@@ -36,11 +36,11 @@ internal static partial class OfflineUiChecks
         Assert(true, "Direct received once message exposes its playback action only after compatible capabilities", checks);
 
         var lease = shell.Services.Accounts.Capture();
-        string before = AccountFiles();
-        string beforeMedia = MediaFiles();
+        string before = VaultFingerprint();
+        string beforeMedia = TempMediaFingerprint();
         int mediaReads = fixture.MediaReads;
         int prepares = server.Prepares, starts = server.Starts;
-        var window = new VoiceOnceWindow(shell, lease, VoiceOnceUiFixture.Incoming(), receive: true);
+        var window = new VoiceOnceWindow(shell, lease, VoiceOnceUiFixture.Incoming(), muted: true);
         window.Show();
         window.Activate();
         // Ready and not busy means prepare finished; the pressing below depends on that state.
@@ -73,8 +73,8 @@ internal static partial class OfflineUiChecks
         // Files are compared only after the server sees a release, so the snapshot covers the full
         // receive lifecycle.
         await Until(() => server.Releases > 0);
-        Assert(AccountFiles() == before, "Receive prepare play pause and close write no files into the account vault", checks);
-        Assert(MediaFiles() == beforeMedia && fixture.MediaReads == mediaReads, "Receive bypasses ordinary media URLs and leaves the application media cache unchanged", checks);
+        Assert(VaultFingerprint() == before, "Receive prepare play pause and close write no files into the account vault", checks);
+        Assert(TempMediaFingerprint() == beforeMedia && fixture.MediaReads == mediaReads, "Receive bypasses ordinary media URLs and leaves the application media cache unchanged", checks);
 
         // Closing before a completed response means a late acknowledgement can
         // neither create player state nor consume the visit.
@@ -83,7 +83,7 @@ internal static partial class OfflineUiChecks
         // Prepare is held open by this gate so the window can be closed while the server still
         // owes the response.
         TaskCompletionSource deferred = server.PrepareGate = new TaskCompletionSource();
-        var pendingPrepare = new VoiceOnceWindow(shell, lease, VoiceOnceUiFixture.Incoming(), receive: true);
+        var pendingPrepare = new VoiceOnceWindow(shell, lease, VoiceOnceUiFixture.Incoming(), muted: true);
         pendingPrepare.Show();
         pendingPrepare.Activate();
         await Until(() => server.PreparePending);
@@ -94,7 +94,7 @@ internal static partial class OfflineUiChecks
         // would catch it creating player state after close.
         await Task.Delay(100);
         Assert(pendingPrepare.Retired && !pendingPrepare.PlaybackReady && server.Starts == starts2, "Late prepare completion after modal close cannot create a player or consume", checks);
-        var pendingStart = new VoiceOnceWindow(shell, lease, VoiceOnceUiFixture.Incoming(), receive: true);
+        var pendingStart = new VoiceOnceWindow(shell, lease, VoiceOnceUiFixture.Incoming(), muted: true);
         pendingStart.Show();
         pendingStart.Activate();
         await Until(() => pendingStart.PlaybackReady && !pendingStart.Busy);
@@ -220,7 +220,7 @@ internal static partial class OfflineUiChecks
         // A native once player must not outlive its account generation.
         shell.ShowLogin();
         shell.ShowMain();
-        var accountWindow = new VoiceOnceWindow(shell, lease, VoiceOnceUiFixture.Incoming(), receive: true);
+        var accountWindow = new VoiceOnceWindow(shell, lease, VoiceOnceUiFixture.Incoming(), muted: true);
         accountWindow.Show();
         accountWindow.Activate();
         await Until(() => accountWindow.PlaybackReady && !accountWindow.Busy);
@@ -355,7 +355,7 @@ internal static partial class OfflineUiChecks
         Guid itemId = Guid.NewGuid();
         // Trim 0.2 to 1 s gives the 0.8 s output the duration check below brackets between 0.75
         // and 0.85.
-        PublicationEditorItem item = new(itemId.ToString(), source.Id, new(1, true, PublicationFit.Full, 1, 0, 0, 0.5625), new(PublicationEditorFilter.Night, .7), new(StartSeconds: .2, EndSeconds: 1, Mute: false), []);
+        PublicationEditorItem item = new(itemId.ToString(), source.Id, new(1, true, PublicationFit.Fill, 1, 0, 0, 0.5625), new(PublicationEditorFilter.Cool, .7), new(Start: .2, End: 1, Muted: false), []);
         PublicationEditorRecipe recipe = created with { Items = [item], Assets = [source], CurrentItemId = item.Id };
         store.Save(lease, recipe, created);
         IReadOnlyList<PublicationRenderResult> parts = await engine.Render(lease, recipe, null, lease.Token);

@@ -34,7 +34,7 @@ internal static partial class OfflineUiChecks
             ChatView chat = Descendants<ChatView>(shell).Single();
             chat.OfflineAlbumDownloadFolder = folder;
             await Until(() => Descendants<MediaPreview>(chat).Where(p => p.Uid.Length > 0).All(p => p.HasPreview), "()=>Descendants<MediaPreview>(chat).Where(p=>p.Uid.Length>0).All(p=>p.HasPreview)");
-            Open(Descendants<Button>(chat).Single(b => AutomationProperties.GetName(b).StartsWith("Все вложения ·")));
+            OfflineUiChecks.Open(Descendants<Button>(chat).Single(b => AutomationProperties.GetName(b).StartsWith("Все вложения ·")));
             await Until(() => Application.Current.Windows.OfType<Window>().Any(w => w.IsVisible && w.Title == "Вложения альбома — CaltaTor"), "()=>Application.Current.Windows.OfType<Window>().Any(w=>w.IsVisible&&w.Title==\"Вложения альбома — CaltaTor\")");
             return (chat, Application.Current.Windows.OfType<Window>().Single(w => w.IsVisible && w.Title == "Вложения альбома — CaltaTor"));
         }
@@ -69,17 +69,17 @@ internal static partial class OfflineUiChecks
         public Window contents;
         public AlbumMediaScope media;
 
-        internal bool TwoOfThreeSaved() => Status(download) == "Сохранено 2 из 3" && Save(download, "").IsEnabled;
+        internal bool TwoOfThreeSaved() => AlbumSummary(download) == "Сохранено 2 из 3" && AlbumDownloadButton(download, "").IsEnabled;
         internal bool SentinelAdvanced(string p) => p != sentinel;
-        internal bool ThreeOfThreeSaved() => Status(download) == "Сохранено 3 из 3";
-        internal bool ContentsSaveEnabled() => Save(contents, "").IsEnabled;
-        internal bool HundredSaved() => Status(download) == "Сохранено 100 из 100";
-        internal bool OneOfTwoSavedAndEnabled() => Status(download) == "Сохранено 1 из 2" && Save(download, "").IsEnabled;
-        internal bool SaveEnabled() => Save(download, "").IsEnabled;
-        internal bool OneOfTwoStreaming() => Status(download) == "Сохранено 1 из 2" && media.streaming.ActiveStreams > 0;
-        internal bool SaveEnabledAndIdle() => Save(download, "").IsEnabled && media.streaming.ActiveStreams == 0;
-        internal bool TwoOfTwoSaved() => Status(download) == "Сохранено 2 из 2";
-        internal bool OneOfTwoStreamingAgain() => Status(download) == "Сохранено 1 из 2" && media.streaming.ActiveStreams > 0;
+        internal bool ThreeOfThreeSaved() => AlbumSummary(download) == "Сохранено 3 из 3";
+        internal bool ContentsSaveEnabled() => AlbumDownloadButton(contents, "").IsEnabled;
+        internal bool HundredSaved() => AlbumSummary(download) == "Сохранено 100 из 100";
+        internal bool OneOfTwoSavedAndEnabled() => AlbumSummary(download) == "Сохранено 1 из 2" && AlbumDownloadButton(download, "").IsEnabled;
+        internal bool SaveEnabled() => AlbumDownloadButton(download, "").IsEnabled;
+        internal bool OneOfTwoStreaming() => AlbumSummary(download) == "Сохранено 1 из 2" && media.streaming.ActiveStreams > 0;
+        internal bool SaveEnabledAndIdle() => AlbumDownloadButton(download, "").IsEnabled && media.streaming.ActiveStreams == 0;
+        internal bool TwoOfTwoSaved() => AlbumSummary(download) == "Сохранено 2 из 2";
+        internal bool OneOfTwoStreamingAgain() => AlbumSummary(download) == "Сохранено 1 из 2" && media.streaming.ActiveStreams > 0;
         internal bool ClosedAndIdle() => !download.IsVisible && !contents.IsVisible && media.streaming.ActiveStreams == 0;
     }
 
@@ -264,10 +264,10 @@ internal static partial class OfflineUiChecks
         public PublicationOverlay drawing;
 
         internal bool PreviewReady()
-            => EditorButton(editor, "").IsEnabled && Descendants<Image>(editor).Any(i => i.Width == 360 && i.Source is not null);
+            => Native(editor, "").IsEnabled && Descendants<Image>(editor).Any(i => i.Width == 360 && i.Source is not null);
         internal bool OffersDrawing(ComboBox c) => c.Items.OfType<ComboBoxItem>().Any(i => i.Tag as string == drawing.Id);
         internal bool PreviewReadyAgain()
-            => EditorButton(editor, "").IsEnabled && Descendants<Image>(editor).Any(i => i.Width == 360 && i.Source is not null);
+            => Native(editor, "").IsEnabled && Descendants<Image>(editor).Any(i => i.Width == 360 && i.Source is not null);
         internal bool EditorClosed() => !editor.IsVisible;
     }
 

@@ -72,8 +72,8 @@ internal static partial class OfflineUiChecks
         var dialogHeader=Descendants<Border>(shell).Single(b=>b.Tag as string=="dialog-header");
         shell.Width=1280;shell.Height=840;
         shell.UpdateLayout();
-        var headerBounds=new Rect(dialogHeader.TranslatePoint(new(),shell),new(dialogHeader.ActualWidth,dialogHeader.ActualHeight));
-        var playerBounds=new Rect(player.TranslatePoint(new(),shell),new(player.ActualWidth,player.ActualHeight));
+        var headerBounds=new Rect(dialogHeader.TranslatePoint(new(),shell),new Size(dialogHeader.ActualWidth,dialogHeader.ActualHeight));
+        var playerBounds=new Rect(player.TranslatePoint(new(),shell),new Size(player.ActualWidth,player.ActualHeight));
         // The one- and two-pixel margins absorb layout rounding when comparing the player's bounds
         // with the header's.
         Assert(playerBounds.Left>=headerBounds.Left-1&&Math.Abs(playerBounds.Width-headerBounds.Width)<2&&playerBounds.Top>=headerBounds.Bottom,

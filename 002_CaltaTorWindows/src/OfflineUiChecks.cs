@@ -16,27 +16,20 @@ internal static partial class OfflineUiChecks {
         void Save(object button)=>AlbumDownload.Save((Button)button);
         void PauseStreams()=>streaming.Pause();
         void ResumeStreams()=>streaming.Resume();
-        async Task<(ChatView View,Window Contents)> ContentsFor(int n,string folder,bool useSaveFolderAsAnchor,int filterIndex){
-            source.CallCounts.Clear();source.SelectedReads.Clear();source.Chats=new[]{AlbumUi.Album(1,n),AlbumUi.Direct()};
-            streaming.ClearCounters();source.EnforceExpiry=false;source.FailMedia=_=>null;
-            await shell.ShowChat(ChatAlbumUiFixture.AlbumId,source);
-            var chat=AlbumUi.View(shell);chat.ActionSuccessState("album-download-folder-"+n,folder,folders.Last(),"a");
-            if(!useSaveFolderAsAnchor)await Eventually(()=>((Border)Named(shell,"album-download-folder-"+n)).Tag!=null);
-            // OpenContents is non-public on the chat view, so it is reached through reflection; if
-            // it is renamed or its parameters change, the null-forgiving lookup or Invoke throws
-            // and stops the whole check.
-            chat.GetType().GetMethod("OpenContents",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic)!.Invoke(chat,[]);
-            await Eventually(()=>WindowWith(shell,AlbumUi.Title(n,n),"Скачать всё")!=null);
-            return(chat,WindowWith(shell,AlbumUi.Title(n,n),"Скачать всё")!);
+        // uniqueLast gives the last child its own media URL, so no cached copy can complete it
+        // while the streams are paused; expires lets that child expire five seconds after opening.
+        async Task<(ChatView View,Window Contents)> ContentsFor(int n,string folder,bool uniqueLast,int expires){
+            source.SelectedReads.Clear();streaming.ClearCounters();
+            return await new AlbumMediaScope{shell=shell,fixture=fixture,source=source,streaming=streaming}.Open(n,folder,uniqueLast,expires);
         }
         try {
             var selectedFolder=Folder("selected");
             var contentsResult=await ContentsFor(100,selectedFolder,false,0);var chat=contentsResult.View;var contents=contentsResult.Contents;
             var checkboxes=Descendants<CheckBox>(contents).ToArray();
-            Assert(checkboxes.Length==100&&Named(contents,"Скачать всё").IsEnabled&&!Named(contents,"Скачать выбранное (0)").IsEnabled,
+            Assert(checkboxes.Length==100&&AlbumDownloadButton(contents,"Скачать всё").IsEnabled&&!AlbumDownloadButton(contents,"Скачать выбранное (0)").IsEnabled,
                 "Full album contents expose download-all and disable empty selected download",checks);
             foreach(var index in new[]{1,69,99})checkboxes[index].IsChecked=true;
-            Assert(Named(contents,"Скачать выбранное (3)").IsEnabled,"Selected download captures the three explicitly chosen children",checks);
+            Assert(AlbumDownloadButton(contents,"Скачать выбранное (3)").IsEnabled,"Selected download captures the three explicitly chosen children",checks);
             foreach(var theme in new[]{ThemeChoice.Light,ThemeChoice.Dark}){DesktopTheme.Current.Set(theme);contents.UpdateLayout();Snapshot(contents,"ui-album-download-controls-"+theme.ToString().ToLowerInvariant()+".png");}
             // The sentinel takes the name the first saved child would use. A batch that overwrote
             // existing files would change its three bytes, which the next assertions compare.
@@ -46,10 +39,10 @@ internal static partial class OfflineUiChecks {
             // fail while the other two still save, which gives the "2 of 3" partial state.
             expired["deleted_at"]=DateTimeOffset.UtcNow.ToString("O");
             source.SelectedReads.Clear();
-            Save(Named(contents,"Скачать выбранное (3)"));
-            await Until(()=>Download()!=null);
-            var download=Download();
-            await Until(()=>Summary(download)=="Сохранено 2 из 3"&&Named(download,"Повторить оставшиеся").IsEnabled);
+            Save(AlbumDownloadButton(contents,"Скачать выбранное (3)"));
+            await Until(()=>AlbumDownloadDialog()!=null);
+            var download=AlbumDownloadDialog();
+            await Until(()=>AlbumSummary(download)=="Сохранено 2 из 3"&&AlbumDownloadButton(download,"Повторить оставшиеся").IsEnabled);
             // Checkboxes are zero-based but album IDs start at one, so ticking indexes 1, 69 and
             // 99 must resolve to IDs 2, 70 and 100. Only 2 of 3 files are new, because the third
             // file in the folder is the sentinel.
@@ -62,25 +55,25 @@ internal static partial class OfflineUiChecks {
             // on. Reads are cleared so the next assertion sees only what the retry fetched.
             source.Rows.Single(r=>r.Text("id")==ChatAlbumUiFixture.Id(70))["deleted_at"]=null;
             source.SelectedReads.Clear();
-            Named(download,"Повторить оставшиеся").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            await Until(()=>Summary(download)=="Сохранено 3 из 3");
+            AlbumDownloadButton(download,"Повторить оставшиеся").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            await Until(()=>AlbumSummary(download)=="Сохранено 3 из 3");
             // Four files means the sentinel, the two earlier saves and the retried child. A fifth
             // file would mean a committed child was written again under a new name.
             Assert(source.SelectedReads.Distinct().SequenceEqual(new[]{ChatAlbumUiFixture.Id(70)})&&Directory.GetFiles(selectedFolder).Length==4,
                 "Retry saves only failed child and never duplicates either committed selected file",checks);
             Snapshot(download,"ui-album-download-complete.png");
             download.Close();
-            await Until(()=>Named(contents,"Скачать всё").IsEnabled);
+            await Until(()=>AlbumDownloadButton(contents,"Скачать всё").IsEnabled);
 
             var allFolder=Folder("all");
             // Pointing the view at a fresh folder before download-all keeps these 100 files apart
             // from the selected-batch files and the sentinel, so the count of 100 is exact.
             chat.OfflineAlbumDownloadFolder=allFolder;
             source.SelectedReads.Clear();
-            Save(Named(contents,"Скачать всё"));
-            await Until(()=>Download()!=null);
-            download=Download();
-            await Until(()=>Summary(download)=="Сохранено 100 из 100");
+            Save(AlbumDownloadButton(contents,"Скачать всё"));
+            await Until(()=>AlbumDownloadDialog()!=null);
+            download=AlbumDownloadDialog();
+            await Until(()=>AlbumSummary(download)=="Сохранено 100 из 100");
             Assert(Directory.GetFiles(allFolder).Length==100&&source.SelectedReads.Distinct().SequenceEqual(Enumerable.Range(1,100).Select(ChatAlbumUiFixture.Id)),
                 "Download-all saves all100 authorized children once in the captured album order",checks);
             Snapshot(download,"ui-album-download-all100.png");
@@ -98,18 +91,18 @@ internal static partial class OfflineUiChecks {
             // checkboxes 1 and 6, only ID 2 can then save, which gives "1 of 2".
             await Until(()=>!new Message(source.Rows.Single(r=>r.Text("id")==ChatAlbumUiFixture.Id(7))).Visible);
             source.SelectedReads.Clear();
-            Save(Named(contents,"Скачать выбранное (2)"));
-            await Until(()=>Download()!=null);
-            download=Download();
-            await Until(()=>Summary(download)=="Сохранено 1 из 2"&&Named(download,"Повторить оставшиеся").IsEnabled);
+            Save(AlbumDownloadButton(contents,"Скачать выбранное (2)"));
+            await Until(()=>AlbumDownloadDialog()!=null);
+            download=AlbumDownloadDialog();
+            await Until(()=>AlbumSummary(download)=="Сохранено 1 из 2"&&AlbumDownloadButton(download,"Повторить оставшиеся").IsEnabled);
             Assert(Directory.GetFiles(expiryFolder).Length==1&&source.SelectedReads.Distinct().SequenceEqual(new[]{ChatAlbumUiFixture.Id(2)}),
                 "Child expiring before click is isolated inside the batch and does not block a valid selected sibling",checks);
             source.SelectedReads.Clear();
-            Named(download,"Повторить оставшиеся").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            AlbumDownloadButton(download,"Повторить оставшиеся").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             // Retry has no successful outcome here, so the wait is for the button to be enabled
             // again. The assertion then needs zero reads and an unchanged summary.
-            await Until(()=>Named(download,"Повторить оставшиеся").IsEnabled);
-            Assert(Summary(download)=="Сохранено 1 из 2"&&source.SelectedReads.Count==0&&Directory.GetFiles(expiryFolder).Length==1,
+            await Until(()=>AlbumDownloadButton(download,"Повторить оставшиеся").IsEnabled);
+            Assert(AlbumSummary(download)=="Сохранено 1 из 2"&&source.SelectedReads.Count==0&&Directory.GetFiles(expiryFolder).Length==1,
                 "Retry cannot revive expired captured media or save a successful sibling twice",checks);
             download.Close();contents.Close();
 
@@ -121,25 +114,25 @@ internal static partial class OfflineUiChecks {
             // with an open stream. This state is needed for both the cancel and the account-change
             // scenarios.
             PauseStreams();
-            Save(Named(contents,"Скачать выбранное (2)"));
-            await Until(()=>Download()!=null);
-            download=Download();
-            await Until(()=>Summary(download)=="Сохранено 1 из 2"&&streaming.ActiveStreams>0);
-            Assert(Directory.GetFiles(cancelFolder).Length==1&&!Named(contents,"Скачать всё").IsEnabled,
+            Save(AlbumDownloadButton(contents,"Скачать выбранное (2)"));
+            await Until(()=>AlbumDownloadDialog()!=null);
+            download=AlbumDownloadDialog();
+            await Until(()=>AlbumSummary(download)=="Сохранено 1 из 2"&&streaming.ActiveStreams>0);
+            Assert(Directory.GetFiles(cancelFolder).Length==1&&!AlbumDownloadButton(contents,"Скачать всё").IsEnabled,
                 "Pending batch exposes truthful1of2 progress and prevents a second batch in the contents view",checks);
             Snapshot(download,"ui-album-download-progress.png");
-            Named(download,"Остановить").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            await Until(()=>Named(download,"Повторить оставшиеся").IsEnabled&&streaming.ActiveStreams==0);
+            AlbumDownloadButton(download,"Остановить").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            await Until(()=>AlbumDownloadButton(download,"Повторить оставшиеся").IsEnabled&&streaming.ActiveStreams==0);
             // A file matching ".caltator-save-*" is treated as the in-progress output of a pending
             // save. Stop must remove it but keep the finished file.
-            Assert(Summary(download)=="Сохранено 1 из 2"&&Directory.GetFiles(cancelFolder).Length==1&&!Directory.GetFiles(cancelFolder,".caltator-save-*").Any(),
+            Assert(AlbumSummary(download)=="Сохранено 1 из 2"&&Directory.GetFiles(cancelFolder).Length==1&&!Directory.GetFiles(cancelFolder,".caltator-save-*").Any(),
                 "Cancel retains the completed file and removes only the pending owned output",checks);
             // Streams have to be resumed before the retry, or the retried child would stay paused
             // and never reach 2 of 2.
             ResumeStreams();
             source.SelectedReads.Clear();
-            Named(download,"Повторить оставшиеся").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-            await Until(()=>Summary(download)=="Сохранено 2 из 2");
+            AlbumDownloadButton(download,"Повторить оставшиеся").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            await Until(()=>AlbumSummary(download)=="Сохранено 2 из 2");
             Assert(source.SelectedReads.Distinct().SequenceEqual(new[]{ChatAlbumUiFixture.Id(7)})&&Directory.GetFiles(cancelFolder).Length==2,
                 "Retry after cancellation resumes only the previously unfinished child",checks);
             download.Close();contents.Close();
@@ -149,10 +142,10 @@ internal static partial class OfflineUiChecks {
             checkboxes=Descendants<CheckBox>(contents).ToArray();
             checkboxes[1].IsChecked=checkboxes[6].IsChecked=true;
             PauseStreams();
-            Save(Named(contents,"Скачать выбранное (2)"));
-            await Until(()=>Download()!=null);
-            download=Download();
-            await Until(()=>Summary(download)=="Сохранено 1 из 2"&&streaming.ActiveStreams>0);
+            Save(AlbumDownloadButton(contents,"Скачать выбранное (2)"));
+            await Until(()=>AlbumDownloadDialog()!=null);
+            download=AlbumDownloadDialog();
+            await Until(()=>AlbumSummary(download)=="Сохранено 1 из 2"&&streaming.ActiveStreams>0);
             // Accepting the current account again counts as an account change. The batch and
             // contents windows must close, and the paused pending save must be dropped rather than
             // finished later.
@@ -182,8 +175,8 @@ internal static partial class OfflineUiChecks {
     }
 
     private static async Task CheckAuthEntry(Shell shell, List<string> checks) {
-        bool Has(string text)=>OfflineUiChecks.Has(shell,text);
-        Button B(string content)=>OfflineUiChecks.B(shell,content);
+        bool Has(string text)=>Text(shell,text);
+        Button B(string content)=>Native(shell,content);
         var fixture = shell.Services.Fixture.Auth;
         // FailUser and FailProfile make the requests after SMS and after PIN fail. The flow must
         // then offer "Продолжить" without repeating finished steps, and the counters confirm this.
@@ -191,15 +184,15 @@ internal static partial class OfflineUiChecks {
         try {
             Assert(Has("Снова на связи") && !Descendants<PasswordBox>(shell).Any(),"Windows starts with phone entry like mobile",checks);
             Descendants<TextBox>(shell).Single(t=>t.Tag as string=="Телефон").Text = "+79990000000";
-            B("Далее");
+            Activate(shell,"Далее");
             await Until(()=>Has("Код из SMS")&&B("Подтвердить").IsEnabled);
             Descendants<TextBox>(shell).Single(t => t.Tag as string == "Код из SMS").Text = "123456";
-            B("Подтвердить");
+            Activate(shell,"Подтвердить");
             await Until(()=>Has("Номер подтверждён")&&B("Продолжить").IsEnabled);
             // Verifies staying at 1 shows the SMS code was checked only once, even though the
             // following user request failed.
             Assert(fixture.Verifies==1,"Windows retains the verified SMS when the next request fails",checks);
-            B("Продолжить");
+            Activate(shell,"Продолжить");
             await Until(()=>Has("Создайте PIN")&&B("Сохранить и войти").IsEnabled);
             var fields=Descendants<PasswordBox>(shell).ToArray();
             // Three digits is below the 4–6 range, so the validation message must appear while
@@ -207,10 +200,10 @@ internal static partial class OfflineUiChecks {
             fields[0].Password="123";Assert(Descendants<TextBlock>(shell).Any(t=>t.Text.Contains("PIN должен содержать от 4 до 6")),
                 "New PIN gives visible feedback for fewer than four digits",checks);
             fields[0].Password="0123";fields[1].Password="0123";
-            Snapshot(shell,"ui-pin-creation.png");B("Сохранить и войти");
+            Snapshot(shell,"ui-pin-creation.png");Activate(shell,"Сохранить и войти");
             await Until(()=>Has("Вход подтверждён")&&B("Продолжить").IsEnabled);
             Assert(fixture.Writes==1 && fixture.Passwords==1,"Profile network failure keeps the completed PIN step",checks);
-            B("Продолжить");
+            Activate(shell,"Продолжить");
             await Until(()=>Descendants<Button>(shell).Any(b=>b.Tag as string=="conversation"));
             Assert(fixture.Verifies==1 && fixture.Writes==1 && fixture.Passwords==1,
                 "Resume enters without another SMS or password write",checks);
@@ -220,9 +213,9 @@ internal static partial class OfflineUiChecks {
             // created.
             shell.Services.Accounts.Logout(); shell.ShowLogin(); fixture.Existing=true; fixture.FailProfile=false;
             await Until(()=>Descendants<TextBox>(shell).Any(t=>t.Tag as string=="Телефон"));
-            Descendants<TextBox>(shell).Single(t=>t.Tag as string=="Телефон").Text="+79990000000";B("Далее");
+            Descendants<TextBox>(shell).Single(t=>t.Tag as string=="Телефон").Text="+79990000000";Activate(shell,"Далее");
             await Until(()=>Has("Код из SMS")&&B("Подтвердить").IsEnabled);
-            Descendants<TextBox>(shell).Single(t=>t.Tag as string=="Код из SMS").Text="123456";B("Подтвердить");
+            Descendants<TextBox>(shell).Single(t=>t.Tag as string=="Код из SMS").Text="123456";Activate(shell,"Подтвердить");
             await Until(()=>Has("Введите PIN")&&B("Войти").IsEnabled);
             Assert(!Has("Создайте PIN") && fixture.Writes==1,"Existing account still requires its own PIN after SMS",checks);
         } finally {fixture.Enabled=false;shell.Services.Accounts.Logout();shell.ShowLogin();}

@@ -19,7 +19,7 @@ internal static partial class OfflineUiChecks
     private static async Task CheckLiveStatus(Shell shell, List<string> checks)
     {
         var fixture = shell.Services.Fixture.LiveStatus;
-        var window = new LiveSessionWindow(shell, OfflineFixture.LiveItem(), isPublisher: false, lowBandwidth: false);
+        var window = new LiveSessionWindow(shell, OfflineFixture.LiveItem(), publisher: false, connectOnLoad: false);
         window.Show();
         TaskCompletionSource? gate = null;
         try
@@ -59,9 +59,9 @@ internal static partial class OfflineUiChecks
                    !Descendants<TextBlock>(card).Any(t => t.Text.Contains("IceTimeout")),
                 "Live ICE timeout shows its actionable reason without raw runtime codes", checks);
             Snapshot(window, "ui-live-ice-timeout-compact.png");
-            // An HttpRequestException outside an application session is the case that must render
+            // An HttpRequestException with the network unavailable is the case that must render
             // as "no internet", not as a server failure.
-            window.ApplyConnectionPresentation(LivePresentation.Failure(new System.Net.Http.HttpRequestException(), isApplicationSession: false));
+            window.ApplyConnectionPresentation(LivePresentation.Failure(new System.Net.Http.HttpRequestException(), networkAvailable: false));
             window.Width = 1120; window.Height = 780; window.UpdateLayout();
             Snapshot(window, "ui-live-offline-wide.png");
             Assert(!card.Spinning && Descendants<TextBlock>(window).Any(t => t.Text == "Нет интернета"),
@@ -88,7 +88,7 @@ internal static partial class OfflineUiChecks
             gate.TrySetResult(); await Until(() => window.ConnectionPresentation.Phase == LivePhase.Ended);
             Assert(!card.Spinning && !window.ConnectionPresentation.CanRetry && retry.Visibility == Visibility.Collapsed,
                 "Live confirmed ended response stops spinner and removes retry", checks);
-            Assert(InteractiveControlsDisabled(window), "Ended live stream visibly disables comments reactions and viewer actions", checks);
+            Assert(FullyDisabled(window), "Ended live stream visibly disables comments reactions and viewer actions", checks);
             // Ended is terminal: a failure applied afterwards must leave the phase as Ended.
             window.ApplyConnectionPresentation(LivePresentation.Failure(new TimeoutException(), true));
             Assert(window.ConnectionPresentation.Phase == LivePhase.Ended, "Late failure cannot overwrite a confirmed ended live state", checks);
@@ -97,7 +97,7 @@ internal static partial class OfflineUiChecks
         }
         finally { gate?.TrySetResult(); fixture.NextCurrent = null; window.Close(); }
 
-        var late = new LiveSessionWindow(shell, OfflineFixture.LiveItem(), isPublisher: false, lowBandwidth: false);
+        var late = new LiveSessionWindow(shell, OfflineFixture.LiveItem(), publisher: false, connectOnLoad: false);
         late.Show();
         try
         {
@@ -115,7 +115,7 @@ internal static partial class OfflineUiChecks
         }
         finally { gate?.TrySetResult(); fixture.NextCurrent = null; if (late.IsVisible) { late.Close(); } }
 
-        var denied = new LiveSessionWindow(shell, OfflineFixture.LiveItem(), isPublisher: false, lowBandwidth: false);
+        var denied = new LiveSessionWindow(shell, OfflineFixture.LiveItem(), publisher: false, connectOnLoad: false);
         denied.Show();
         try
         {
@@ -127,11 +127,11 @@ internal static partial class OfflineUiChecks
             Assert(denied.ConnectionPresentation.Title == "Нет доступа к эфиру" && !denied.ConnectionPresentation.CanRetry &&
                    !Descendants<LiveStatusCard>(denied).Single().Spinning,
                 "Live actual access denial differs from network failure and offers no blind retry", checks);
-            Assert(InteractiveControlsDisabled(denied), "Access-denied live stream disables every interaction in its side panel", checks);
+            Assert(FullyDisabled(denied), "Access-denied live stream disables every interaction in its side panel", checks);
         }
         finally { fixture.NextCurrent = null; denied.Close(); }
 
-        var finishing = new LiveSessionWindow(shell, OfflineFixture.LiveItem(), isPublisher: false, lowBandwidth: false);
+        var finishing = new LiveSessionWindow(shell, OfflineFixture.LiveItem(), publisher: false, connectOnLoad: false);
         finishing.Show();
         try
         {
@@ -147,25 +147,25 @@ internal static partial class OfflineUiChecks
             // arrives after the finish began.
             Assert(finishing.BeginFinish(), "Confirmed finish cancels the pre-media connection attempt", checks);
             gate.TrySetResult(); await attempt;
-            Assert(finishing.ConnectionPresentation.Phase == LivePhase.Ending && !Descendants<CaltaTor.Windows.Platform.RtcSurface>(finishing).Any(),
+            Assert(finishing.ConnectionPresentation.Phase == LivePhase.Finishing && !Descendants<CaltaTor.Windows.Platform.RtcSurface>(finishing).Any(),
                 "Late live metadata after finish cannot create a camera or media surface", checks);
-            Assert(InteractiveControlsDisabled(finishing), "Pending confirmed finish visibly disables live interactions before its acknowledgement", checks);
+            Assert(FullyDisabled(finishing), "Pending confirmed finish visibly disables live interactions before its acknowledgement", checks);
         }
         finally { gate?.TrySetResult(); fixture.NextCurrent = null; finishing.Close(); }
 
-        var auth = new LiveSessionWindow(shell, OfflineFixture.LiveItem(), isPublisher: false, lowBandwidth: false);
+        var auth = new LiveSessionWindow(shell, OfflineFixture.LiveItem(), publisher: false, connectOnLoad: false);
         auth.Show();
         try
         {
             await Until(() => Descendants<TextBlock>(auth).Any(t => t.Text == "Привет! Хорошо слышно."));
             fixture.NextCurrent = () => Task.FromResult(LiveStatusUiFixture.Status(401));
             await auth.Connect();
-            Assert(auth.ConnectionPresentation.Title == "Нужно войти снова" && InteractiveControlsDisabled(auth),
+            Assert(auth.ConnectionPresentation.Title == "Нужно войти снова" && FullyDisabled(auth),
                 "App-session 401 requires sign-in and visibly disables live interactions", checks);
         }
         finally { fixture.NextCurrent = null; auth.Close(); }
 
-        var retired = new LiveSessionWindow(shell, OfflineFixture.LiveItem(), isPublisher: false, lowBandwidth: false);
+        var retired = new LiveSessionWindow(shell, OfflineFixture.LiveItem(), publisher: false, connectOnLoad: false);
         retired.Show();
         try
         {

@@ -46,7 +46,7 @@ internal static partial class OfflineUiChecks
         Assert((await new PublicationMediaTool().Run(true, ["-version"], TimeSpan.FromSeconds(8), CancellationToken.None)).StartsWith("ffprobe version ") &&
             MediaToolBundle.DefaultRoot.StartsWith(Path.Combine(Path.GetTempPath(), "CaltaTor-ui-media"), StringComparison.OrdinalIgnoreCase),
             "Default constructor resolves embedded runtime through isolated test data without adjacent files", checks);
-        Assert(File.Exists(Path.Combine(await MediaToolBundle.Ensure(), "ThirdParty", "FFmpeg", "caltator-ffmpeg-minimal-source.zip")),
+        Assert(File.Exists(Path.Combine(await MediaToolBundle.Ensure(CancellationToken.None), "ThirdParty", "FFmpeg", "caltator-ffmpeg-minimal-source.zip")),
             "Default About and runtime share the verified embedded source bundle", checks);
         // Only the first entry gets a "../" path; validation must throw ClientException on the
         // manifest alone, before anything is written.

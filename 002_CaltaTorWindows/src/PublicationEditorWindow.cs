@@ -1,3 +1,4 @@
+global using PublicationEditor = CaltaTor.Windows.PublicationEditorWindow;
 using System.Collections.Immutable;
 using System.Globalization;
 using System.IO;
@@ -95,7 +96,7 @@ public sealed class PublicationEditorWindow : Window
         Width = 1080; Height = 820; MinWidth = 800; MinHeight = 660;
         Background = Ui.Background;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        var destination = reel ? PublicationDestination.Reels : PublicationDestination.Story;
+        var destination = reel ? PublicationDestination.Reel : PublicationDestination.Story;
         // An existing draft for this destination is resumed. Otherwise a new one is created and
         // saved at once (with no expected previous state), so later saves always have a persisted
         // base to compare against.
@@ -161,8 +162,8 @@ public sealed class PublicationEditorWindow : Window
         // QuarterTurns wraps modulo 4: three turns plus one gives 0.
         tools.Children.Add(Ui.Row(Ui.Button("↻ Поворот", () => EditItem(i => i with { Crop = i.Crop with { QuarterTurns = (i.Crop.QuarterTurns + 1) % 4 } }), false),
             Ui.Button("Отразить", () => EditItem(i => i with { Crop = i.Crop with { Mirror = !i.Crop.Mirror } }), false)));
-        tools.Children.Add(Ui.Row(Ui.Button("Вписать", () => EditItem(i => i with { Crop = i.Crop with { Fit = PublicationFit.Contain } }), false),
-            Ui.Button("Заполнить", () => EditItem(i => i with { Crop = i.Crop with { Fit = PublicationFit.Cover } }), false)));
+        tools.Children.Add(Ui.Row(Ui.Button("Вписать", () => EditItem(i => i with { Crop = i.Crop with { Fit = PublicationFit.Fit } }), false),
+            Ui.Button("Заполнить", () => EditItem(i => i with { Crop = i.Crop with { Fit = PublicationFit.Fill } }), false)));
         var aspect = new ComboBox();
         aspect.MinHeight = 38;
         aspect.ItemsSource = new[] { "9:16", "1:1", "4:5", "16:9", "Оригинал" };
@@ -210,8 +211,8 @@ public sealed class PublicationEditorWindow : Window
         var drawing = new WrapPanel();
         (string Name, PublicationElementKind Kind)[] drawingTools =
         [
-            ("Кисть", PublicationElementKind.Brush), ("Маркер", PublicationElementKind.Marker),
-            ("Стрелка", PublicationElementKind.Arrow), ("Пиксели", PublicationElementKind.PixelArt)
+            ("Кисть", PublicationElementKind.Stroke), ("Маркер", PublicationElementKind.Marker),
+            ("Стрелка", PublicationElementKind.Arrow), ("Пиксели", PublicationElementKind.Pixelate)
         ];
         foreach (var entry in drawingTools)
         {
@@ -288,8 +289,8 @@ public sealed class PublicationEditorWindow : Window
     {
         PublicationElementKind.Text => "Текст",
         PublicationElementKind.Emoji => "Эмодзи",
-        PublicationElementKind.Image => "Фото",
-        PublicationElementKind.Brush => "Кисть",
+        PublicationElementKind.Photo => "Фото",
+        PublicationElementKind.Stroke => "Кисть",
         PublicationElementKind.Marker => "Маркер",
         PublicationElementKind.Arrow => "Стрелка",
         _ => "Пиксели"
@@ -577,7 +578,7 @@ public sealed class PublicationEditorWindow : Window
             var parts = history.Value.Items.Sum(i => history.Value.Assets.Single(a => a.Id == i.AssetId).Kind != PublicationAssetKind.Image
                 ? PublicationEditorGeometry.Segments(i, history.Value.Assets.Single(a => a.Id == i.AssetId), history.Value.Destination).Length
                 : 1);
-            details.Text = history.Value.Destination != PublicationDestination.Reels
+            details.Text = history.Value.Destination != PublicationDestination.Reel
                 ? $"Файлов: {history.Value.Items.Length} · частей истории: {parts}/8 · видео делится на отрезки до 60 с"
                 : "Публичный Reels · одно видео до 3 минут";
             // Zero parts or more than 8 blocks a new publication. When locked, the button instead
@@ -768,7 +769,7 @@ public sealed class PublicationEditorWindow : Window
         if (overlay && Current is null) throw new ClientException("Сначала выберите основной файл.");
         // Overlays accept photos only. Reels accepts video only. Multiselect is allowed only for
         // Story base files.
-        var dialog = new Microsoft.Win32.OpenFileDialog { Filter = overlay ? "Фото|*.jpg;*.jpeg;*.png" : persisted.Destination == PublicationDestination.Reels ? "Видео|*.mp4;*.mov" : "Фото и видео|*.jpg;*.jpeg;*.png;*.mp4;*.mov", Multiselect = !overlay && persisted.Destination == PublicationDestination.Story };
+        var dialog = new Microsoft.Win32.OpenFileDialog { Filter = overlay ? "Фото|*.jpg;*.jpeg;*.png" : persisted.Destination == PublicationDestination.Reel ? "Видео|*.mp4;*.mov" : "Фото и видео|*.jpg;*.jpeg;*.png;*.mp4;*.mov", Multiselect = !overlay && persisted.Destination == PublicationDestination.Story };
         if (dialog.ShowDialog(this) != true) return;
         if (overlay) BeginTool();
         var next = history.Value;
@@ -793,7 +794,7 @@ public sealed class PublicationEditorWindow : Window
                     using var input = await shell.Services.PublicationEditor.OpenPreviewFile(lease, persisted.DraftId, bytes, operation.Token);
                     var info = await shell.Services.PublicationMedia.InspectVideo(input.Path, operation.Token);
                     // Reels rejects sources over 180 seconds before storing anything.
-                    if (next.Destination == PublicationDestination.Reels && info.Duration > 180) throw new ClientException("Для Reels выберите исходное видео не длиннее 3 минут.");
+                    if (next.Destination == PublicationDestination.Reel && info.Duration > 180) throw new ClientException("Для Reels выберите исходное видео не длиннее 3 минут.");
                     width = info.Width; height = info.Height; duration = info.Duration;
                     revisionPicture = await Thumbnail(input.Path, 0, operation.Token);
                 }
@@ -808,15 +809,15 @@ public sealed class PublicationEditorWindow : Window
                 if (overlay)
                 {
                     var item = next.Items.Single(i => i.Id == next.CurrentItemId);
-                    var element = new PublicationOverlay(Guid.NewGuid().ToString(), PublicationElementKind.Image, "", asset.Id, "#FFFFFF", .12, .5, .5, 1, 0, ImmutableArray<PublicationPoint>.Empty, 1);
+                    var element = new PublicationOverlay(Guid.NewGuid().ToString(), PublicationElementKind.Photo, "", asset.Id, "#FFFFFF", .12, .5, .5, 1, 0, ImmutableArray<PublicationPoint>.Empty, 1);
                     next = next with { Items = next.Items.Select(i => i.Id == item.Id ? i with { Elements = i.Elements.Add(element) } : i).ToImmutableArray(), Assets = next.Assets.Add(asset) };
                     selectedLayer = element.Id;
                 }
                 else
                 {
-                    // New items default to Contain fit, zoom 1, no pan, 9:16 aspect, no filter at
+                    // New items default to Fit, zoom 1, no pan, 9:16 aspect, no filter at
                     // 0.7 intensity, and the full clip unmuted. The new item becomes current.
-                    var item = new PublicationEditorItem(Guid.NewGuid().ToString(), asset.Id, new PublicationCrop(0, false, PublicationFit.Contain, 1, 0, 0, 9.0 / 16), new PublicationFilter(PublicationEditorFilter.None, .7), new PublicationVideoEdit(0, duration, false), ImmutableArray<PublicationOverlay>.Empty);
+                    var item = new PublicationEditorItem(Guid.NewGuid().ToString(), asset.Id, new PublicationCrop(0, false, PublicationFit.Fit, 1, 0, 0, 9.0 / 16), new PublicationFilter(PublicationEditorFilter.Original, .7), new PublicationVideoEdit(0, duration, false), ImmutableArray<PublicationOverlay>.Empty);
                     next = next with { Items = next.Items.Add(item), Assets = next.Assets.Add(asset), CurrentItemId = item.Id };
                 }
                 // Validation runs before the save, so an invalid recipe never reaches disk or

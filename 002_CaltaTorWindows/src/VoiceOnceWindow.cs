@@ -131,7 +131,7 @@ public sealed class VoiceOnceWindow : Window
             Check();
             // Once the server has confirmed the start, the button only toggles pause and resume;
             // it never asks for a second start.
-            if (session.State is VoiceOnceState.Playing)
+            if (session.State is VoiceOnceState.Opened)
             {
                 if (playing) player.Pause(); else player.Resume();
                 playing = !playing;
@@ -141,9 +141,9 @@ public sealed class VoiceOnceWindow : Window
                 status.Text = "Подтверждаем начало…";
                 await session.StartAsync();
                 Check();
-                // Audio starts only after StartAsync has moved the session to Playing; any other
+                // Audio starts only after StartAsync has moved the session to Opened; any other
                 // state ends the window and nothing plays.
-                if (session.State is not VoiceOnceState.Playing) throw new OperationCanceledException();
+                if (session.State is not VoiceOnceState.Opened) throw new OperationCanceledException();
                 player.PlayAfterAcknowledgement();
                 playing = true;
                 timer.Start();

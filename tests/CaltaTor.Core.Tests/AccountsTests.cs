@@ -33,4 +33,23 @@ public sealed class AccountsTests
         using var restarted = new Accounts(vault);
         Assert.Equal(accounts.Current, restarted.Current);
     }
+
+    [Fact]
+    public void CloseActiveKeepsTheSessionForTheNextStartAndLogoutForgetsIt()
+    {
+        var vault = new MemoryVault();
+        using var accounts = new Accounts(vault);
+        accounts.Accept(Account());
+        var lease = accounts.Capture();
+
+        accounts.CloseActive();
+
+        Assert.Throws<OperationCanceledException>(() => accounts.Check(lease));
+        Assert.Throws<OperationCanceledException>(() => accounts.Capture());
+        using var restarted = new Accounts(vault);
+        Assert.Equal(Account().UserId, restarted.Current!.UserId);
+        restarted.Logout();
+        Assert.Throws<ClientException>(() => restarted.Accept(Account("not-an-id")));
+        Assert.Null(new Accounts(vault).Current);
+    }
 }

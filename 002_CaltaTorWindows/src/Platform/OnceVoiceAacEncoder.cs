@@ -12,11 +12,12 @@ using Windows.Media.Transcoding;
 using Windows.Storage.Streams;
 using CaltaTor.Core;
 namespace CaltaTor.Windows.Platform;
+/// <summary>Where the PCM data of a parsed recording lies and how long it plays.</summary>
+internal sealed record OnceVoiceAacParts(int Rate, int Channels, int Offset, int Length, TimeSpan Duration);
 /// <summary>Validates recorded PCM before the sender-local AAC transcodation.</summary>
 public static class OnceVoiceAacEncoder
 {
-    internal sealed record Pcm(int Rate, int Channels, int Offset, int Length, TimeSpan Duration);
-    internal static Pcm Parse(ReadOnlySpan<byte> wav)
+    internal static OnceVoiceAacParts Parse(ReadOnlySpan<byte> wav)
     {
         // Reject before walking chunks: the RIFF size field must equal the byte count after its
         // own 8-byte header, so a truncated or padded file fails here.
@@ -64,7 +65,7 @@ public static class OnceVoiceAacEncoder
         // The limit allows one second over 20 minutes, matching the clamp on the reported
         // duration.
         if (duration.TotalSeconds > 1201) throw new ClientException("Максимальная длительность записи — 20 минут.");
-        return new Pcm(rate, channels, data, dataLength, duration);
+        return new OnceVoiceAacParts(rate, channels, data, dataLength, duration);
     }
     public static async Task<OnceVoiceEncoded> EncodeAsync(byte[] wav, CancellationToken ct)
     {

@@ -8,6 +8,8 @@ public sealed record PublicationEditorSource(PublicationEditorAsset Asset, strin
 
 public static class PublicationCanvas
 {
+    /// <summary>Size of every published frame.</summary>
+    public const int Width = 1080, Height = 1920;
     private static System.Windows.Rect Rect(PublicationRect value) => new(value.X, value.Y, value.Width, value.Height);
     private static System.Windows.Media.Matrix Matrix(PublicationAffine value) => new(value.M11, value.M12, value.M21, value.M22, value.OffsetX, value.OffsetY);
 
@@ -101,7 +103,7 @@ public static class PublicationCanvas
     /// Always 30 columns; rows follow the canvas aspect ratio and never drop below 1. For the
     /// default 1080×1920 canvas this gives 30 × round(53.33) = 30 × 53 cells.
     /// </summary>
-    public static (int Cols, int Rows) PixelGrid(int width, int height) => (30, Math.Max(1, (int)Math.Round(30.0 * height / width)));
+    public static (int Cols, int Rows) PixelGrid(int width = Width, int height = Height) => (30, Math.Max(1, (int)Math.Round(30.0 * height / width)));
 
     private static System.Windows.Media.Imaging.BitmapSource Draw(int width, int height, Action<System.Windows.Media.DrawingContext> draw)
     {
@@ -161,9 +163,9 @@ public static class PublicationCanvas
         if (element.Kind == PublicationElementKind.Pixelate) throw new ClientException("Пикселизация требует кадр под слоем.");
         var brush = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(element.Color));
         var size = PublicationEditorGeometry.ElementSize(element, width, height);
-        // Highlighter strokes are drawn at 38% of the element's opacity; 0.8 becomes 0.304.
-        dc.PushOpacity(element.Opacity * (element.Kind == PublicationElementKind.Highlighter ? .38 : 1));
-        if (element.Kind is PublicationElementKind.Pen or PublicationElementKind.Arrow or PublicationElementKind.Highlighter)
+        // Marker strokes are drawn at 38% of the element's opacity; 0.8 becomes 0.304.
+        dc.PushOpacity(element.Opacity * (element.Kind == PublicationElementKind.Marker ? .38 : 1));
+        if (element.Kind is PublicationElementKind.Stroke or PublicationElementKind.Arrow or PublicationElementKind.Marker)
         {
             var pen = new System.Windows.Media.Pen(brush, size) { StartLineCap = System.Windows.Media.PenLineCap.Round, EndLineCap = System.Windows.Media.PenLineCap.Round, LineJoin = System.Windows.Media.PenLineJoin.Round };
             dc.DrawGeometry(null, pen, Path(element, width, height));
@@ -193,7 +195,7 @@ public static class PublicationCanvas
             var point = new System.Windows.Point(element.X * width, element.Y * height);
             // Size is a fraction of the shorter side: 0.05 on 1080×1920 gives a 54-pixel font.
             var fontSize = element.Size * Math.Min(width, height);
-            if (element.Kind == PublicationElementKind.Sticker)
+            if (element.Kind == PublicationElementKind.Photo)
             {
                 var asset = recipe.Assets.Single(a => a.Id == element.AssetId);
                 var stickerWidth = fontSize * 4;

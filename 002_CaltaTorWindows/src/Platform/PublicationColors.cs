@@ -15,8 +15,8 @@ public static class PublicationColors
     {
         PublicationEditorFilter.Warm => [1.08, 0, 0, 0, 1, 0, 0, 0, .90],
         PublicationEditorFilter.Cool => [.92, 0, 0, 0, 1, 0, 0, 0, 1.08],
-        PublicationEditorFilter.Grayscale => [.2126, .7152, .0722, .2126, .7152, .0722, .2126, .7152, .0722],
-        PublicationEditorFilter.Natural => [.85, .06, .01, .02, .89, .01, .02, .07, .83],
+        PublicationEditorFilter.Mono => [.2126, .7152, .0722, .2126, .7152, .0722, .2126, .7152, .0722],
+        PublicationEditorFilter.Film => [.85, .06, .01, .02, .89, .01, .02, .07, .83],
         PublicationEditorFilter.Vivid => [1.23622, -.21456, -.02166, -.06378, 1.08544, -.02166, -.06378, -.21456, 1.27834],
         _ => Identity
     }).Select((v, i) => Identity[i] + (v - Identity[i]) * filter.Intensity).ToArray();
@@ -31,7 +31,7 @@ public static class PublicationColors
     {
         static byte Byte(double value) => (byte)Math.Clamp((int)Math.Round(value), 0, 255);
         // Nothing to blend: the source is returned as-is instead of a copy.
-        if (filter.Kind == PublicationEditorFilter.None || filter.Intensity == 0) return image;
+        if (filter.Kind == PublicationEditorFilter.Original || filter.Intensity == 0) return image;
         var converted = new FormatConvertedBitmap(image, PixelFormats.Bgra32, null, 0);
         int stride = checked(converted.PixelWidth * 4);
         byte[] pixels = new byte[checked(stride * converted.PixelHeight)];

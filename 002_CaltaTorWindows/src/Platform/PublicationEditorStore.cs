@@ -266,6 +266,25 @@ public sealed class PublicationEditorStore(IVault vault, Accounts accounts, stri
             file?.Dispose();
         }
     }
+    /// <summary>
+    /// The temporary folder of a draft that is still saved; a discarded draft gets none, so a late
+    /// import cannot bring it back.
+    /// </summary>
+    public string OpenWorkingDirectory(Lease lease, string draftId)
+    {
+        draftId = Id(draftId);
+        lock (_gate)
+        {
+            _accounts.Check(lease);
+            if (!Enum.GetValues<PublicationDestination>()
+                .Any(destination => Load(lease, destination)?.DraftId == draftId))
+                throw new ClientException("Черновик закрыт или удалён. Выберите файл заново.");
+            var directory = Path.GetFullPath(Path.Combine(_temporaryRoot, Id(lease.Owner), draftId));
+            Directory.CreateDirectory(directory);
+            _accounts.Check(lease);
+            return directory;
+        }
+    }
     public static async Task<byte[]> CaptureFile(string path, CancellationToken ct)
     {
         await using var source = new FileStream(path, FileMode.Open, FileAccess.Read,
@@ -293,9 +312,7 @@ public sealed class PublicationEditorStore(IVault vault, Accounts accounts, stri
         _accounts.Check(lease); Id(draftId);
         if (bytes.Length is < 1 or > 64 * 1024 * 1024) throw new ClientException("Предпросмотр превышает 64 МБ.");
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(lease.Token, cancellation);
-        // The owner is validated here; the draft id was already validated above.
-        var directory = Path.GetFullPath(Path.Combine(_temporaryRoot, Id(lease.Owner), draftId));
-        Directory.CreateDirectory(directory);
+        var directory = OpenWorkingDirectory(lease, draftId);
         var path = Path.Combine(directory, Guid.NewGuid().ToString("N") + ".mp4");
         FileStream? file = new(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 64 * 1024,
             FileOptions.Asynchronous);

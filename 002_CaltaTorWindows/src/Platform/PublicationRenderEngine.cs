@@ -117,7 +117,7 @@ public sealed class PublicationRenderEngine(PublicationEditorStore store, Public
             {
                 token.ThrowIfCancellationRequested();
                 PublicationEditorAsset asset = recipe.Assets.Single(a => a.Id == item.AssetId);
-                if (asset.Kind == PublicationAssetKind.Photo)
+                if (asset.Kind == PublicationAssetKind.Image)
                 {
                     progress?.Report("Подготовка фото…");
                     byte[] jpeg = PublicationCanvas.Jpeg(PublicationCanvas.Render(recipe, item, Photo));
@@ -213,7 +213,7 @@ public sealed class PublicationRenderEngine(PublicationEditorStore store, Public
             for (int layer = 0; layer < item.Elements.Length; layer++)
             {
                 PublicationOverlay overlay = item.Elements[layer];
-                bool mask = overlay.Kind == PublicationElementKind.PixelatedNoise;
+                bool mask = overlay.Kind == PublicationElementKind.Pixelate;
                 byte[] png = PublicationCanvas.Png(mask ? PublicationCanvas.PixelateMask(overlay) : PublicationCanvas.Overlay(recipe, overlay, photo));
                 string path = Path.Combine(work, "layer-" + layer + ".png");
                 try { await File.WriteAllBytesAsync(path, png, token); }
@@ -252,8 +252,8 @@ public sealed class PublicationRenderEngine(PublicationEditorStore store, Public
             await tools.Run(false, args, TimeSpan.FromMinutes(12), token);
             PublicationMediaInfo actual = await tools.InspectVideo(output, token);
             // The encoded file is verified, not assumed: canvas size, h264, duration within 0.05
-            // s, 180 s for feed or 60 s for stories, and audio only when expected.
-            int maximumSeconds = recipe.Destination == PublicationDestination.Feed ? 180 : 60;
+            // s, 180 s for Reels or 60 s for stories, and audio only when expected.
+            int maximumSeconds = recipe.Destination == PublicationDestination.Reel ? 180 : 60;
             if (actual.Width != PublicationCanvas.Width || actual.Height != PublicationCanvas.Height || actual.VideoCodec != "h264" ||
                 Math.Abs(actual.Duration - segment.Duration) > .05 || actual.Duration > maximumSeconds || actual.HasAudio != (info.HasAudio && !item.Video.Muted))
                 throw new ClientException("Проверка экспортированного видео не пройдена. Черновик сохранён.");

@@ -135,4 +135,17 @@ public sealed class VoiceOnceJournal
             values.Remove(item);accounts.Check(lease);vault.Write(Index(lease),values);vault.Delete(Payload(item.Draft));
         }
     }
+    /// <summary>
+    /// Discards a draft even after a send was attempted, for when the user gives up on it; an
+    /// absent id is ignored.
+    /// </summary>
+    public void Cancel(Lease lease,string id)
+    {
+        lock(gate)
+        {
+            var values=List(lease);var item=values.SingleOrDefault(p=>p.Draft.Id==id);
+            if(item is null)return;
+            values.Remove(item);accounts.Check(lease);vault.Write(Index(lease),values);vault.Delete(Payload(item.Draft));
+        }
+    }
 }
