@@ -451,7 +451,7 @@ public sealed partial class ChatView {
             restoringScroll = true;
             try {
                 if (toEnd) scroll.ScrollToEnd();
-                else if (pendingScrollAnchor is var (id, top) && messages.Children.OfType<FrameworkElement>().FirstOrDefault(e => e.Tag as string == id) is { } anchor) {
+                else if (pendingScrollAnchor is (string id, double top) && messages.Children.OfType<FrameworkElement>().FirstOrDefault(e => e.Tag as string == id) is { } anchor) {
                     scroll.UpdateLayout();
                     scroll.ScrollToVerticalOffset(scroll.VerticalOffset + anchor.TranslatePoint(new Point(), scroll).Y - top);
                 }

@@ -180,16 +180,6 @@ internal static partial class OfflineUiChecks
         return (Math.Max(back, front) + .05) / (Math.Min(back, front) + .05);
     }
 
-    static Task CheckMedia(Shell shell, List<string> checks) => RunUi(shell, checks);
-
-    static Task CheckReceivedVideo(Shell shell, List<string> checks) => RunAsync(shell, checks);
-
-    static async Task CheckPublicationEditor(Shell shell, List<string> checks)
-    {
-        await CheckPublicationEditorNative(shell, checks);
-        await PublicationEditorAsync(shell, checks);
-    }
-
     static async Task CheckMediaToolComponent(Shell shell, List<string> checks)
     {
         var root = Path.Combine(Path.GetTempPath(), "CaltaTor-bundle-check-" + Guid.NewGuid().ToString("N"));
@@ -456,26 +446,29 @@ internal static partial class OfflineUiChecks
     }
 
     /// <summary>
-    /// Light and Dark keep settings text readable, and System follows the operating system theme.
+    /// The theme picker in Settings: Light and Dark keep the page text readable, and System follows
+    /// the operating system theme (SystemDark under --ui-test). Each System pick follows a
+    /// different one, since picking the selected item again changes nothing.
     /// </summary>
     static async Task CheckThemes(Shell shell, List<string> checks)
     {
-        var original = DesktopTheme.Current.Choice;
+        var picker = InstalledReferenceSelector(shell, "Как в Windows");
+        int original = picker.SelectedIndex;
         var backgrounds = new List<Color>();
         try
         {
-            foreach (var (choice, dark) in new[] { (ThemeChoice.Light, false), (ThemeChoice.Dark, true), (ThemeChoice.System, false), (ThemeChoice.System, true) })
+            foreach (var (choice, dark) in new[] { (ThemeChoice.Light, false), (ThemeChoice.System, false), (ThemeChoice.Dark, true), (ThemeChoice.System, true) })
             {
                 SystemDark = dark;
-                DesktopTheme.Current.Set(choice);
+                picker.SelectedIndex = (int)choice;
                 await Task.Delay(100); shell.UpdateLayout();
                 var label = Descendants<TextBlock>(shell).First(t => t.IsVisible && t.Text.Length > 0 && t.Foreground == Ui.Text);
-                Assert(RenderedContrast(shell, label) >= 4.5, $"{choice} theme keeps settings text readable (system dark: {dark})", checks);
+                Assert(DesktopTheme.Current.Choice == choice && RenderedContrast(shell, label) >= 4.5, $"{choice} theme keeps settings text readable (system dark: {dark})", checks);
                 backgrounds.Add(((SolidColorBrush)Ui.Background).Color);
             }
-            Assert(backgrounds[0] != backgrounds[1] && backgrounds[2] == backgrounds[0] && backgrounds[3] == backgrounds[1], "System theme follows the operating system setting", checks);
+            Assert(backgrounds[0] != backgrounds[2] && backgrounds[1] == backgrounds[0] && backgrounds[3] == backgrounds[2], "System theme follows the operating system setting", checks);
         }
-        finally { SystemDark = true; DesktopTheme.Current.Set(original); }
+        finally { SystemDark = true; picker.SelectedIndex = original; }
     }
 
     /// <summary>
@@ -513,9 +506,11 @@ internal static partial class OfflineUiChecks
     /// </summary>
     static async Task CheckSounds(Shell shell, List<string> checks)
     {
-        CheckBox Choice() => Descendants<CheckBox>(shell).First(c => (c.Content as string ?? (c.Content as TextBlock)?.Text ?? "").Contains("Звук", StringComparison.OrdinalIgnoreCase));
+        CheckBox Choice() => Descendants<CheckBox>(shell).Single(c => Equals(c.Content, "Звук новых сообщений"));
         bool original = shell.Sounds.Messages;
+        // A user click toggles the box and then raises Click, which is what the page listens to.
         Choice().IsChecked = !original;
+        Choice().RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         shell.Navigate("chats"); shell.Navigate("settings");
         await Until(() => Choice().IsChecked == !original);
         Assert(shell.Sounds.Messages == !original, "The message sound setting is saved and shown again", checks);

@@ -51,7 +51,7 @@ internal static partial class OfflineUiChecks
             {
                 shell.Services.Accounts.Accept(new Session("10000000-0000-0000-0000-000000000001", "+79990000000", new string('t', 32), new string('r', 32), DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600));
                 shell.ShowMain();
-                await CheckReceivedVideo(shell, checks);
+                await RunAsync(shell, checks);
                 await shell.Logout();
             }
             else if (Environment.GetCommandLineArgs().Contains("--live-status-check"))
@@ -65,7 +65,8 @@ internal static partial class OfflineUiChecks
             {
                 // The publication editor check runs before any session is accepted; only the reel
                 // caption check afterwards needs a signed-in main window.
-                await CheckPublicationEditor(shell, checks);
+                await CheckPublicationEditorNative(shell, checks);
+                await PublicationEditorAsync(shell, checks);
                 shell.Services.Accounts.Accept(new Session("10000000-0000-0000-0000-000000000001", "+79990000000", new string('t', 32), new string('r', 32), DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600));
                 shell.ShowMain();
                 await CheckReelCaptionEditing(shell, checks);
@@ -217,7 +218,7 @@ internal static partial class OfflineUiChecks
                 await CheckContacts(shell, checks);
                 await CheckConnection(shell, checks);
                 await CheckRecording(shell, checks);
-                await CheckMedia(shell, checks);
+                await RunUi(shell, checks);
                 await CheckVideoStreaming(shell, checks);
                 await CheckReelsReliability(shell, checks);
                 await CheckLive(shell, checks);
@@ -230,7 +231,7 @@ internal static partial class OfflineUiChecks
                 await CheckOnceVoiceIntegration(shell, checks);
                 await CheckChatRealtime(shell, checks);
                 await CheckMessageReactions(shell, checks);
-                await CheckReceivedVideo(shell, checks);
+                await RunAsync(shell, checks);
                 await CheckContentSave(shell, checks);
                 await CheckChatAlbums(shell, checks);
                 await CheckAlbumDownloads(shell, checks);

@@ -19,7 +19,7 @@ internal static partial class OfflineUiChecks {
         // uniqueLast gives the last child its own media URL, so no cached copy can complete it
         // while the streams are paused; expires lets that child expire five seconds after opening.
         async Task<(ChatView View,Window Contents)> ContentsFor(int n,string folder,bool uniqueLast,int expires){
-            source.SelectedReads.Clear();streaming.ClearCounters();
+            streaming.ClearCounters();
             return await new AlbumMediaScope{shell=shell,fixture=fixture,source=source,streaming=streaming}.Open(n,folder,uniqueLast,expires);
         }
         try {

@@ -108,12 +108,12 @@ public sealed class Shell : Window
 
     /// <summary>
     /// Signs out here at once and then ends the server session as far as the network allows.
+    /// Windows bound to the account (the publication viewer among them) close on its retirement.
     /// </summary>
     internal async Task Logout()
     {
         var token = Services.Accounts.Current?.AccessToken;
         Services.Accounts.Logout();
-        PublicationViewer?.Close();
         Audio.Stop();
         Notifications.Clear();
         ShowLogin();

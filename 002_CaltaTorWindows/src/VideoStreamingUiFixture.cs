@@ -98,8 +98,9 @@ internal sealed class VideoStreamingUiFixture
             if (Interlocked.CompareExchange(ref active, 1, 0) == 0) Interlocked.Increment(ref owner.ActiveStreams);
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, closed.Token);
             if (position == 0 && owner.HoldBeforeFirstByte) await owner.Gate.Task.WaitAsync(linked.Token);
-            // The hold point is at least 64 KiB in, or half the body when that is more.
-            int prefix = Math.Max(64 * 1024, count / 2);
+            // The hold point is half the body: 128 KiB of a 256 KiB override, and enough of the
+            // few-KB test videos for their first frames.
+            int prefix = count / 2;
             if (!midway && position >= prefix && position < count)
             {
                 midway = true;
