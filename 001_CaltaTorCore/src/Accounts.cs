@@ -75,6 +75,20 @@ public sealed class Accounts : IDisposable
         Retire(session);
     }
 
+    /// <summary>
+    /// Stores renewed tokens of the lease's account in place, so its generation and leases stay
+    /// valid; a lease that is no longer active changes nothing.
+    /// </summary>
+    public void Renew(Lease lease, Session session)
+    {
+        lock (gate)
+        {
+            if (current is null || lease.Generation != generation) return;
+            vault.Write(Key, session);
+            current = session;
+        }
+    }
+
     public void Logout()
     {
         vault.Delete(Key);

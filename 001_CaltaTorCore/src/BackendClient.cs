@@ -8,14 +8,15 @@ namespace CaltaTor.Core;
 /// HTTP client of the backend: PostgREST tables under /rest/v1, functions under /rest/v1/rpc,
 /// storage under /storage/v1 and edge functions under /functions/v1. Every call is made for a
 /// lease, re-checked before it is sent and cancelled with the lease's token; the active session's
-/// access token authorises it. A non-2xx reply raises ApiException; transport failures stay
-/// HttpRequestException.
+/// access token, renewed shortly before it expires, authorises it. A non-2xx reply raises
+/// ApiException; transport failures stay HttpRequestException.
 /// </summary>
 public sealed class BackendClient
 {
     private readonly HttpClient http;
     private readonly Accounts accounts;
     private readonly string? key;
+    private readonly SemaphoreSlim renewing = new(1);
 
     public BackendClient(Uri origin, HttpMessageHandler handler, Accounts accounts, string? key = null)
     {
@@ -113,10 +114,39 @@ public sealed class BackendClient
     private static StringContent VoiceOnceBody(string action, string? id, string? session) =>
         new(Json.Obj(("action", action), ("message_id", id), ("session", session)).ToJsonString(), Encoding.UTF8, "application/json");
 
-    private async Task<HttpResponseMessage> Send(Lease lease, HttpMethod method, Uri url, HttpContent? content, Dictionary<string, string>? headers, HttpCompletionOption completion = HttpCompletionOption.ResponseContentRead)
+    /// <summary>
+    /// The active session's access token, renewed first through the refresh grant when it expires
+    /// within a minute. One renewal runs at a time and keeps the account generation; a refused
+    /// refresh token ends the session like a 401.
+    /// </summary>
+    internal async Task<string?> AccessToken(Lease lease)
+    {
+        await renewing.WaitAsync(lease.Token);
+        try
+        {
+            var session = accounts.Current;
+            if (session is null || session.ExpiresAt > DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 60) return session?.AccessToken;
+            JsonNode? reply;
+            try
+            {
+                using var response = await Send(lease, HttpMethod.Post, Target("/auth/v1/token", new() { ["grant_type"] = "refresh_token" }),
+                    new StringContent(Json.Obj(("refresh_token", session.RefreshToken)).ToJsonString(), Encoding.UTF8, "application/json"), null, renew: false);
+                reply = Parse(await response.Content.ReadAsStringAsync(lease.Token));
+            }
+            catch (ApiException refused) when (refused.Status is 400 or 401) { throw new ApiException(401, refused.Code, "Сессия завершилась. Войдите снова."); }
+            if (Json.Text(reply, "access_token") is not { Length: > 0 } access || Json.Text(reply, "refresh_token") is not { Length: > 0 } refresh)
+                throw new ClientException("Сервер вернул неверный ответ.");
+            var renewed = session with { AccessToken = access, RefreshToken = refresh, ExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + (long)Json.Number(reply, "expires_in", 3600) };
+            accounts.Renew(lease, renewed);
+            return access;
+        }
+        finally { renewing.Release(); }
+    }
+
+    private async Task<HttpResponseMessage> Send(Lease lease, HttpMethod method, Uri url, HttpContent? content, Dictionary<string, string>? headers, HttpCompletionOption completion = HttpCompletionOption.ResponseContentRead, bool renew = true)
     {
         accounts.Check(lease);
-        var token = accounts.Current?.AccessToken;
+        var token = renew ? await AccessToken(lease) : null;
         using var request = new HttpRequestMessage(method, url) { Content = content };
         if (key is not null) request.Headers.TryAddWithoutValidation("apikey", key);
         if ((token ?? key) is { } bearer) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);

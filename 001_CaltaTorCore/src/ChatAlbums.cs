@@ -14,7 +14,7 @@ public sealed record ChatAlbum(string Key, IReadOnlyList<Message> Items)
     /// <summary>
     /// The conversation the album belongs to, read from its first item.
     /// </summary>
-    public string ChatId => Items.Count == 0 ? "" : Json.Text(Items[0].Data, "conversation_id", "");
+    public string ChatId => Json.Text(Items[0].Data, "conversation_id");
     /// <summary>
     /// The caption the album carries: the first non-blank caption of its items, or "".
     /// </summary>

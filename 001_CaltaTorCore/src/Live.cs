@@ -15,6 +15,11 @@ public sealed class LiveService(BackendClient api)
     public async Task<JsonObject> Current(Lease lease, string id) => Required(await api.Rpc(lease, "caltator_social_live_item_v1", Json.Obj(("p_live_id", Json.Id(id)))), null);
 
     /// <summary>
+    /// The broadcasts on air now (the first page): items of the same shape as Current, and next_after.
+    /// </summary>
+    public async Task<JsonObject> Feed(Lease lease) => Required(await api.Rpc(lease, "caltator_social_live_feed_v1", Json.Obj(("p_after", null))), "items");
+
+    /// <summary>
     /// Comments after the given sequence number (all recent ones without it), with the pinned
     /// comment and whether comments are enabled.
     /// </summary>

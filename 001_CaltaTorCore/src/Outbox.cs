@@ -173,7 +173,7 @@ public sealed class ForwardingService(BackendClient api, Accounts accounts, Chat
         Validate(message);
         string content = await crypto.Prepare(lease, target, message.Kind, message.Content, false);
         var row = Json.Obj(("message_type", message.Kind), ("content", content), ("media_url", message.Media), ("media_duration", message.Data["media_duration"]?.DeepClone()),
-            ("forwarded_from_id", message.Id), ("created_at", DateTimeOffset.UtcNow.ToString("O")));
+            ("forwarded_from_id", message.Id));
         return outbox.Queue(lease, target.Id, row);
     }
 }

@@ -7,7 +7,7 @@ namespace CaltaTor.Core;
 /// </summary>
 public sealed record MessageReactionGroup(string Emoji, int Count, bool Reacted);
 
-public sealed record MessageReactionResult(string MessageId, IReadOnlyList<MessageReactionGroup> Groups);
+public sealed record MessageReactionResult(IReadOnlyList<MessageReactionGroup> Groups);
 
 public static class MessageReactionPolicy
 {
@@ -72,6 +72,6 @@ public sealed class MessageReactionService(BackendClient api, Accounts accounts)
         else
             await api.Request(lease, "/rest/v1/message_reactions", "DELETE", null, new() { ["message_id"] = "eq." + id, ["user_id"] = "eq." + lease.Owner, ["emoji"] = "eq." + emoji });
         accounts.Check(lease);
-        return new(id, (await Read(lease, [id]))[id]);
+        return new((await Read(lease, [id]))[id]);
     }
 }

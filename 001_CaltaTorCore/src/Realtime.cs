@@ -33,14 +33,14 @@ public sealed class RealtimeConnector(Uri origin, string? key, HttpMessageHandle
 }
 
 /// <summary>
-/// Change notices for one conversation (or only the inbox when chatId is null). With a connector
-/// it joins a realtime topic that carries database changes and typing broadcasts, reconnecting
-/// with back-off; Ready is true while joined. Without one it polls the last messages every three
-/// seconds and reports any difference. Events are raised on the synchronization context Start ran on.
+/// Change notices for one conversation (or only the inbox when chatId is null). It joins a realtime
+/// topic that carries database changes and typing broadcasts, reconnecting with back-off; Ready is
+/// true while joined. Without a connector it stays idle and the caller polls. Events are raised on
+/// the synchronization context Start ran on.
 /// </summary>
 public sealed class ChatRealtime : IDisposable
 {
-    private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(3), Heartbeat = TimeSpan.FromSeconds(25), TypingLifetime = TimeSpan.FromSeconds(6);
+    private static readonly TimeSpan Heartbeat = TimeSpan.FromSeconds(25), TypingLifetime = TimeSpan.FromSeconds(6);
     private readonly BackendClient api;
     private readonly Accounts accounts;
     private readonly Lease lease;
@@ -74,7 +74,7 @@ public sealed class ChatRealtime : IDisposable
     public void Start()
     {
         context = SynchronizationContext.Current;
-        _ = connector is null ? Poll() : Connect(connector);
+        if (connector is not null) _ = Connect(connector);
     }
 
     /// <summary>
@@ -98,27 +98,6 @@ public sealed class ChatRealtime : IDisposable
     {
         void Run() { if (!lifetime.IsCancellationRequested) action(); }
         if (context is null) Run(); else context.Post(_ => Run(), null);
-    }
-
-    private async Task Poll()
-    {
-        var scope = lease with { Token = lifetime.Token };
-        string? all = null, own = null;
-        while (!lifetime.IsCancellationRequested)
-        {
-            try
-            {
-                var rows = await api.Rpc(scope, "get_last_messages", new JsonObject()) as JsonArray ?? [];
-                accounts.Check(scope);
-                string nowAll = rows.ToJsonString(), nowOwn = rows.FirstOrDefault(row => Json.Id(Json.Text(row, "conversation_id")) == chat)?.ToJsonString() ?? "";
-                var change = all is null || nowAll == all ? ChatChange.None : ChatChange.Conversation | (nowOwn != own && chat.Length > 0 ? ChatChange.Messages : ChatChange.None);
-                (all, own) = (nowAll, nowOwn);
-                if (change != ChatChange.None) Raise(() => Changed?.Invoke(change));
-            }
-            catch (OperationCanceledException) { return; }
-            catch (Exception) { /* The next poll tries again. */ }
-            try { await Task.Delay(PollInterval, lifetime.Token); } catch (OperationCanceledException) { return; }
-        }
     }
 
     private async Task Connect(RealtimeConnector source)
@@ -154,7 +133,7 @@ public sealed class ChatRealtime : IDisposable
         var changes = new JsonArray(Json.Obj(("event", "*"), ("schema", "public"), ("table", "messages")), Json.Obj(("event", "*"), ("schema", "public"), ("table", "message_reactions")),
             Json.Obj(("event", "*"), ("schema", "public"), ("table", "conversations")), Json.Obj(("event", "*"), ("schema", "public"), ("table", "conversation_members")));
         string join = await Send(open, "phx_join", Json.Obj(("config", Json.Obj(("broadcast", Json.Obj(("self", false))), ("postgres_changes", changes))),
-            ("access_token", accounts.Current?.AccessToken)));
+            ("access_token", await api.AccessToken(lease))));
         var buffer = new byte[16384];
         while (true)
         {

@@ -18,14 +18,17 @@ public sealed class App : Application
     public static void Main(string[] args)
     {
         bool test = args.Contains("--ui-test");
-        int tool = Array.IndexOf(args, "--media-tool-root");
-        if (tool >= 0 && tool + 1 >= args.Length) throw new ClientException("The MediaTools override requires a directory.");
-        string? toolRoot = tool >= 0 ? args[tool + 1] : null;
         ShellServices services;
         if (test)
-            services = new(new Uri("https://offline-test.invalid/"), null, new WindowsVault(Path.Combine(AppContext.BaseDirectory, "ui-test-vault")), new OfflineFixture(), toolRoot);
+        {
+            // Only the checks may point the media tools at a folder; a normal start runs the
+            // verified bundle or the approved own build.
+            int tool = Array.IndexOf(args, "--media-tool-root");
+            if (tool >= 0 && tool + 1 >= args.Length) throw new ClientException("The MediaTools override requires a directory.");
+            services = new(new Uri("https://offline-test.invalid/"), null, new WindowsVault(Path.Combine(AppContext.BaseDirectory, "ui-test-vault")), new OfflineFixture(), tool >= 0 ? args[tool + 1] : null);
+        }
         else if (Uri.TryCreate(Environment.GetEnvironmentVariable("CALTATOR_BACKEND_URL"), UriKind.Absolute, out var origin) && origin.Scheme == Uri.UriSchemeHttps)
-            services = new(origin, Environment.GetEnvironmentVariable("CALTATOR_BACKEND_KEY"), new WindowsVault(), null, toolRoot);
+            services = new(origin, Environment.GetEnvironmentVariable("CALTATOR_BACKEND_KEY"), new WindowsVault(), null, null);
         else
         {
             MessageBox.Show("Не задан адрес сервера. Укажите https-адрес в переменной среды CALTATOR_BACKEND_URL.", "CaltaTor", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -64,8 +64,7 @@ public sealed class AttachmentComposer : Window
         root.Children.Add(header); root.Children.Add(footer); root.Children.Add(Ui.Scroll(rows));
         Content = root;
         AutomationProperties.SetName(this, "Вложения для чата " + chatTitle);
-        var retired = lease.Token.Register(() => Dispatcher.BeginInvoke(() => { if (IsVisible) Close(); }));
-        Closed += (_, _) => retired.Dispose();
+        Community.CloseOnRetire(this, lease);
     }
 
     private static string Size(long bytes) => bytes switch

@@ -13,11 +13,11 @@ namespace CaltaTor.Windows;
 public sealed class AudioEngine
 {
     private readonly Shell shell;
-    private readonly MediaPlayer player = new();
+    private readonly MediaPlayer player = new() { Volume = 1 };
     private MediaStore? store;
     private IDisposable? file;
     private CancellationTokenRegistration retire;
-    private double anchor, volume = 1;
+    private double anchor;
     private long since;
 
     internal AudioEngine(Shell shell)
@@ -43,7 +43,7 @@ public sealed class AudioEngine
     public double Speed { get; private set; } = 1;
     public double Duration => player.NaturalDuration.HasTimeSpan ? player.NaturalDuration.TimeSpan.TotalSeconds : 0;
     public double Position => Math.Min(Duration > 0 ? Duration : double.MaxValue, anchor + (Playing && Ready ? Stopwatch.GetElapsedTime(since).TotalSeconds * Speed : 0));
-    public double Volume { get => volume; set { volume = Math.Clamp(value, 0, 1); player.Volume = volume; Changed?.Invoke(); } }
+    public double Volume { get => player.Volume; set { player.Volume = Math.Clamp(value, 0, 1); Changed?.Invoke(); } }
 
     public async Task Play(Lease lease, string id, string chatId, string mediaUrl, string title, bool music)
     {

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Windows;
@@ -26,10 +25,8 @@ public sealed partial class ChatView {
     private readonly Button attachButton;
     private bool handled;
     private string selfId => lease.Owner;
-    private bool listVisible => IsVisible && ColumnDefinitions[0].ActualWidth > 0;
+    private bool listVisible => IsVisible;
     private readonly Border unsentNotice = new() { Visibility = Visibility.Collapsed, Margin = new(14, 0, 14, 6) };
-    private DateTimeOffset? readMark;
-    private string? readMarkChat;
 
     public ChatView(Shell shell) {
         this.shell = shell;
@@ -90,7 +87,7 @@ public sealed partial class ChatView {
         messages = new() { Margin = new(18, 0, 18, 0) };
         scroll = new() { Content = messages, Tag = "chat-messages-scroll", VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
-        scroll.PreviewMouseWheel += (_, e) => { if (e.Delta > 0) { userScrollPending = true; ++scrollIntentVersion; } };
+        scroll.PreviewMouseWheel += (_, e) => { if (e.Delta > 0) userScrollPending = true; };
         scroll.PreviewMouseLeftButtonDown += (_, _) => userScrollPending = true;
         scroll.PreviewKeyDown += (_, e) => { if (e.Key is Key.PageUp or Key.Up or Key.Home) userScrollPending = true; };
         scroll.ScrollChanged += (_, e) => {
@@ -206,20 +203,19 @@ public sealed partial class ChatView {
         primaryAction.PreviewMouseMove += (_, e) => {
             if (!releaseCapture || capture is null || e.LeftButton != MouseButtonState.Pressed) return;
             switch (gesture.Track(recordOrigin, e.GetPosition(this))) {
-                case RecordingGesture.Outcome.Lock: recordLocked = true; releaseCapture = false; recordHint.Text = "Запись закреплена · нажмите «Отправить запись»"; break;
+                case RecordingGesture.Outcome.Lock: releaseCapture = false; recordHint.Text = "Запись закреплена · нажмите «Отправить запись»"; break;
                 case RecordingGesture.Outcome.Cancel: CancelVoice(); break;
             }
         };
         SizeChanged += (_, _) => { ColumnDefinitions[0].Width = new(ActualWidth < 1000 ? 260 : 320); LayoutSearch(); };
         IsVisibleChanged += (_, _) => {
             active = IsVisible;
-            if (active) { UpdateBell(); UpdateChatSubtitle(); ObserveViewport(); } else PublishTyping();
+            if (active) { UpdateChatSubtitle(); ObserveViewport(); } else PublishTyping();
         };
         Loaded += (_, _) => { if (!timer.IsEnabled && !disposed) { timer.Start(); shell.Run(LoadInbox); } };
         shell.Activated += ShellActivated;
         shell.Notifications.Changed += UpdateBell;
-        // A retired account generation stops polling; the shell builds a new view for the next one.
-        lease.Token.Register(() => Dispatcher.BeginInvoke(() => { timer.Stop(); StopRealtime(); }));
+        UpdateBell();
     }
 
     public void Dispose() {
@@ -234,11 +230,11 @@ public sealed partial class ChatView {
         mediaStore.Dispose();
     }
 
-    private void ShellActivated(object? sender, EventArgs e) { UpdateBell(); ObserveViewport(); }
+    private void ShellActivated(object? sender, EventArgs e) => ObserveViewport();
 
     /// <summary>Opens a conversation by id, loading the conversation list first when it lacks it.</summary>
     internal async Task Open(string conversationId) {
-        string id = Json.Id(conversationId) is { Length: > 0 } normal ? normal : conversationId;
+        string id = Json.Id(conversationId);
         if (!inbox.Any(c => c.Id == id)) await LoadInbox();
         await OpenChat(inbox.FirstOrDefault(c => c.Id == id) ?? throw new ClientException("Чат недоступен."));
     }
@@ -265,7 +261,6 @@ public sealed partial class ChatView {
     private async Task Tick() {
         if (disposed || lease.Token.IsCancellationRequested) return;
         tick++;
-        UpdateBell();
         try {
             await Refresh(false);
             if (current is not null && tick % 5 == 0) {
@@ -289,8 +284,7 @@ public sealed partial class ChatView {
     private static int Unread(Conversation chat) => (int)Json.Number(chat.Data, "unread_count");
     private static DateTimeOffset Activity(Conversation chat) =>
         DateTimeOffset.TryParse(Json.Text(chat.Data["last_message"], "created_at", Json.Text(chat.Data, "updated_at", "")), out var time) ? time : DateTimeOffset.MinValue;
-    private static string LastPreview(Conversation chat) => chat.Data["last_message"] is JsonObject last
-        ? Json.Text(last, "content", "") is { Length: > 0 } text && !text.StartsWith("e2e:") ? text : Message.PreviewOf(last) : "";
+    private static string LastPreview(Conversation chat) => chat.Data["last_message"] is JsonObject last ? Preview(new Message(last)) : "";
 
     private void RenderInbox() {
         string query = search.Text.Trim();
@@ -351,18 +345,19 @@ public sealed partial class ChatView {
         void Toggle(string field, string on, string off) {
             var toggle = new je { dof = dof, @field = field, v = Json.Flag(chat.Data, field) };
             var item = new MenuItem { Header = toggle.v ? off : on };
-            item.Click += (_, _) => shell.Run(async () => { await toggle.dou(); renderedInbox = null; RenderInbox(); });
+            item.Click += (_, _) => shell.Run(async () => { await toggle.dou(); RenderInbox(); });
             ELV.Items.Add(item);
         }
         void Add(string header, Action action) { var item = new MenuItem { Header = header }; item.Click += (_, _) => action(); ELV.Items.Add(item); }
-        Add("Поиск в переписке", () => OpenHistory());
         Add("Со звёздочкой", () => OpenHistory(HistoryKind.Starred));
         Toggle("pinned", "Закрепить чат", "Открепить чат");
         Toggle("muted", "Отключить уведомления", "Включить уведомления");
         Toggle("archived", "Перенести в архив", "Вернуть из архива");
+        // The member list and invitations are the channel functions (caltator_channel_*).
+        if (chat.Type != "channel") return;
         Func<string, bool> confirm = text => MessageBox.Show(shell, text, "CaltaTor", MessageBoxButton.YesNo) == MessageBoxResult.Yes;
-        if (chat.Type is "group" or "channel") Add("Участники", () => new CommunityWindow(shell, chat, confirm).Show());
-        if (chat.Type == "channel") Add("Ссылки-приглашения", () => new ChannelInvitesWindow(shell, chat.Id, confirm).Show());
+        Add("Участники", () => new CommunityWindow(shell, chat, confirm).Show());
+        Add("Ссылки-приглашения", () => new ChannelInvitesWindow(shell, chat.Id, confirm).Show());
     }
 
     // ---------------------------------------------------------------- rendering
@@ -372,10 +367,7 @@ public sealed partial class ChatView {
 
     private void ResetHistoryPaging() {
         olderCursor = null; olderAvailable = olderLoading = false; olderRetryAfter = default;
-        pendingScrollAnchor = null; pendingScrollOffset = 0; pendingAtEnd = false; restoringScroll = false;
-        userScrollPending = false; ++scrollIntentVersion;
-        // A replaced history window takes the read mark again.
-        readMarkChat = null;
+        pendingScrollAnchor = null; pendingAtEnd = false; restoringScroll = false; userScrollPending = false;
     }
 
     /// <summary>
@@ -396,9 +388,8 @@ public sealed partial class ChatView {
     /// the top of the readable area stays where it was.
     /// </summary>
     private void RenderMessages(bool autoScroll = false, bool ownMessage = false, bool scrollToEnd = false) {
-        if (disposed || current is not { } chat) return;
+        if (disposed || current is null) return;
         var albums = ChatAlbums.Project(history);
-        if (readMarkChat != chat.Id) { readMarkChat = chat.Id; readMark = ReadReceipts.Confirmed(lease, chat); }
         var versions = albums.Select(Version).ToArray();
         string key = string.Join("\n", versions) + "|" + historyAnchor;
         bool atEnd = scroll.ScrollableHeight - scroll.VerticalOffset < 40;
@@ -406,27 +397,10 @@ public sealed partial class ChatView {
         if (key == rendered) { if (toEnd) { pendingAtEnd = false; scroll.ScrollToEnd(); } pendingScrollAnchor = null; return; }
         if (!toEnd) pendingScrollAnchor ??= ScrollAnchor();
         var existing = messages.Children.OfType<FrameworkElement>().Where(e => e.Tag is string).GroupBy(e => (string)e.Tag).ToDictionary(g => g.Key, g => g.First());
-        var bars = messages.Children.OfType<TextBlock>().ToList();
-        // Day and read bars are reused by their text, so unchanged parts of the list stay in place.
-        TextBlock Bar(string text, Brush brush) {
-            var bar = bars.FirstOrDefault(b => b.Text == text) ?? ChatView.Bar(text, brush);
-            bars.Remove(bar); bar.Foreground = brush;
-            return bar;
-        }
         var next = new List<UIElement>();
         messageCards.Clear(); visibleMessageElements.Clear();
-        DateTime? day = null; bool marked = false;
         for (int index = 0; index < albums.Count; index++) {
             var album = albums[index]; var first = album.Items[0];
-            var local = Created(first).ToLocalTime().Date;
-            if (local != day && Created(first) != DateTimeOffset.MinValue) {
-                day = local;
-                next.Add(Bar(local == DateTime.Today ? "Сегодня" : local == DateTime.Today.AddDays(-1) ? "Вчера"
-                    : local.ToString(local.Year == DateTime.Today.Year ? "d MMMM" : "d MMMM yyyy", CultureInfo.GetCultureInfo("ru-RU")), Ui.Muted));
-            }
-            if (!marked && readMark is { } mark && first.Sender != lease.Owner && Created(first) > mark) {
-                marked = true; next.Add(Bar("Непрочитанные сообщения", Ui.Accent));
-            }
             var element = existing.TryGetValue(first.Id, out var old) && bubbleVersions.GetValueOrDefault(first.Id) == versions[index]
                 ? old : album.Grouped ? AlbumBubble(album) : Bubble(first);
             bubbleVersions[first.Id] = versions[index];
@@ -434,7 +408,11 @@ public sealed partial class ChatView {
             if (album.Grouped) RegisterCard(album, (Border)element);
             else { messageCards[first.Id] = (Border)element; visibleMessageElements[first.Id] = element; }
         }
-        if (albums.Count == 0 && !loading) next.Add(Bar("Сообщений пока нет", Ui.Muted));
+        if (albums.Count == 0 && !loading) {
+            var empty = Ui.Label("Сообщений пока нет", 12, Ui.Muted, true);
+            empty.HorizontalAlignment = HorizontalAlignment.Center; empty.Margin = new(0, 8, 0, 10);
+            next.Add(empty);
+        }
         // Only what changed leaves or enters the panel; kept elements are never detached.
         var keep = next.ToHashSet();
         for (int i = messages.Children.Count - 1; i >= 0; i--) if (!keep.Contains(messages.Children[i])) messages.Children.RemoveAt(i);
@@ -466,15 +444,9 @@ public sealed partial class ChatView {
         double top = ReadableViewport.Top;
         foreach (var element in messages.Children.OfType<FrameworkElement>().Where(e => e.Tag is string)) {
             double y = element.TranslatePoint(new Point(), scroll).Y;
-            if (y + element.ActualHeight > top) { pendingScrollOffset = y; return ((string)element.Tag, y); }
+            if (y + element.ActualHeight > top) return ((string)element.Tag, y);
         }
         return null;
-    }
-
-    private static TextBlock Bar(string text, Brush brush) {
-        var bar = Ui.Label(text, 12, brush, true);
-        bar.HorizontalAlignment = HorizontalAlignment.Center; bar.Margin = new(0, 8, 0, 10);
-        return bar;
     }
 
     private Border Bubble(Message message) {
@@ -613,17 +585,15 @@ public sealed partial class ChatView {
             : !string.IsNullOrWhiteSpace(composer.Text) ? ("send", "Отправить") : ("mic", "Записать голосовое сообщение");
         primaryAction.Content = Ui.Symbol(symbol, 20, DesktopTheme.Current.OnAccent);
         AutomationProperties.SetName(primaryAction, name); primaryAction.ToolTip = name;
-        primaryAction.IsEnabled = current is not null && !finishingCapture && !staging && !(editing is not null && string.IsNullOrWhiteSpace(composer.Text));
+        // No chat means a hidden composer; LoadInitialChat sets the chat after its CancelVoice has
+        // already updated this button, so the chat is not part of the condition.
+        primaryAction.IsEnabled = !finishingCapture && !staging && !(editing is not null && string.IsNullOrWhiteSpace(composer.Text));
         cancelEditButton.Visibility = editing is null ? Visibility.Collapsed : Visibility.Visible;
         attachButton.IsEnabled = editing is null && !recording;
     }
 
-    /// <summary>Presents the composer in a reply state; the state name is exposed for automation.</summary>
-    private void Show(string state) {
-        composerHost.Visibility = Visibility.Visible;
-        AutomationProperties.SetItemStatus(composerHost, state);
-        UpdateComposerAction();
-    }
+    /// <summary>Marks the composer's reply state; the state name is exposed for automation.</summary>
+    private void Show(string state) => AutomationProperties.SetItemStatus(composerHost, state);
 
     /// <summary>
     /// The primary action sends text, saves an edit, starts a voice recording or sends it. A second
@@ -748,7 +718,7 @@ public sealed partial class ChatView {
         recordingLabel.Text = once ? "① Одноразовое голосовое · прослушают один раз" : "● Запись";
         recordTime.Text = "0:00"; recordTimer.Start();
         UpdateComposerAction();
-        try { await surface.Start(false, captureLifetime.Token, once, S.Fixture is not null); captureStarted = true; }
+        try { await surface.Start(false, captureLifetime.Token, once, S.Fixture is not null); }
         catch { if (ReferenceEquals(capture, surface)) CancelVoice(); throw; }
     }
 
@@ -772,10 +742,7 @@ public sealed partial class ChatView {
                 var encoded = await OnceVoiceAacEncoder.EncodeAsync(clip.Bytes, request.Token);
                 // The once recording goes through its own journal, never through the ordinary outbox.
                 var item = S.VoiceOnceOutbox.Stage(request, onceTarget.Id, encoded, replyTo!);
-                onceSending.Add(item.Draft.Id); onceErrors.Remove(item.Draft.Id);
-                try { await S.VoiceOnceOutbox.Send(request, item.Draft.Id); }
-                catch (Exception error) when (error is not OperationCanceledException) { onceErrors[item.Draft.Id] = Ui.Error(error); throw; }
-                finally { onceSending.Remove(item.Draft.Id); }
+                await S.VoiceOnceOutbox.Send(request, item.Draft.Id);
                 if (!disposed && current?.Id == onceTarget.Id) { pendingAtEnd = true; await Refresh(true); }
             } else {
                 if (reply == replyTo) { reply = ""; replyLabel.Text = ""; }
@@ -793,7 +760,7 @@ public sealed partial class ChatView {
         var surface = capture; capture = null;
         if (surface is not null) { recordPreview.Child = null; surface.Dispose(); }
         recordTimer.Stop(); holdTimer.Stop();
-        recordLocked = releaseCapture = captureStarted = videoMode = onceCapture = false; onceChat = null; onceReply = null;
+        releaseCapture = onceCapture = false; onceChat = null; onceReply = null;
         recordHost.Visibility = Visibility.Collapsed; normalComposer.Visibility = Visibility.Visible; recordingLabel.Text = "";
         UpdateComposerAction();
     }
@@ -839,7 +806,6 @@ public sealed partial class ChatView {
     private async Task OpenMedia(Message message) {
         if (openingMedia || current is not { } chat) return;
         if (ChatAlbums.Scope(message) is not null) { openingMedia = true; try { await OpenAlbumViewer(message); } finally { openingMedia = false; } return; }
-        if (message.Kind == "voice" && message.Media is { } voice) { await shell.Audio.Play(lease, message.Id, chat.Id, voice, SenderName(message), false); ObserveMediaItem(message); return; }
         if (message.Media is null || message.Kind is not ("image" or "video" or "video_note")) return;
         openingMedia = true;
         try {
@@ -879,8 +845,8 @@ public sealed partial class ChatView {
         return text.Length > 60 ? text[..60] + "…" : text;
     }
 
-    private static bool IsExpired(Message message) =>
-        !message.Visible || DateTimeOffset.TryParse(Json.Text(message.Data, "expires_at"), out var expires) && expires <= DateTimeOffset.UtcNow;
+    /// <summary>Message.Visible already counts a passed expires_at.</summary>
+    private static bool IsExpired(Message message) => !message.Visible;
 
     private static string MustNot(string value, string pattern, string reason) =>
         System.Text.RegularExpressions.Regex.IsMatch(value, pattern) ? throw new ClientException("Нельзя переслать: " + reason) : value;
@@ -895,21 +861,17 @@ public sealed partial class ChatView {
         foreach (var chat in chats) rows.Children.Add(Ui.Button(chat.Name, () => { chosen = chat; picker.Close(); }, false));
         var root = Ui.Stack(Ui.Label("Куда переслать?", 22, Ui.Text, true), Ui.Scroll(rows));
         root.Margin = new(20); picker.Content = root;
-        using (lease.Token.Register(() => picker.Dispatcher.BeginInvoke(() => { if (picker.IsVisible) picker.Close(); }))) picker.ShowDialog();
+        Community.CloseOnRetire(picker, lease);
+        picker.ShowDialog();
         return chosen ?? throw new OperationCanceledException();
     }
 
-    /// <summary>Forwards the chosen album items one by one; each is queued once and a retry sends the same entry.</summary>
+    /// <summary>Forwards the chosen album items one by one through the outbox; an item that fails stays queued in the target chat.</summary>
     private async Task Forward(IReadOnlyList<Message> items, Conversation target, bool grouped, string carrier) {
         if (current is not { } chat) throw new OperationCanceledException();
         var service = new ForwardingService(S.Api, S.Accounts, S.Chats, S.Crypto, S.Outbox);
-        int sent = 0;
-        foreach (var item in items) {
-            var pending = await service.Prepare(lease, chat.Id, item.Id, target.Id);
-            await S.Outbox.Send(lease, pending.Id);
-            sent++;
-        }
-        shell.Status(grouped && carrier.Length > 0 ? $"Переслано вложений: {sent} · «{carrier}»" : $"Переслано вложений: {sent}");
+        foreach (var item in items) await S.Outbox.Send(lease, (await service.Prepare(lease, chat.Id, item.Id, target.Id)).Id);
+        shell.Status($"Переслано вложений: {items.Count}" + (grouped && carrier.Length > 0 ? $" · «{carrier}»" : ""));
     }
 
     // ---------------------------------------------------------------- albums
@@ -918,9 +880,9 @@ public sealed partial class ChatView {
     /// The album contents window: every resolved child with its caption, selection with the
     /// loaded count, download of all or the selected children, forwarding and per-item actions.
     /// </summary>
-    private async Task ShowContents(ChatAlbum album, string intent) {
+    private async Task ShowContents(ChatAlbum album) {
         var resolved = album with { Items = await ResolveAlbum(album.Items[0]) };
-        var contents = new jm { album = resolved, dpu = this, intent = intent, list = new StackPanel(), selectedStatus = Ui.Label("", 13, Ui.Muted) };
+        var contents = new jm { album = resolved, dpu = this, list = new StackPanel(), selectedStatus = Ui.Label("", 13, Ui.Muted) };
         contents.dialog = new Window { Owner = shell, Title = "Вложения альбома — CaltaTor", Width = 540, Height = 690, MinWidth = 420, Background = Ui.Background,
             WindowStartupLocation = WindowStartupLocation.CenterOwner };
         contents.forward = Ui.Button("Переслать выбранные", contents.dpz, true);
@@ -934,7 +896,7 @@ public sealed partial class ChatView {
             select.Checked += item.dqo; select.Unchecked += item.dqp;
             var body = Ui.Stack(select);
             if (item.item.Content.Length > 0) body.Children.Add(Ui.Label(item.item.Content, 13));
-            item.action = Ui.Button(intent == "reply" ? "Ответить" : intent == "forward" ? "Переслать" : "Действия", null, false);
+            item.action = Ui.Button("Действия", null, false);
             item.action.ContextMenu = MessageMenu(item.item);
             item.action.Click += item.dqs;
             body.Children.Add(Ui.Row(Ui.Button("Открыть", item.dqq, false), item.action));
@@ -976,15 +938,14 @@ public sealed partial class ChatView {
         root.Children.Add(top); root.Children.Add(Ui.Scroll(dialog.people));
         dialog.window.Content = root;
         dialog.window.Loaded += dialog.dsb;
-        var registration = lease.Token.Register(() => dialog.window.Dispatcher.BeginInvoke(() => { if (dialog.window.IsVisible) dialog.window.Close(); }));
-        dialog.window.Closed += (_, _) => registration.Dispose();
+        Community.CloseOnRetire(dialog.window, lease);
         dialog.window.Show();
     }
 
     private sealed partial class jx {
         /// <summary>Opens the account's saved messages.</summary>
         internal async Task dsa() {
-            var saved = (await drr.S.Chats.Inbox(drr.lease)).FirstOrDefault(c => c.Type == "saved") ?? throw new ClientException("Избранное пока недоступно.");
+            var saved = drr.inbox.FirstOrDefault(c => c.Type == "saved") ?? throw new ClientException("Избранное пока недоступно.");
             window.Close();
             await drr.OpenChat(saved);
         }
@@ -1000,8 +961,7 @@ public sealed partial class ChatView {
         internal async Task dsi() {
             var chat = await dsf.drr.S.Chats.Direct(dsf.drr.lease, Json.Text(person, "id"));
             dsf.window.Close();
-            await dsf.drr.LoadInbox();
-            await dsf.drr.OpenChat(dsf.drr.inbox.FirstOrDefault(c => c.Id == chat.Id) ?? chat);
+            await dsf.drr.Open(chat.Id);
         }
     }
 }

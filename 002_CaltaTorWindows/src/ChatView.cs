@@ -141,7 +141,7 @@ public sealed partial class ChatView : Controls.Grid, IDisposable {
     /// This is a depth-first walk that also searches below a match, so nested matches are returned
     /// too.
     /// </summary>
-    private static IEnumerable<T> ChildrenOf<T>(Win.DependencyObject? root) where T : Win.DependencyObject {
+    internal static IEnumerable<T> ChildrenOf<T>(Win.DependencyObject? root) where T : Win.DependencyObject {
         if (root is null) yield break;
         for (int i = 0; i < Media.VisualTreeHelper.GetChildrenCount(root); i++) {
             var child = Media.VisualTreeHelper.GetChild(root, i);
@@ -248,7 +248,7 @@ public sealed partial class ChatView : Controls.Grid, IDisposable {
         }
         actions.Margin = new Win.Thickness(0, 7, 0, 0);
         content.Children.Add(actions);
-        var viewAll = Ui.Button($"Все вложения · {album.Items.Count}", () => shell.Run(() => ShowContents(album, "")), primary: false);
+        var viewAll = Ui.Button($"Все вложения · {album.Items.Count}", () => shell.Run(() => ShowContents(album)), primary: false);
         viewAll.Margin = new Win.Thickness(0, 2, 0, 0); viewAll.MinHeight = 32;
         viewAll.Padding = new Win.Thickness(8, 3, 8, 3);
         content.Children.Add(viewAll);

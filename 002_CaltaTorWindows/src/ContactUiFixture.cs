@@ -13,7 +13,6 @@ internal sealed class ContactUiFixture
 {
     public const string Peer = "20000000-0000-0000-0000-000000000002", Other = "20000000-0000-0000-0000-000000000012";
     public bool Enabled;
-    public int ContactWrites, FollowWrites;
     public readonly HashSet<string> Contacts = [Peer], Follows = [];
     public readonly List<JsonObject> Profiles =
     [
@@ -34,7 +33,7 @@ internal sealed class ContactUiFixture
         {
             string user = Json.Text(body, "p_user_id");
             // A p_follow flag writes the state; without it the call only reads.
-            if (body?["p_follow"] is not null) { FollowWrites++; if (Json.Flag(body, "p_follow")) Follows.Add(user); else Follows.Remove(user); }
+            if (body?["p_follow"] is not null) { if (Json.Flag(body, "p_follow")) Follows.Add(user); else Follows.Remove(user); }
             return HistoryUiFixture.Ok(Json.Obj(("user_id", user), ("following", Follows.Contains(user))));
         }
         if (path.EndsWith("/profiles"))
@@ -45,14 +44,7 @@ internal sealed class ContactUiFixture
             var selected = request.Method == HttpMethod.Patch ? new[] { Profiles[0] } : HistoryUiFixture.Select(Profiles, query);
             return HistoryUiFixture.Ok(new JsonArray(selected.Select(p => p.DeepClone()).ToArray()));
         }
-        if (request.Method == HttpMethod.Post)
-        {
-            ContactWrites++; Contacts.Add(Json.Text(body, "contact_id"));
-            return HistoryUiFixture.Ok(new JsonArray(Json.Obj(("user_id", OfflineFixture.Owner), ("contact_id", Json.Text(body, "contact_id")))));
-        }
-        var rows = Contacts.Select(id => Json.Obj(("user_id", OfflineFixture.Owner), ("contact_id", id))).ToList();
-        var matched = HistoryUiFixture.Select(rows, query).ToList();
-        if (request.Method == HttpMethod.Delete) { ContactWrites++; foreach (var row in matched) Contacts.Remove(Json.Text(row, "contact_id")); }
-        return HistoryUiFixture.Ok(new JsonArray(matched.Select(r => r.DeepClone()).ToArray()));
+        var rows = Contacts.Select(id => Json.Obj(("user_id", OfflineFixture.Owner), ("contact_id", id)));
+        return HistoryUiFixture.Ok(new JsonArray(HistoryUiFixture.Select(rows, query).ToArray()));
     }
 }

@@ -42,16 +42,9 @@ public sealed class LoginView : Border
         body.Children.Add(error);
     }
 
-    private static TextBox Field(string name)
-    {
-        var field = Ui.Input(name);
-        field.Tag = name;
-        return field;
-    }
-
     private void PhoneStep()
     {
-        var field = Field("Телефон");
+        var field = Ui.Input("Телефон");
         field.Text = phone;
         Show("Снова на связи", "Введите номер телефона, и мы пришлём код в SMS.", field, Action("Далее", async () =>
         {
@@ -65,7 +58,7 @@ public sealed class LoginView : Border
 
     private void CodeStep()
     {
-        var field = Field("Код из SMS");
+        var field = Ui.Input("Код из SMS");
         Show("Код из SMS", "Код отправлен на " + phone + ".", field, Action("Подтвердить", async () =>
         {
             var code = field.Text.Trim();
@@ -134,7 +127,7 @@ public sealed class LoginView : Border
             button.IsEnabled = false;
             error.Text = "";
             try { await work(); }
-            catch (Exception failure) when (!closed) { error.Text = Ui.Error(failure); }
+            catch (Exception failure) { if (!closed) error.Text = Ui.Error(failure); }
             finally { button.IsEnabled = true; }
         });
         button.Margin = new(0, 12, 0, 0);

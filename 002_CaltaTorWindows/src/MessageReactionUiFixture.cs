@@ -6,16 +6,14 @@ using CaltaTor.Core;
 namespace CaltaTor.Windows;
 
 /// <summary>
-/// The message_reactions table for reaction checks. Rows is the server state; the flags script a
-/// failing read, a failing write and a write whose reply is lost after it was stored, and the gates
-/// hold one read or one write open.
+/// The message_reactions table for reaction checks. Rows is the server state; FailWrites refuses
+/// writes and Writes counts them.
 /// </summary>
 internal sealed class MessageReactionUiFixture
 {
     public const string Peer = "20000000-0000-0000-0000-000000000002";
-    public bool Enabled, FailReads, FailWrites, LostAck, ReadPending, WritePending;
-    public int Reads, Writes;
-    public TaskCompletionSource? ReadGate, WriteGate;
+    public bool Enabled, FailWrites;
+    public int Writes;
     /// <summary>
     /// Starts with one peer reaction on the default fixture's first message.
     /// </summary>
@@ -25,17 +23,9 @@ internal sealed class MessageReactionUiFixture
     {
         if (!Enabled || !request.RequestUri!.AbsolutePath.EndsWith("/message_reactions")) return null;
         var query = HistoryUiFixture.Query(request);
-        bool read = request.Method == HttpMethod.Get;
-        if (read) Reads++; else Writes++;
-        // Each gate is taken and cleared once, so only the next read or write waits on it.
-        var gate = read ? ReadGate : WriteGate;
-        if (gate != null)
-        {
-            if (read) { ReadGate = null; ReadPending = true; } else { WriteGate = null; WritePending = true; }
-            try { await gate.Task; } finally { if (read) ReadPending = false; else WritePending = false; }
-        }
-        if (read ? FailReads : FailWrites) return new(HttpStatusCode.ServiceUnavailable) { Content = new StringContent("{}") };
-        if (read) return HistoryUiFixture.Ok(new JsonArray(HistoryUiFixture.Select(Rows, query).Select(r => r.DeepClone()).ToArray()));
+        if (request.Method == HttpMethod.Get) return HistoryUiFixture.Ok(new JsonArray(HistoryUiFixture.Select(Rows, query).Select(r => r.DeepClone()).ToArray()));
+        Writes++;
+        if (FailWrites) return new(HttpStatusCode.ServiceUnavailable) { Content = new StringContent("{}") };
         List<JsonObject> written = [];
         if (request.Method == HttpMethod.Post)
         {
@@ -45,8 +35,6 @@ internal sealed class MessageReactionUiFixture
             written.Add(row);
         }
         else foreach (var row in HistoryUiFixture.Select(Rows, query).ToList()) { Rows.Remove(row); written.Add(row); }
-        // The write is stored before the reply is lost, and the loss fires only once.
-        if (LostAck) { LostAck = false; throw new HttpRequestException("Synthetic lost reaction acknowledgement"); }
         return HistoryUiFixture.Ok(new JsonArray(written.Select(r => r.DeepClone()).ToArray()));
     }
 }

@@ -47,6 +47,7 @@ internal sealed class OfflineFixture : HttpMessageHandler
     public bool DiscussionForbidden, DiscussionUnavailableOnce;
     private JsonObject profile = Json.Obj(("id", Owner), ("display_name", "Тестовый профиль"), ("username", "windows_test"),
         ("status_text", "Локальная проверка интерфейса"), ("searchable", true), ("privacy_settings", new { last_seen_visible = false, stories_allow = true }));
+    private readonly JsonObject membership = Json.Obj(("conversation_id", Chat), ("user_id", Owner));
     public static JsonObject LiveItem() => Json.Obj(("id", Chat), ("author_id", Owner), ("state", "live"), ("audience", "public"),
         ("title", "Встреча сообщества CaltaTor"), ("display_name", "Тестовый ведущий"), ("viewer_count", 8), ("reaction_count", 12));
     public static byte[] Media(string extension)
@@ -208,6 +209,10 @@ internal sealed class OfflineFixture : HttpMessageHandler
                     profile[key] = value?.DeepClone();
             return new(HttpStatusCode.OK) { Content = new StringContent(new JsonArray(profile.DeepClone()).ToJsonString()) };
         }
+        // The owner's chat settings (pinned, muted) are written to the one membership row and read back.
+        if (path == "/rest/v1/conversation_members" && request.Method == HttpMethod.Patch)
+            foreach (var (key, value) in JsonNode.Parse(await request.Content.ReadAsStringAsync(ct)).AsObject())
+                membership[key] = value?.DeepClone();
         if (path.EndsWith("caltator_activity_notifications_read_all_v2"))
         {
             // Marking everything read zeroes the count that the notification list reports, and
@@ -295,7 +300,7 @@ internal sealed class OfflineFixture : HttpMessageHandler
                     ("created_at", "2026-11-01T10:00:00Z"), ("unread", ActivityUnread > 0),
                     ("actor", new { id = "20000000-0000-0000-0000-000000000002", display_name = "Тестовый подписчик" }),
                     ("target", new { kind = "profile", id = "20000000-0000-0000-0000-000000000002" })) })),
-            "/rest/v1/conversation_members" => new JsonArray(Json.Obj(("conversation_id", Chat), ("user_id", Owner))),
+            "/rest/v1/conversation_members" => new JsonArray(membership.DeepClone()),
             "/rest/v1/conversations" => new JsonArray(Json.Obj(("id", Chat), ("type", "saved"), ("name", "Избранное"))),
             "/rest/v1/rpc/get_last_messages" => new JsonArray(),
             "/rest/v1/rpc/caltator_mark_chat_read" => Json.Obj(("conversation_id", Chat), ("read_at", DateTimeOffset.UtcNow.ToString("o")), ("receipts_published", true)),

@@ -327,28 +327,34 @@ internal static partial class OfflineUiChecks
     }
 
     /// <summary>
-    /// No window edits a Reel caption yet, so this drives the caption service against its fixture:
-    /// a write whose acknowledgement is lost stays unconfirmed, and the retry confirms it by an
-    /// exact read without writing again.
+    /// Edits the fixture Reel's caption through its window: a save whose acknowledgement is lost
+    /// stays unconfirmed, and Save again retries that attempt, confirmed by an exact read without
+    /// a second write.
     /// </summary>
     static async Task CheckReelCaptionEditing(Shell shell, List<string> checks)
     {
         var server = shell.Services.Fixture!.ReelCaptions;
-        var lease = shell.Services.Accounts.Capture();
-        var captions = new ReelCaptionService(shell.Services.Api, shell.Services.Accounts);
+        string original = server.Content;
         server.Enabled = server.UnknownOnce = true;
+        var window = new ReelCaptionWindow(shell, shell.Services.Accounts.Capture(), ReelCaptionUiFixture.Id);
         try
         {
-            var before = await captions.Open(lease, ReelCaptionUiFixture.Id);
-            ReelCaptionAttempt? pending = null;
-            try { await captions.Edit(lease, before, "Новое описание Reels"); }
-            catch (ReelCaptionUnconfirmed unconfirmed) { pending = unconfirmed.Attempt; }
-            Assert(pending is not null && server.Writes == 1, "A Reel caption write with a lost acknowledgement stays unconfirmed", checks);
-            var saved = await captions.Retry(lease, pending!);
-            Assert(saved.Caption == "Новое описание Reels" && server.Writes == 1 && server.OriginalReads == 0,
-                "Retrying the unconfirmed caption confirms it without a second write or an original media read", checks);
+            window.Show();
+            await Until(() => CaptionSave(window).IsEnabled);
+            Assert(CaptionInput(window).Text == original && CaptionInput(window).MaxLength == ReelCaptionService.CaptionLimit,
+                "The caption window opens with the Reel's stored caption", checks);
+            CaptionInput(window).Text = "Новое описание Reels";
+            ClickCaption(CaptionSave(window));
+            Assert(!CaptionSave(window).IsEnabled && !CaptionRefresh(window).IsEnabled, "The caption buttons are disabled while a save runs", checks);
+            await Until(() => CaptionSave(window).IsEnabled);
+            Assert(server.Writes == 1 && CaptionInput(window).IsReadOnly && CaptionStatus(window).Text.Contains("не подтверждено"),
+                "A caption save with a lost acknowledgement stays unconfirmed in the window", checks);
+            ClickCaption(CaptionSave(window));
+            await Until(() => CaptionSave(window).IsEnabled);
+            Assert(server.Writes == 1 && server.Content == "Новое описание Reels" && CaptionStatus(window).Text == "Описание сохранено" && server.OriginalReads == 0,
+                "Saving again retries the unconfirmed caption without a second write or an original media read", checks);
         }
-        finally { server.Enabled = server.UnknownOnce = false; }
+        finally { window.Close(); server.Enabled = server.UnknownOnce = false; server.Content = original; }
     }
 
     /// <summary>

@@ -55,8 +55,10 @@ public sealed class PublicationFeedView : DockPanel, IDisposable
     private readonly DockPanel side = new() { Width = 340, Margin = new(16, 0, 0, 0) };
     private readonly TextBlock caption = Ui.Label("", 16), counts = Ui.Label("", 13, Ui.Muted), commentsStatus = Ui.Label("", 13, Ui.Muted);
     private readonly StackPanel comments = new();
+    private readonly WrapPanel live = new() { Margin = new(0, 0, 0, 12), Visibility = Visibility.Collapsed };
     private readonly ScrollViewer commentScroll;
-    private readonly Button more, retryComments, send;
+    private readonly Button more, retryComments, send, editCaption;
+    private readonly HashSet<string> own = [];
     private readonly TextBox input = Ui.Input("Комментарий…");
     private PublicationPlayer? player; private CancellationTokenSource? work;
     private string? feedCursor, commentCursor, failedCursor; private bool feedMore, loadingFeed, disposed;
@@ -80,10 +82,14 @@ public sealed class PublicationFeedView : DockPanel, IDisposable
         top.Children.Add(Ui.Label(reels ? "Reels" : "Истории", 22, Ui.Text, true));
         SetDock(top, Dock.Top);
         Children.Add(top);
+        if (!reels) { SetDock(live, Dock.Top); Children.Add(live); }
 
         var share = Ui.Button("Поделиться", Share, false);
         share.MinWidth = 60; share.HorizontalAlignment = HorizontalAlignment.Left;
-        var header = Ui.Stack(caption, counts, share, Ui.Label("Комментарии", 16, Ui.Text, true));
+        // Only a reel of the signed-in owner offers its caption editor.
+        editCaption = Ui.Button("Изменить описание", EditCaption, false);
+        editCaption.HorizontalAlignment = HorizontalAlignment.Left; editCaption.Visibility = Visibility.Collapsed;
+        var header = Ui.Stack(caption, counts, share, editCaption, Ui.Label("Комментарии", 16, Ui.Text, true));
         SetDock(header, Dock.Top);
         side.Children.Add(header);
         send = Ui.Button("Отправить", () => _ = SendComment());
@@ -121,7 +127,7 @@ public sealed class PublicationFeedView : DockPanel, IDisposable
             e.Handled = true;
         };
         retired = lease.Token.Register(() => Dispatcher.BeginInvoke(window.Close));
-        Loaded += (_, _) => { if (index < 0 && !loadingFeed) _ = LoadFeed(); };
+        Loaded += (_, _) => { if (index < 0 && !loadingFeed) _ = LoadFeed(); if (!reels && live.Children.Count == 0) _ = LoadLive(); };
     }
 
     public void ToggleMute() => player?.ToggleMute();
@@ -159,6 +165,7 @@ public sealed class PublicationFeedView : DockPanel, IDisposable
             int before = items.Count;
             foreach (var row in (reply as JsonObject)?["items"] as JsonArray ?? [])
             {
+                if (row is JsonObject raw && Json.Id(Json.Text(raw, "user_id")) == lease.Owner) own.Add(Json.Id(Json.Text(raw, "id")));
                 // One malformed or deleted item is left out instead of failing the whole feed.
                 try { if (row is JsonObject item && Publication.From(item) is var publication && items.All(p => p.Id != publication.Id)) items.Add(publication); }
                 catch (ClientException) { }
@@ -176,6 +183,31 @@ public sealed class PublicationFeedView : DockPanel, IDisposable
             else shell.Status(Ui.Error(error), true);
         }
         finally { loadingFeed = false; }
+    }
+
+    /// <summary>
+    /// The broadcasts on air, above the stories; each opens its live window, as host for the
+    /// owner's own broadcast.
+    /// </summary>
+    private async Task LoadLive()
+    {
+        try
+        {
+            var page = await new LiveService(shell.Services.Api).Feed(lease);
+            shell.Services.Accounts.Check(lease);
+            if (disposed) return;
+            live.Children.Clear();
+            foreach (var item in page["items"]!.AsArray().OfType<JsonObject>())
+            {
+                var entry = Ui.Button("В эфире · " + Json.Text(item, "title") + " · " + Json.Text(item, "display_name"),
+                    () => new LiveSessionWindow(shell, item, Json.Id(Json.Text(item, "author_id")) == lease.Owner).Show(), false);
+                entry.Margin = new(0, 0, 8, 8);
+                live.Children.Add(entry);
+            }
+            live.Visibility = live.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+        // The list is a detail: without it the stories still play.
+        catch (Exception) { }
     }
 
     private static FrameworkElement Centered(FrameworkElement content)
@@ -196,6 +228,7 @@ public sealed class PublicationFeedView : DockPanel, IDisposable
         next.Ended += () => { if (player == next) Move(1); };
         player = next; stage.Child = next;
         caption.Text = item.Caption; counts.Text = "";
+        editCaption.Visibility = reels && item.Reel && own.Contains(item.Id) ? Visibility.Visible : Visibility.Collapsed;
         comments.Children.Clear(); commentCursor = null; pendingComment = null; input.Text = "";
         side.Visibility = Visibility.Visible;
         _ = LoadCounts(item);
@@ -276,6 +309,15 @@ public sealed class PublicationFeedView : DockPanel, IDisposable
     {
         if (index < 0) return;
         new PublicationShareWindow(shell, lease, items[index]) { Owner = window }.Show();
+    }
+
+    private void EditCaption()
+    {
+        if (index < 0) return;
+        var id = items[index].Id;
+        var editor = new ReelCaptionWindow(shell, lease, id) { Owner = window };
+        editor.Saved += text => { if (CurrentId == id) caption.Text = text; };
+        editor.Show();
     }
 
     public void Dispose()

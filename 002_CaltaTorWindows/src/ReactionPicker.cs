@@ -45,8 +45,8 @@ public sealed class ReactionPicker : Window
         var root = Ui.Stack(Ui.Label("Реакция", 22, Ui.Text, true), status, palette, Ui.Button("Отмена", Close, false));
         root.Margin = new(20);
         Content = root;
-        var retired = lease.Token.Register(() => Dispatcher.BeginInvoke(() => { if (IsVisible) Close(); }));
-        Closed += (_, _) => { retired.Dispose(); closed.TrySetResult(); };
+        Community.CloseOnRetire(this, lease);
+        Closed += (_, _) => closed.TrySetResult();
     }
 
     /// <summary>Shows the picker and completes when it closes.</summary>

@@ -237,13 +237,7 @@ public sealed class Shell : Window
     /// </summary>
     private void PausePublications()
     {
-        if (PublicationViewer is null) return;
-        var pending = new Stack<DependencyObject>([PublicationViewer]);
-        while (pending.TryPop(out var node))
-        {
-            if (node is PublicationPlayer player) player.Pause();
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(node); i++) pending.Push(VisualTreeHelper.GetChild(node, i));
-        }
+        foreach (var player in ChatView.ChildrenOf<PublicationPlayer>(PublicationViewer)) player.Pause();
     }
 
     private void SaveResume()

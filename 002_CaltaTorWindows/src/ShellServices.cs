@@ -26,7 +26,7 @@ internal sealed class ShellServices : IDisposable
         Outbox = new Outbox(Api, Accounts, vault);
         Avatars = new AvatarCache(Api);
         Publications = new PublicationService(Api, Accounts);
-        PublicationUpload = new PublicationUploadService(Api, Accounts, vault);
+        PublicationUpload = new PublicationUploadService(Accounts, vault);
         PublicationBatch = new PublicationBatchUpload(Api, Accounts, vault);
         // One owned session folder for the program's lifetime; folders of earlier runs that ended
         // without cleaning up are removed when it is created.
@@ -67,8 +67,6 @@ internal sealed class ShellServices : IDisposable
     public void Dispose()
     {
         Accounts.Dispose();
-        foreach (object? service in new object?[] { RealtimeConnector, Chats, Crypto, Outbox, Publications, PublicationUpload, PublicationBatch, PublicationMedia, VoiceOnce })
-            (service as IDisposable)?.Dispose();
         working.Dispose();
         handler.Dispose();
     }

@@ -52,4 +52,18 @@ public sealed class AccountsTests
         Assert.Throws<ClientException>(() => restarted.Accept(Account("not-an-id")));
         Assert.Null(new Accounts(vault).Current);
     }
+
+    [Fact]
+    public async Task AnExpiringSessionIsRenewedOnceWithoutRetiringItsLeases()
+    {
+        var backend = new Backend(); backend.Fixture.Auth.Enabled = true;
+        backend.Accounts.Accept(Account() with { ExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() });
+        var lease = backend.Accounts.Capture();
+
+        await Task.WhenAll(backend.Api.Rows(lease, "messages", []), backend.Api.Rows(lease, "messages", []));
+
+        backend.Accounts.Check(lease);
+        Assert.Equal((new string('p', 32), 1), (backend.Accounts.Current!.AccessToken, backend.Fixture.Auth.Passwords));
+        Assert.Equal(backend.Accounts.Current, new Accounts(backend.Vault).Current);
+    }
 }

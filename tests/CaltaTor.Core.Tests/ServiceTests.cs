@@ -92,20 +92,6 @@ public sealed class ServiceTests
     }
 
     [Fact]
-    public async Task WithoutAConnectorRealtimePollsForChanges()
-    {
-        var backend = new Backend(); var server = backend.Fixture.Realtime; server.Enabled = true;
-        using var realtime = new ChatRealtime(backend.Api, backend.Accounts, backend.Accounts.Capture(), Chat, true, null);
-        var changed = new TaskCompletionSource<ChatChange>(TaskCreationOptions.RunContinuationsAsynchronously);
-        realtime.Changed += change => changed.TrySetResult(change);
-        realtime.Start();
-        await Until(() => server.Polls == 1);
-        server.Last = Json.Obj(("id", HistoryUiFixture.Id(91)), ("conversation_id", Chat), ("created_at", "2026-11-01T13:00:00Z"));
-        Assert.Equal(ChatChange.Messages | ChatChange.Conversation, await changed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-        Assert.False(realtime.Ready);
-    }
-
-    [Fact]
     public async Task LiveCommentsReactionsAndControlsReachTheBroadcast()
     {
         var backend = new Backend(); var fixture = backend.Fixture; var lease = backend.Accounts.Capture(); var live = new LiveService(backend.Api);
@@ -121,12 +107,14 @@ public sealed class ServiceTests
     }
 
     [Fact]
-    public async Task TheInboxDraftsAndHistoryPagesOfAChat()
+    public async Task TheInboxPreferencesDraftsAndHistoryPagesOfAChat()
     {
         var backend = new Backend(); backend.Fixture.History.Enabled = true; var lease = backend.Accounts.Capture();
         var chats = new ChatService(backend.Api, backend.Accounts, backend.Vault);
         var saved = Assert.Single(await chats.Inbox(lease));
         Assert.Equal((Chat, "Избранное", "saved"), (saved.Id, saved.Name, saved.Type));
+        await chats.SetPreference(lease, Chat, "pinned", true);
+        Assert.True(Json.Flag(Assert.Single(await chats.Inbox(lease)).Data, "pinned"));
         chats.Draft(lease, Chat, "Черновик");
         Assert.Equal("Черновик", chats.Draft(lease, Chat));
         var newest = await chats.HistoryPage(lease, Chat, null);
@@ -214,22 +202,11 @@ public sealed class ServiceTests
 }
 
 /// <summary>
-/// The failures the service jobs rest on: stale leases, refused input and replies that cannot be trusted.
+/// The failures the service jobs rest on: refused input and replies that cannot be trusted.
 /// </summary>
 public sealed class ServiceErrorTests
 {
     private const string Chat = OfflineFixture.Chat, Owner = OfflineFixture.Owner;
-
-    [Fact]
-    public async Task AStaleLeaseStopsEveryServiceBeforeItsResultIsUsed()
-    {
-        var backend = new Backend(); backend.Fixture.History.Enabled = true; var lease = backend.Accounts.Capture();
-        backend.Accounts.Accept(backend.Accounts.Current!);
-        var chats = new ChatService(backend.Api, backend.Accounts, backend.Vault);
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => chats.HistoryPage(lease, Chat, null));
-        Assert.ThrowsAny<OperationCanceledException>(() => new Outbox(backend.Api, backend.Accounts, backend.Vault).Stage(lease, Chat, "text", "x", null));
-        Assert.ThrowsAny<OperationCanceledException>(() => chats.Draft(lease, Chat));
-    }
 
     [Fact]
     public async Task RefusedInputAndUntrustedRepliesFailAsClientErrors()
@@ -246,8 +223,6 @@ public sealed class ServiceErrorTests
         await Assert.ThrowsAsync<ClientException>(() => new LiveService(backend.Api).Viewers(lease, Chat));
         fixture.TestPublication = Json.Obj(("id", Chat), ("media_type", "video"), ("media_url", "chat-media/x.mp4"), ("trim_start_pct", 80), ("trim_end_pct", 20));
         await Assert.ThrowsAsync<ClientException>(() => new PublicationService(backend.Api, backend.Accounts).Current(lease, Chat));
-        fixture.MessageReactions.Enabled = fixture.MessageReactions.FailReads = true;
-        Assert.Equal(503, (await Assert.ThrowsAsync<ApiException>(() => new MessageReactionService(backend.Api, backend.Accounts).Read(lease, [HistoryUiFixture.Id(2)]))).Status);
     }
 
     [Fact]

@@ -9,8 +9,8 @@ namespace CaltaTor.Windows.Platform;
 /// Authorised media of one account generation. Acquire downloads a row's media_url once into a
 /// private folder %TEMP%\CaltaTor-media-* and hands out counted handles: concurrent callers share
 /// one download, the last released handle deletes the file, disposing the store keeps files still
-/// held, and retiring the lease cancels the downloads and deletes everything. Read serves byte
-/// ranges straight from the backend to players.
+/// held, and retiring the lease cancels the downloads and deletes everything. Read streams a
+/// media_url straight from the backend to a player.
 /// </summary>
 public sealed class MediaStore : IDisposable
 {
@@ -135,14 +135,14 @@ public sealed class MediaStore : IDisposable
     }
 
     /// <summary>
-    /// One authorised ranged read for a player; the caller disposes the response, which ends the
-    /// read. An address the backend cannot serve fails as invalid input.
+    /// One authorised read for a player; the caller disposes the response, which ends the read. An
+    /// address the backend cannot serve fails as invalid input.
     /// </summary>
-    internal async Task<HttpResponseMessage> Read(string url, long? from, long? to, CancellationToken token)
+    internal async Task<HttpResponseMessage> Read(string url, CancellationToken token)
     {
         var uri = api.Media(url) ?? throw new MediaPlaybackException(new(MediaPlaybackFailureKind.InvalidMedia, MediaPlaybackPhase.Input));
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token, token);
-        return await api.Stream(lease with { Token = linked.Token }, uri, from, to);
+        return await api.Stream(lease with { Token = linked.Token }, uri);
     }
 
     private void Release(Entry entry)

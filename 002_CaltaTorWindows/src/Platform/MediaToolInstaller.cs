@@ -86,7 +86,7 @@ internal static class MediaToolBundle
     /// </summary>
     private static readonly SemaphoreSlim gate = new(1);
 
-    internal static async Task<string> Ensure(CancellationToken token = default, string? rootOverride = null)
+    internal static async Task<string> Ensure(CancellationToken token, string? rootOverride = null)
     {
         token.ThrowIfCancellationRequested();
         var manifest = ReadManifest();

@@ -94,7 +94,7 @@ public sealed class VideoSurface : WebSurface
     /// / 100) and, with autoplay, playing; throws MediaPlaybackException when it cannot open.
     /// </summary>
     public Task Open(MediaStore store, string url, CancellationToken token, double trimStartPercent, double resumeSeconds, bool autoplay) =>
-        Begin("media", new Session(cancel => store.Read(url, null, null, cancel)), token, trimStartPercent, resumeSeconds, autoplay);
+        Begin("media", new Session(cancel => store.Read(url, cancel)), token, trimStartPercent, resumeSeconds, autoplay);
 
     /// <summary>Plays a local editor result; the surface owns the file once this succeeds.</summary>
     public Task OpenEditorPreview(EditorSourceFile file, CancellationToken token, bool autoplay)
