@@ -161,7 +161,7 @@ public sealed class ForwardingService(BackendClient api, Accounts accounts, Chat
     /// <summary>
     /// Reads the message again from its conversation and queues its copy for the target.
     /// </summary>
-    public async Task<Pending> Prepare(Lease lease, string sourceChatId, string messageId, string targetChatId)
+    public async Task<Pending> Prepare(Lease lease, string sourceChatId, string messageId, string targetChatId, string? group = null)
     {
         var source = (await chats.Conversations(lease, sourceChatId)).SingleOrDefault() ?? throw new ClientException("Исходный чат недоступен.");
         var target = (await chats.Conversations(lease, targetChatId)).SingleOrDefault() ?? throw new ClientException("Этот чат недоступен.");
@@ -173,7 +173,7 @@ public sealed class ForwardingService(BackendClient api, Accounts accounts, Chat
         Validate(message);
         string content = await crypto.Prepare(lease, target, message.Kind, message.Content, false);
         var row = Json.Obj(("message_type", message.Kind), ("content", content), ("media_url", message.Media), ("media_duration", message.Data["media_duration"]?.DeepClone()),
-            ("forwarded_from_id", message.Id));
+            ("forwarded_from_id", message.Id), ("media_group_id", group));
         return outbox.Queue(lease, target.Id, row);
     }
 }

@@ -870,7 +870,9 @@ public sealed partial class ChatView {
     private async Task Forward(IReadOnlyList<Message> items, Conversation target, bool grouped, string carrier) {
         if (current is not { } chat) throw new OperationCanceledException();
         var service = new ForwardingService(S.Api, S.Accounts, S.Chats, S.Crypto, S.Outbox);
-        foreach (var item in items) await S.Outbox.Send(lease, (await service.Prepare(lease, chat.Id, item.Id, target.Id)).Id);
+        // A grouped forward gives every copy one new media group, so the target shows one album.
+        var group = grouped ? Guid.NewGuid().ToString() : null;
+        foreach (var item in items) await S.Outbox.Send(lease, (await service.Prepare(lease, chat.Id, item.Id, target.Id, group)).Id);
         shell.Status($"Переслано вложений: {items.Count}" + (grouped && carrier.Length > 0 ? $" · «{carrier}»" : ""));
     }
 
