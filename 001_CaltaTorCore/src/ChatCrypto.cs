@@ -35,6 +35,24 @@ public sealed class ChatCrypto(BackendClient api, Accounts accounts, IVault vaul
     }
 
     /// <summary>
+    /// Turns the owner's switch on. Without a key pair in the vault a new one is made and its
+    /// public half published as the own profiles.public_key first; a failed write leaves it off.
+    /// </summary>
+    public async Task Enable(Lease lease)
+    {
+        accounts.Check(lease);
+        if (vault.Read<JsonObject>("keys-" + lease.Owner) is null)
+        {
+            var pair = Generate();
+            var rows = await api.Request(lease, "/rest/v1/profiles", "PATCH", Json.Obj(("public_key", pair["publicKeyJwk"]!.DeepClone())), new() { ["id"] = "eq." + lease.Owner });
+            accounts.Check(lease);
+            if (rows is not JsonArray { Count: 1 }) throw new ClientException("Ключ шифрования не удалось опубликовать.");
+            vault.Write("keys-" + lease.Owner, pair);
+        }
+        vault.Write("encrypted-" + lease.Owner, true);
+    }
+
+    /// <summary>
     /// Decrypts "e2e:" texts in place: content becomes the plain text, e2e_content keeps what was
     /// sent and is_e2e is set. A text that cannot be opened keeps its content and gets
     /// decryption_error.

@@ -158,14 +158,20 @@ public sealed class ChatService(BackendClient api, Accounts accounts, IVault vau
     }
 
     /// <summary>
-    /// People whose name or @username matches.
+    /// Other people who let themselves be found and whose name or @username contains the query.
     /// </summary>
     public async Task<List<JsonObject>> Search(Lease lease, string query)
     {
         string text = query.Trim().TrimStart('@');
         if (text.Length < 2) return [];
-        var rows = await api.Rpc(lease, "caltator_search_people_v1", Json.Obj(("p_query", text)));
+        // A quoted filter value keeps commas and parentheses of the query out of the filter syntax.
+        string pattern = "\"*" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "*\"";
+        var rows = await api.Rows(lease, "profiles", new()
+        {
+            ["select"] = "id,display_name,username,avatar_url", ["searchable"] = "eq.true", ["id"] = "neq." + lease.Owner,
+            ["or"] = $"(username.ilike.{pattern},display_name.ilike.{pattern})",
+        });
         accounts.Check(lease);
-        return (rows as JsonArray ?? throw new ClientException("Сервер вернул неверный список.")).OfType<JsonObject>().Select(row => (JsonObject)row.DeepClone()).ToList();
+        return rows;
     }
 }

@@ -2,6 +2,7 @@ global using MainWindow = CaltaTor.Windows.Shell;
 global using ShellWindow = CaltaTor.Windows.Shell;
 using System.Text.Json.Nodes;
 using System.Windows;
+using System.Windows.Threading;
 using CaltaTor.Core;
 using CaltaTor.Windows.Platform;
 
@@ -23,9 +24,9 @@ public sealed class App : Application
         {
             // Only the checks may point the media tools at a folder; a normal start runs the
             // verified bundle or the approved own build.
+            // The flag without a directory is reported by the media-component check itself.
             int tool = Array.IndexOf(args, "--media-tool-root");
-            if (tool >= 0 && tool + 1 >= args.Length) throw new ClientException("The MediaTools override requires a directory.");
-            services = new(new Uri("https://offline-test.invalid/"), null, new WindowsVault(Path.Combine(AppContext.BaseDirectory, "ui-test-vault")), new OfflineFixture(), tool >= 0 ? args[tool + 1] : null);
+            services = new(new Uri("https://offline-test.invalid/"), null, new WindowsVault(Path.Combine(AppContext.BaseDirectory, "ui-test-vault")), new OfflineFixture(), tool >= 0 && tool + 1 < args.Length ? args[tool + 1] : null);
         }
         else if (Uri.TryCreate(Environment.GetEnvironmentVariable("CALTATOR_BACKEND_URL"), UriKind.Absolute, out var origin) && origin.Scheme == Uri.UriSchemeHttps)
             services = new(origin, Environment.GetEnvironmentVariable("CALTATOR_BACKEND_KEY"), new WindowsVault(), null, null);
@@ -39,6 +40,9 @@ public sealed class App : Application
             // The checks start signed out, whatever an interrupted earlier run left in the test vault.
             if (test) services.Accounts.Logout();
             var app = new App { ShutdownMode = ShutdownMode.OnMainWindowClose };
+            // The shell starts work (the saved last chat, the bell count) before the loop runs; its
+            // continuations must come back to this thread.
+            SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(app.Dispatcher));
             var shell = new Shell(services);
             app.MainWindow = shell;
             if (test) shell.Loaded += async (_, _) => await OfflineUiChecks.Run(shell);

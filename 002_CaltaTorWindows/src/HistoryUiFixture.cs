@@ -98,7 +98,7 @@ internal sealed class HistoryUiFixture
     static IEnumerable<string> Parts(string group) => group.Trim('(', ')').Split(',', StringSplitOptions.RemoveEmptyEntries);
 
     /// <summary>
-    /// One "column.operator.value" condition; in.(…) values are listed without quotes.
+    /// One "column.operator.value" condition; a quoted value loses its quotes, in.(…) values are listed without.
     /// </summary>
     static bool Condition(JsonObject row, string condition)
     {
@@ -106,7 +106,7 @@ internal sealed class HistoryUiFixture
         var expression = condition[(column.Length + 1)..];
         bool negate = expression.StartsWith("not.");
         if (negate) expression = expression[4..];
-        var (op, value) = (expression[..expression.IndexOf('.')], expression[(expression.IndexOf('.') + 1)..]);
+        var (op, value) = (expression[..expression.IndexOf('.')], expression[(expression.IndexOf('.') + 1)..].Trim('"'));
         string field = Json.Text(row, column);
         bool result = op switch
         {

@@ -157,7 +157,12 @@ public sealed class SettingsPage : DockPanel
         foreach (var box in new[] { lastSeen, stories, searchable }) box.IsEnabled = false;
         Section("Конфиденциальность", lastSeen, stories, searchable);
         var encryptedKey = "encrypted-" + lease.Owner;
-        Section("Шифрование", Option("Сквозное шифрование новых сообщений", vault.Read<bool>(encryptedKey), on => { vault.Write(encryptedKey, on); return Task.CompletedTask; }),
+        Section("Шифрование", Option("Сквозное шифрование новых сообщений", vault.Read<bool>(encryptedKey), on =>
+            {
+                if (on) return shell.Services.Crypto.Enable(lease);
+                vault.Write(encryptedKey, false);
+                return Task.CompletedTask;
+            }),
             Ui.Label("Ключи хранятся только на этом устройстве в защищённом хранилище Windows.", 13, Ui.Muted));
         var theme = new ComboBox { ItemsSource = new[] { "Как в Windows", "Светлая", "Тёмная" }, SelectedIndex = (int)DesktopTheme.Current.Choice, Width = 240, HorizontalAlignment = HorizontalAlignment.Left };
         AutomationProperties.SetName(theme, "Тема оформления");

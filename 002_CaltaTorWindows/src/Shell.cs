@@ -113,6 +113,8 @@ public sealed class Shell : Window
     internal async Task Logout()
     {
         var token = Services.Accounts.Current?.AccessToken;
+        // The open chat saves its draft while the account is still active.
+        DisposeMain();
         Services.Accounts.Logout();
         Audio.Stop();
         Notifications.Clear();

@@ -199,6 +199,37 @@ public sealed class ServiceTests
             .Decode(peerAccounts.Capture(), chat with { Peer = Owner }, [received]);
         Assert.Equal(("Секрет", true, wire), (received.Content, Json.Flag(received.Data, "is_e2e"), Json.Text(received.Data, "e2e_content")));
     }
+
+    [Fact]
+    public async Task TurningEncryptionOnPublishesOneKeyPairAndKeepsIt()
+    {
+        var backend = new Backend(); var profiles = backend.Fixture.Contact; profiles.Enabled = true; var lease = backend.Accounts.Capture();
+        var crypto = new ChatCrypto(backend.Api, backend.Accounts, backend.Vault);
+
+        await crypto.Enable(lease);
+        var pair = backend.Vault.Read<JsonObject>("keys-" + Owner)!;
+        await crypto.Enable(lease);
+
+        Assert.True(backend.Vault.Read<bool>("encrypted-" + Owner));
+        Assert.Equal(pair.ToJsonString(), backend.Vault.Read<JsonObject>("keys-" + Owner)!.ToJsonString());
+        Assert.True(JsonNode.DeepEquals(pair["publicKeyJwk"], profiles.Profiles[0]["public_key"]));
+    }
+
+    [Fact]
+    public async Task PeopleSearchFindsSearchableOthersByPartOfTheirName()
+    {
+        var backend = new Backend(); var profiles = backend.Fixture.Contact; profiles.Enabled = true; var lease = backend.Accounts.Capture();
+        profiles.Profiles[1]["searchable"] = false;
+        var chats = new ChatService(backend.Api, backend.Accounts, backend.Vault);
+
+        var found = await chats.Search(lease, "знаком");
+        int requests = backend.Requests;
+
+        Assert.Equal([ContactUiFixture.Other], found.Select(person => Json.Text(person, "id")));
+        Assert.Empty(await chats.Search(lease, " @з "));
+        Assert.Equal(requests, backend.Requests);
+        Assert.Empty(await chats.Search(lease, "тестов"));
+    }
 }
 
 /// <summary>
