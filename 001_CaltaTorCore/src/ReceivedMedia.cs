@@ -60,15 +60,29 @@ public sealed class ReceivedMediaService
     }
 
     /// <summary>
-    /// Downloads a freshly authorised attachment of the given sender into a private temporary file.
-    /// The source re-validates the row before an export commits and deletes the file when disposed.
-    /// An expired or deleted message fails before any request; a photo or video must not be empty.
+    /// A freshly authorised attachment of the given sender as a local file. A copy that held finds
+    /// for the row's media_url (a tile's) is used as it is; other media is downloaded into a private
+    /// temporary file. The source re-validates the row before an export commits and releases the
+    /// copy when disposed. An expired or deleted message fails before any request; a photo or video
+    /// must not be empty.
     /// </summary>
-    public async Task<AttachmentDownloadSource> Get(Lease lease, Message message, string chat, string sender)
+    public async Task<AttachmentDownloadSource> Get(Lease lease, Message message, string chat, string sender,
+        Func<string, CancellationToken, Task<(string Path, IDisposable Hold)?>>? held = null)
     {
         if (Json.Id(message.Sender) != Json.Id(sender)) throw Unavailable();
         var selection = SelectAttachment(lease, chat, message);
         var url = new Uri(await Refresh(lease, selection));
+        var (path, hold) = (held is null ? null : await held(message.Media!, lease.Token)) ?? await Download(lease, url);
+        try
+        {
+            if (new FileInfo(path).Length == 0 && message.Kind is "image" or "video" or "video_note") throw Unavailable();
+            return new AttachmentDownloadSource(path, token => Refresh(lease with { Token = token }, selection), hold);
+        }
+        catch { hold.Dispose(); throw; }
+    }
+
+    private async Task<(string Path, IDisposable Hold)> Download(Lease lease, Uri url)
+    {
         string path = Path.Combine(Path.GetTempPath(), "caltator-download-" + Guid.NewGuid().ToString("N") + ".tmp");
         try
         {
@@ -76,8 +90,7 @@ public sealed class ReceivedMediaService
             await using (var input = await response.Content.ReadAsStreamAsync(lease.Token))
             await using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true))
                 await input.CopyToAsync(output, lease.Token);
-            if (new FileInfo(path).Length == 0 && message.Kind is "image" or "video" or "video_note") throw Unavailable();
-            return new AttachmentDownloadSource(path, token => Refresh(lease with { Token = token }, selection), new TemporaryFile(path));
+            return (path, new TemporaryFile(path));
         }
         catch { File.Delete(path); throw; }
     }

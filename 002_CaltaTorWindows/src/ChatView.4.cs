@@ -45,7 +45,8 @@ public sealed partial class ChatView : Grid, IDisposable
         }
         internal async Task dpl()
         {
-            await dpe.S.Chats.DeleteOwn(dpe.lease, deleteChat.Id, message); await dpe.Refresh(true);
+            await dpe.S.Chats.DeleteOwn(dpe.lease, deleteChat.Id, message);
+            await dpe.ShowChanged(dpe.lease, deleteChat, Json.Obj(("id", message.Id), ("deleted_at", DateTimeOffset.UtcNow.ToString("O")))); await dpe.Refresh(true);
         }
         internal void dpm() => dpe.shell.Run(dpn);
         internal Task dpn() => dpe.SaveMedia(message, null);
@@ -189,7 +190,7 @@ public sealed partial class ChatView : Grid, IDisposable
         internal void dra() => dqy.PickFile("Фото и видео|*.jpg;*.jpeg;*.png;*.gif;*.bmp;*.webp;*.heic;*.mp4;*.mov;*.mkv;*.avi;*.webm|Все файлы|*.*");
         internal void drb() => dqy.PickFile("Все файлы|*.*");
         internal void drc() => dqy.PickFile("Музыка|*.mp3;*.m4a;*.aac;*.wav;*.flac;*.ogg;*.wma|Все файлы|*.*");
-        internal void drd() => dqy.StartOnceCapture();
+        internal void drd() => dqy.shell.Run(dqy.StartOnceCapture);
     }
     private sealed class jv
     {

@@ -46,6 +46,7 @@ public sealed partial class ChatView : Grid, IDisposable
                 // keep editing, now against the server's updated message.
                 if (composerRevision == revision) CancelEdit(); else editing = updated;
             }
+            await ShowChanged(request, chat, updated.Data);
             if (!disposed && current?.Id == chat.Id) await Refresh(true);
         }
         catch (MessageEditUnconfirmed ex)
@@ -125,8 +126,10 @@ public sealed partial class ChatView : Grid, IDisposable
             try
             {
                 // The progress callback is posted to the dispatcher and ignored once the dialog
-                // has closed. Each item is read again by its exact id with the captured sender.
-                result = await batch.Run((item, token) => source.Get(request with { Token = token }, selectedRows[item.Id], chat.Id, sender), step => Dispatcher.BeginInvoke(() =>
+                // has closed. Each item is read again by its exact id with the captured sender; a
+                // copy the chat's tiles hold is saved from the view's store without a new read.
+                result = await batch.Run((item, token) => source.Get(request with { Token = token }, selectedRows[item.Id], chat.Id, sender,
+                    async (url, held) => await mediaStore.Held(url, held) is { } handle ? (handle.Path, handle) : null), step => Dispatcher.BeginInvoke(() =>
                 {
                     if (closed) return;
                     progress.Value = step.Completed;

@@ -464,7 +464,7 @@ public sealed partial class ChatView {
                 () => shell.Run(() => OpenMedia(message)), message.Kind == "video_note") { Uid = message.Id, ContextMenu = MessageMenu(message) });
             if (message.Content.Length > 0) body.Children.Add(Ui.Label(message.Content, 14));
         } else if (message.Kind == "voice" && Json.Flag(message.Data, "voice_once")) {
-            if (!mine && onceCapability) body.Children.Add(Ui.Button("Прослушать один раз", () => new VoiceOnceWindow(shell, lease, message).Show(), true));
+            if (!mine && onceCapability) body.Children.Add(Ui.Button("Прослушать один раз", () => shell.Run(() => { new VoiceOnceWindow(shell, lease, message).Show(); return Task.CompletedTask; }), true));
             else body.Children.Add(Ui.Label(mine ? "Одноразовое голосовое сообщение" : "Одноразовое голосовое сообщение. Оно откроется, когда станет доступно на этом устройстве.", 14, Ui.Muted));
         } else if (message.Kind == "voice" && message.Media is not null && current is not null)
             body.Children.Add(new VoiceMessageCard(shell, lease, current.Id, message));
@@ -509,12 +509,13 @@ public sealed partial class ChatView {
 
     /// <summary>
     /// Re-reads the latest page and merges it into history, keeping older pages. While realtime is
-    /// healthy the poll is skipped unless forced; a jumped-to history location is never replaced.
+    /// healthy the poll is skipped unless forced (a failed first load is still retried); a
+    /// jumped-to history location is never replaced.
     /// </summary>
     private async Task Refresh(bool force) {
         if (disposed || refreshing || loading || olderLoading || current is not { } chat || historyAnchor is not null) return;
-        if (!force && realtime?.Ready == true) return;
         if (initialHistoryFailed) { if (force || DateTimeOffset.UtcNow >= retryHistoryAfter) await LoadInitialChat(chat); return; }
+        if (!force && realtime?.Ready == true) return;
         refreshing = true;
         var revision = historyRevision;
         try {
@@ -642,14 +643,45 @@ public sealed partial class ChatView {
         if (!disposed && current?.Id == chat.Id) await Refresh(true);
     }
 
-    /// <summary>Unsent outbox entries of the open chat are offered for retry in the history notice area.</summary>
+    /// <summary>Sends a staged voice-once draft; a failure leaves it in the journal for a retry or cancel.</summary>
+    private async Task SendOnce(Conversation chat, string id) {
+        var request = lease with { Token = chatLifetime?.Token ?? lease.Token };
+        onceSending.Add(id); onceErrors.Remove(id);
+        try { await S.VoiceOnceOutbox.Send(request, id); }
+        catch (Exception error) when (error is not OperationCanceledException) { onceErrors[id] = Ui.Error(error); ShowUnsent(chat); throw; }
+        finally { onceSending.Remove(id); }
+        if (!disposed && current?.Id == chat.Id) { pendingAtEnd = true; await Refresh(true); }
+    }
+
+    /// <summary>
+    /// Unsent outbox entries of the open chat are offered for retry in the history notice area, and
+    /// its unsent voice-once drafts each for retry or cancel.
+    /// </summary>
     private void ShowUnsent(Conversation chat) {
         if (disposed || current?.Id != chat.Id) return;
         var unsent = S.Outbox.List(lease).Where(p => p.Chat == chat.Id && !sending.Contains(p.Id)).ToList();
-        unsentNotice.Visibility = unsent.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
-        if (unsent.Count == 0) return;
-        unsentNotice.Child = Ui.Glass(Ui.Stack(Ui.Label($"Не отправлено: {unsent.Count}. {errors.Values.LastOrDefault()}", 12, Ui.Muted),
-            Ui.Button("Повторить отправку", () => shell.Run(async () => { foreach (var item in unsent) await SendPending(chat, item.Id); ShowUnsent(chat); }))), 8, 18);
+        var once = S.VoiceOnceOutbox.List(lease).Where(p => p.Draft.Chat == chat.Id && !onceSending.Contains(p.Draft.Id)).ToList();
+        unsentNotice.Visibility = unsent.Count + once.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+        if (unsent.Count + once.Count == 0) return;
+        var notice = Ui.Stack();
+        if (unsent.Count > 0) notice.Children.Add(Ui.Stack(Ui.Label($"Не отправлено: {unsent.Count}. {errors.Values.LastOrDefault()}", 12, Ui.Muted),
+            Ui.Button("Повторить отправку", () => shell.Run(async () => { foreach (var item in unsent) await SendPending(chat, item.Id); ShowUnsent(chat); }))));
+        foreach (var item in once) notice.Children.Add(Ui.Stack(Ui.Label($"Одноразовое голосовое не отправлено. {onceErrors.GetValueOrDefault(item.Draft.Id)}", 12, Ui.Muted),
+            Ui.Row(Ui.Button("Повторить отправку", () => shell.Run(async () => { await SendOnce(chat, item.Draft.Id); ShowUnsent(chat); })),
+                Ui.Button("Отменить", () => shell.Run(() => { S.VoiceOnceOutbox.CancelUnsent(lease, item.Draft.Id); onceErrors.Remove(item.Draft.Id); ShowUnsent(chat); return Task.CompletedTask; }), false))));
+        unsentNotice.Child = Ui.Glass(notice, 8, 18);
+    }
+
+    /// <summary>
+    /// Puts the server's copy of a changed message over its row in history, which the newest-page
+    /// refresh does not reach for an older row or while a history location is shown.
+    /// </summary>
+    internal async Task ShowChanged(Lease request, Conversation chat, JsonObject row) {
+        var copy = new Message((JsonObject)row.DeepClone());
+        await S.Crypto.Decode(request, chat, [copy]);
+        if (disposed || current?.Id != chat.Id || history.FirstOrDefault(m => m.Id == copy.Id) is not { } shown) return;
+        foreach (var (key, value) in copy.Data) shown.Data[key] = value?.DeepClone();
+        RenderMessages();
     }
 
     private void CheckChatRevision(Lease request, Conversation chat, long? revision = null) {
@@ -732,9 +764,9 @@ public sealed partial class ChatView {
         bool once = onceCapture; var onceTarget = onceChat ?? chat; string? replyTo = onceReply ?? (string.IsNullOrEmpty(reply) ? null : reply);
         finishingCapture = true; UpdateComposerAction();
         RecordedClip clip;
+        // The recorder strip closes whether or not the recording could be finished.
         try { clip = await surface.Finish(captureLifetime.Token); }
-        finally { finishingCapture = false; }
-        CancelVoice();
+        finally { finishingCapture = false; CancelVoice(); }
         voiceReady = clip; UpdateComposerAction();
         var request = lease with { Token = chatLifetime?.Token ?? lease.Token };
         try {
@@ -742,8 +774,7 @@ public sealed partial class ChatView {
                 var encoded = await OnceVoiceAacEncoder.EncodeAsync(clip.Bytes, request.Token);
                 // The once recording goes through its own journal, never through the ordinary outbox.
                 var item = S.VoiceOnceOutbox.Stage(request, onceTarget.Id, encoded, replyTo!);
-                await S.VoiceOnceOutbox.Send(request, item.Draft.Id);
-                if (!disposed && current?.Id == onceTarget.Id) { pendingAtEnd = true; await Refresh(true); }
+                await SendOnce(onceTarget, item.Draft.Id);
             } else {
                 if (reply == replyTo) { reply = ""; replyLabel.Text = ""; }
                 var pending = S.Outbox.StageVoice(request, chat.Id, clip.Bytes, clip.Duration.TotalSeconds, replyTo);

@@ -442,10 +442,10 @@ public sealed partial class ChatView : Controls.Grid, IDisposable {
         // of a single reaction.
         var reactionButton = album.Items.Count > 1 && !album.Grouped
             ? Ui.Button("Действия с каждым", () => AlbumActions(album))
-            : Ui.Button("Реакция", () => Action("reaction"), primary: false);
+            : Ui.Button("Реакция", () => shell.Run(() => Action("reaction")), primary: false);
         foreach (var button in new[] {
-            Ui.Button("Ответить", () => Action("reply"), primary: false), reactionButton,
-            Ui.Button("Переслать", () => Action("forward"), primary: false)
+            Ui.Button("Ответить", () => shell.Run(() => Action("reply")), primary: false), reactionButton,
+            Ui.Button("Переслать", () => shell.Run(() => Action("forward")), primary: false)
         }) {
             button.Padding = new Win.Thickness(8, 5, 8, 5); button.MinHeight = 34; button.FontSize = 12;
             action.Children.Add(button);

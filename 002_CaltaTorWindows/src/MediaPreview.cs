@@ -29,6 +29,8 @@ public sealed class MediaPreview : Button
     readonly Border badge; readonly DispatcherTimer retry = new() { Interval = TimeSpan.FromSeconds(4) };
     ScrollViewer viewport; Window window; VideoSurface inline;
     CancellationTokenSource work; bool busy, ready, starting, failed, inlineFailed;
+    // The photo's local copy, held while the tile is loaded so other readers share it.
+    MediaStore.Handle held;
     int generation, retries; double aspect = 1.5;
     public bool HasPreview => image.Source != null || inline?.DecodedFrames > 0;
     internal BitmapSource StillFrame => image.Source as BitmapSource;
@@ -78,6 +80,7 @@ public sealed class MediaPreview : Button
             if (viewport != null) { viewport.ScrollChanged -= Scrolled; viewport.SizeChanged -= ViewportSize; }
             if (window != null) { window.Activated -= Activation; window.Deactivated -= Activation; }
             viewport = null; window = null; StopInline();
+            held?.Dispose(); held = null;
         };
         // A tick only re-arms loading while visible; retries counts attempts and resets to zero
         // whenever the tile leaves the viewport, so each visit gets three.
@@ -156,9 +159,10 @@ public sealed class MediaPreview : Button
         var version = generation;
         try {
             var token = work?.Token ?? new CancellationToken(true);
-            var bitmap = await store.Preview(url, video, token);
+            var (bitmap, handle) = await store.Preview(url, video, token);
             // A result arriving after unload or reload is dropped.
-            if (!IsLoaded || version != generation) return;
+            if (!IsLoaded || version != generation) { handle?.Dispose(); return; }
+            held = handle;
             if (bitmap != null) {
                 image.Source = bitmap; aspect = round ? 1 : (double)bitmap.PixelWidth / bitmap.PixelHeight;
                 ResizeFrame(); if (!video) badge.Visibility = Visibility.Collapsed;

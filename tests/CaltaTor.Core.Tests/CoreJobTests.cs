@@ -131,6 +131,30 @@ public sealed class CoreJobTests
     }
 
     [Fact]
+    public async Task AHeldCopyIsSavedWithoutAStorageReadAndMediaNotHeldIsRead()
+    {
+        var backend = new Backend(); var albums = backend.Fixture.Albums; albums.Populate(2, false); albums.Active = true;
+        backend.Fixture.History.Rows = albums.Rows; backend.Fixture.History.Enabled = true;
+        albums.Rows[1]["media_url"] = "chat-media/album-last.png";
+        var media = new ReceivedMediaService(backend.Api, backend.Accounts); var lease = backend.Accounts.Capture();
+        var rows = albums.Rows.Take(2).ToDictionary(row => Json.Text(row, "id"), row => new Message(row));
+        string folder = Directory.CreateTempSubdirectory().FullName, tile = Path.Combine(Directory.CreateTempSubdirectory().FullName, "tile.png");
+        File.WriteAllBytes(tile, [1, 2, 3]);
+        var hold = new CancellationTokenSource();
+        var batch = new AttachmentDownloadBatch(folder, rows.Keys.Select(id => new AttachmentDownloadItem(id, "Фото.png")).ToArray());
+
+        var result = await batch.Run((item, ct) => media.Get(lease with { Token = ct }, rows[item.Id], Chat, ChatAlbumUiFixture.Sender,
+            (url, _) => Task.FromResult<(string, IDisposable)?>(url == "chat-media/album-photo.png" ? (tile, hold) : null)));
+
+        Assert.Equal(new AttachmentDownloadResult(2, 0, 0, false, false), result);
+        Assert.Equal((1, 4), (backend.Fixture.Streaming.OpenRequests, albums.SelectedReads.Count));
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(folder, "Фото 001.png")));
+        Assert.Equal(backend.Fixture.Streaming.Delivered, new FileInfo(Path.Combine(folder, "Фото 002.png")).Length);
+        Assert.Throws<ObjectDisposedException>(() => hold.Token);
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
     public async Task ReadReceiptsAcknowledgeTheAlbumAndMoveTheWatermarkPastIt()
     {
         var backend = new Backend(); var server = backend.Fixture.Albums; server.Populate(3); server.Active = true;

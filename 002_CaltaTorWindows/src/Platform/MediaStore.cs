@@ -79,6 +79,13 @@ public sealed class MediaStore : IDisposable
         catch { Release(entry); throw; }
     }
 
+    /// <summary>A handle on the copy of url that the store holds or is downloading, or null without one.</summary>
+    public async Task<Handle?> Held(string url, CancellationToken token)
+    {
+        lock (entries) if (disposed || !entries.ContainsKey(url)) return null;
+        return await Acquire(url, token);
+    }
+
     private async Task Fetch(Entry entry, Uri uri)
     {
         var token = entry.Cancel.Token;
@@ -101,14 +108,16 @@ public sealed class MediaStore : IDisposable
     }
 
     /// <summary>
-    /// A small frozen bitmap for a tile. Videos have no poster in a media_url, so they give null
-    /// without any request and the tile captures a frame itself.
+    /// A small frozen bitmap for a tile and the handle that keeps its file while the tile holds it.
+    /// Videos have no poster in a media_url, so they give nulls without any request and the tile
+    /// captures a frame itself.
     /// </summary>
-    public async Task<BitmapSource?> Preview(string url, bool video, CancellationToken token)
+    public async Task<(BitmapSource? Bitmap, Handle? Held)> Preview(string url, bool video, CancellationToken token)
     {
-        if (video) return null;
-        using var handle = await Acquire(url, token);
-        return await Task.Run(() => Decode(handle.Path, 1024), token);
+        if (video) return (null, null);
+        var handle = await Acquire(url, token);
+        try { return (await Task.Run(() => Decode(handle.Path, 1024), token), handle); }
+        catch { handle.Dispose(); throw; }
     }
 
     /// <summary>Decodes a still image with its longer side at most maximum pixels; the result is frozen.</summary>
