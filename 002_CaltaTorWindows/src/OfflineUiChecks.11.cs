@@ -57,10 +57,10 @@ internal static partial class OfflineUiChecks
             Assert(filterSaved[0].Filter.Kind==PublicationEditorFilter.Vivid,"Filter selection changes the persisted preview recipe",checks);
             Click(editor,"Отменить инструмент");
             Assert(InstalledReferenceSelector(editor,"Оригинал").SelectedIndex==0,"Tool Cancel restores the visible filter control",checks);
-            Descendants<ComboBox>(editor).Single(c=>c.Items.Contains("Центр")).SelectedIndex=0;
+            var layers=Descendants<ComboBox>(editor).Single(c=>c.Items.OfType<ComboBoxItem>().Any(i=>i.Tag as string==drawing.Id)); layers.SelectedItem=layers.Items.OfType<ComboBoxItem>().Single(i=>i.Tag as string==drawing.Id);
             Descendants<Slider>(editor).Single(s=>AutomationProperties.GetName(s)=="Слой: X").Value=.5;
-            // The layer starts with points at X .2 and .4; setting X to .5 with the first anchor
-            // choice shifts it by .2, so the stroke is expected at .4 and .6.
+            // The drawing, selected in the layer list by its tag, sits at X .3 with points at X .2
+            // and .4; setting X to .5 shifts it by .2, so the stroke is expected at .4 and .6.
             var danglingMove=store.Load(lease,PublicationDestination.Story).Items[0].Elements.Single();
             Assert(Math.Abs(danglingMove.Points[0].X-.4)<1e-3 && Math.Abs(danglingMove.Points[1].X-.6)<1e-3,"Moving a drawing layer translates its actual stroke geometry",checks);
             Click(editor,"Отменить инструмент");

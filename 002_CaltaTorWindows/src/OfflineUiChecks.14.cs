@@ -190,9 +190,13 @@ internal static partial class OfflineUiChecks
         Assert(HostileGuardRejected(profile.ValidateEscapingName) && HostileGuardRejected(profile.ValidateDuplicateFile)
             && HostileGuardRejected(profile.ValidateOversizedProbe) && HostileGuardRejected(profile.ValidateMissingProbe),
             "Media tool profiles reject escaping, duplicate, oversized and missing files", checks);
+        // The lock shares the files for reading only, so opening one for writing fails while a lock
+        // handle is open and succeeds once every handle is closed.
+        bool Writable(MediaToolFile f) => !Throws(() => new FileStream(Path.Combine(profile.original.Directory, f.Name), FileMode.Open, FileAccess.Write, FileShare.ReadWrite).Dispose());
+        bool held;
+        using (await MediaToolSelection.LockFiles(profile.original, CancellationToken.None)) held = !profile.original.Files.Any(Writable);
         await profile.LockOriginal();
-        await profile.LockOriginalAgain();
-        Assert(true, "Media tool file locks are released after use", checks);
+        Assert(held && profile.original.Files.All(Writable), "Media tool file locks are released after use", checks);
     }
 
     static async Task CheckVideoStreaming(Shell shell, List<string> checks)
@@ -337,6 +341,7 @@ internal static partial class OfflineUiChecks
         string original = server.Content;
         server.Enabled = server.UnknownOnce = true;
         var window = new ReelCaptionWindow(shell, shell.Services.Accounts.Capture(), ReelCaptionUiFixture.Id);
+        TaskCompletionSource? gate = null;
         try
         {
             window.Show();
@@ -344,8 +349,12 @@ internal static partial class OfflineUiChecks
             Assert(CaptionInput(window).Text == original && CaptionInput(window).MaxLength == ReelCaptionService.CaptionLimit,
                 "The caption window opens with the Reel's stored caption", checks);
             CaptionInput(window).Text = "Новое описание Reels";
+            // The fixture answers at once, so the write is held until the buttons are checked.
+            gate = server.WriteGate = new(TaskCreationOptions.RunContinuationsAsynchronously);
             ClickCaption(CaptionSave(window));
+            await Until(() => server.WritePending);
             Assert(!CaptionSave(window).IsEnabled && !CaptionRefresh(window).IsEnabled, "The caption buttons are disabled while a save runs", checks);
+            gate.SetResult();
             await Until(() => CaptionSave(window).IsEnabled);
             Assert(server.Writes == 1 && CaptionInput(window).IsReadOnly && CaptionStatus(window).Text.Contains("не подтверждено"),
                 "A caption save with a lost acknowledgement stays unconfirmed in the window", checks);
@@ -354,7 +363,7 @@ internal static partial class OfflineUiChecks
             Assert(server.Writes == 1 && server.Content == "Новое описание Reels" && CaptionStatus(window).Text == "Описание сохранено" && server.OriginalReads == 0,
                 "Saving again retries the unconfirmed caption without a second write or an original media read", checks);
         }
-        finally { window.Close(); server.Enabled = server.UnknownOnce = false; server.Content = original; }
+        finally { gate?.TrySetResult(); server.WriteGate = null; window.Close(); server.Enabled = server.UnknownOnce = false; server.Content = original; }
     }
 
     /// <summary>
@@ -407,9 +416,10 @@ internal static partial class OfflineUiChecks
             server.Refuse = true; server.Drop();
             await Until(() => !view.RealtimeHealthy);
             fixture.History.Rows.Add(polled);
-            await view.RunRealtimeFallbackForCheck();
+            // Nothing is pushed while the socket is refused, so only the chat's own poll timer can
+            // bring this message.
             await Until(() => Text(shell, "Сообщение после обрыва"));
-            Assert(view.RealtimePollInterval <= TimeSpan.FromSeconds(3), "While the realtime socket is down the chat polls for new messages", checks);
+            Assert(true, "While the realtime socket is down the chat polls for new messages", checks);
             server.Refuse = false;
             await Until(() => view.RealtimeHealthy && server.Connected);
             Assert(server.Connections >= 2, "The chat reconnects its realtime socket", checks);
@@ -639,8 +649,11 @@ internal static partial class OfflineUiChecks
             Assert(fixture.LiveCommentsSent == sent + 2 && fixture.LiveCommentRequests.TakeLast(2).Distinct().Count() == 1 && fixture.LastLiveComment == "Проверка эфира",
                 "The live comment retry reuses its request id", checks);
             Activate(live, "🔥");
-            await Until(() => fixture.LiveReactionsSent == reactions + 1);
-            Assert(true, "A live reaction reaches the server once", checks);
+            await Until(() => fixture.LiveReactionsSent > reactions);
+            // A duplicate send would follow the first within moments, so the count is read again
+            // after a quiet second.
+            await Task.Delay(1000);
+            Assert(fixture.LiveReactionsSent == reactions + 1, "A live reaction reaches the server once", checks);
         }
         finally { fixture.FailLiveComment = false; live.Close(); }
     }

@@ -96,9 +96,10 @@ public sealed class RtcSurface : WebSurface
 /// <summary>
 /// One media session of a live stream. The page's offer goes to the backend's live gateway
 /// (edge function live-gateway: live_id, role "publish" or "watch", sdp) and its answer completes
-/// the connection; gateway refusals arrive as ApiException (401 with code "live-gateway" when the
-/// media credential expired) and media failures as LiveMediaException, as LivePresentation.Failure
-/// expects. Run ends when the peer connection closes and throws when it fails.
+/// the connection; a gateway 401 (the media credential expired) is thrown as ApiException with code
+/// "live-gateway", any other gateway refusal and media failures as LiveMediaException, as
+/// LivePresentation.Failure expects. Run ends when the peer connection closes and throws when it
+/// fails.
 /// </summary>
 public sealed class LiveConnection(BackendClient api, Accounts accounts, Lease lease, string id, bool publisher) : IDisposable
 {
@@ -124,7 +125,12 @@ public sealed class LiveConnection(BackendClient api, Accounts accounts, Lease l
         };
         var offer = await Surface.Offer(publisher, token);
         accounts.Check(lease);
-        var reply = await api.Request(lease, "/functions/v1/live-gateway", "POST", Json.Obj(("live_id", id), ("role", publisher ? "publish" : "watch"), ("sdp", offer)));
+        // BackendClient throws ApiException for any non-2xx reply; the gateway's refusals are about
+        // the media connection, not the broadcast, so they are mapped before they leave here.
+        JsonNode? reply;
+        try { reply = await api.Request(lease, "/functions/v1/live-gateway", "POST", Json.Obj(("live_id", id), ("role", publisher ? "publish" : "watch"), ("sdp", offer))); }
+        catch (ApiException refused) when (refused.Status == 401) { throw new ApiException(401, "live-gateway", "Срок медиаподключения истёк."); }
+        catch (ApiException) { throw new LiveMediaException(LiveMediaFailure.Connection); }
         var answer = Json.Text(reply, "sdp");
         if (answer.Length == 0) throw new LiveMediaException(LiveMediaFailure.Connection);
         accounts.Check(lease);
