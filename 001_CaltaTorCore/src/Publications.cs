@@ -24,6 +24,8 @@ public sealed class Publication
     public double TrimEnd { get; }
     public bool Reel { get; }
     public bool Expired(DateTimeOffset now) => expires <= now;
+    /// <summary>The same item with a caption saved since it was read.</summary>
+    public Publication WithCaption(string caption) => new(Id, Url, Kind, caption, TrimStart, TrimEnd, Reel, expires);
 
     /// <summary>
     /// Reads a story or reel item with the rules ReelCaptionService applies to reels: a valid id,

@@ -193,6 +193,7 @@ public sealed partial class ChatView : Grid, IDisposable
         {
             var pageSelected = album.Items.Where(item => selectedAlbumMessages.Contains(item.Id)).ToArray();
             downloadSelected.Content = $"Скачать выбранное ({pageSelected.Length})";
+            AutomationProperties.SetName(downloadSelected, $"Скачать выбранное ({pageSelected.Length})");
             downloadAll.IsEnabled = !downloading && current?.Id == album.ChatId;
             // Enabled only when at least one selected item is the user's own and all of the user's
             // own selected items share the same secret state.

@@ -232,6 +232,9 @@ public sealed class MediaViewer : Window
             }
             Ready = true; loading.Visibility = Visibility.Collapsed;
         }
+        // The chat's refresh cancels when the chat changed under the viewer: the media has to be
+        // opened again from the chat, which the general playback failure says.
+        catch (OperationCanceledException) when (version == loads && !token.IsCancellationRequested) { Fail(null, phase); }
         catch (Exception error) when (version == loads && !token.IsCancellationRequested) { Fail(error, phase); }
         catch (Exception) { }
         finally { if (version == loads) Loading = false; }

@@ -162,7 +162,8 @@ public sealed class PublicationPlayer : Grid, IDisposable
         downloadTimer.Tick += (_, _) =>
         {
             if (disposed || !loading) return;
-            (long downloaded, long? total)? progress = store.Progress(item.Url);
+            // A photo is fetched into the store; a video is read by the surface itself.
+            (long downloaded, long? total)? progress = item.Kind == "image" ? store.Progress(item.Url) : video.Progress;
             if (progress is not { } value) return;
             // Without a positive total size, the bar stays indeterminate and only the byte count
             // is shown.

@@ -316,7 +316,13 @@ public sealed class PublicationFeedView : DockPanel, IDisposable
         if (index < 0) return;
         var id = items[index].Id;
         var editor = new ReelCaptionWindow(shell, lease, id) { Owner = window };
-        editor.Saved += text => { if (CurrentId == id) caption.Text = text; };
+        editor.Saved += text =>
+        {
+            // The feed keeps the saved caption, so coming back to this Reel shows it.
+            int at = items.FindIndex(item => item.Id == id);
+            if (at >= 0) items[at] = items[at].WithCaption(text);
+            if (CurrentId == id) caption.Text = text;
+        };
         editor.Show();
     }
 

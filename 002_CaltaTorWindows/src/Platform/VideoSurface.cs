@@ -55,6 +55,12 @@ public sealed class VideoSurface : WebSurface
     public event Action<bool>? BufferingChanged;
 
     public Uri? Source { get; private set; }
+
+    /// <summary>Bytes of the open media received so far and its announced size.</summary>
+    public (long Downloaded, long? Total)? Progress
+    {
+        get { var current = session; if (current is null) return null; lock (current) return (current.Data.Length, current.Total); }
+    }
     public Duration NaturalDuration { get; private set; } = Duration.Automatic;
     public bool Playing { get; private set; }
     public int DecodedFrames { get; private set; }
