@@ -276,8 +276,8 @@ public sealed partial class ChatView : Grid, IDisposable
             list.Children.Add(Ui.Box(body, Ui.Card, 10, 14));
         }
         var lifetime = chatLifetime?.Token ?? lease.Token;
-        // On chat or lease end, close the dialog only if it is loaded and active.
-        using var registration = lifetime.Register(() => Dispatcher.BeginInvoke(() => { if (dialog.IsLoaded && dialog.IsActive) dialog.Close(); }));
+        // On chat or lease end, close the dialog once it is loaded, whether or not it is active.
+        using var registration = lifetime.Register(() => Dispatcher.BeginInvoke(() => { if (dialog.IsLoaded) dialog.Close(); }));
         UpdateDownloadActions();
         dialog.ShowDialog();
     }

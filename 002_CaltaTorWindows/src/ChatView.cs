@@ -441,7 +441,7 @@ public sealed partial class ChatView : Controls.Grid, IDisposable {
         // An album with several items that is not grouped offers a per-item actions view in place
         // of a single reaction.
         var reactionButton = album.Items.Count > 1 && !album.Grouped
-            ? Ui.Button("Действия с каждым", () => AlbumActions(album))
+            ? Ui.Button("Действия с каждым", () => { dialog.Close(); shell.Run(() => ShowContents(album)); })
             : Ui.Button("Реакция", () => shell.Run(() => Action("reaction")), primary: false);
         foreach (var button in new[] {
             Ui.Button("Ответить", () => shell.Run(() => Action("reply")), primary: false), reactionButton,

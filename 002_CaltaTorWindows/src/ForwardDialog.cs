@@ -54,7 +54,7 @@ static class ForwardDialog {
                 // finally must not re-enable the list of a closed window.
                 busy = false; dialog.Close(); shell.Status($"Переслано вложений: {confirmed.Count}");
             }
-            catch (OperationCanceledException) { }
+            catch (OperationCanceledException) when (closed) { }
             catch (Exception e) {
                 if (!closed) {
                     status.Text = $"Переслано {confirmed.Count} из {messages.Count}. {Ui.Error(e)}";

@@ -245,9 +245,9 @@ public sealed class LiveSessionWindow : Window
     internal void ApplyConnectionPresentation(LivePresentation value)
     {
         if (closed) return;
-        // Once the session has ended, only a Closed presentation may replace the Ended one. A late
-        // Connecting or Failure cannot revive the UI.
-        if (ended && value.Phase is not LivePhase.Closed) return;
+        // Once the session has ended, only the Ended presentation itself or a Closed one may be
+        // shown. A late Connecting or Failure cannot revive the UI.
+        if (ended && value.Phase is not (LivePhase.Closed or LivePhase.Ended)) return;
         presentation = value;
         connectionCard.Apply(value);
         if (connection is not null)

@@ -210,7 +210,7 @@ internal static partial class OfflineUiChecks
         var linePixels =
             EditorPixels(PublicationCanvas.PixelateMask(strokeMask, 180, 320));
         Assert(
-            new[] { 54, 55, 90, 125, 126 }.All(row => linePixels[(row * 360 + 180) * 4] > 245),
+            new[] { 54, 55, 90, 125, 126 }.All(column => linePixels[(160 * 180 + column) * 4] > 245),
             "Pixelation stroke and round endpoints remain filled at overlaps",
             checks
            );

@@ -285,6 +285,7 @@ public sealed class PublicationPlayer : Grid, IDisposable
                         video.MediaEnded += (_, _) => { if (item.Reel) { video.Position = TimeSpan.FromSeconds(startSeconds); video.Play(); } else Finish(); };
                     }
                     await video.Open(store, item.Url, lifetime.Token, item.TrimStart, resumeSeconds, !userPaused);
+                    _ = CheckOpening(version);
                     return;
                 }
                 catch (Exception attemptError) when (Transient(attemptError) && !lifetime.IsCancellationRequested && attempt < 2)

@@ -154,12 +154,13 @@ public sealed class VoiceOnceWindow : Window
         catch (VoiceOnceStartUnconfirmed unconfirmed)
         {
             // A start that the server did not confirm keeps the window usable only while the
-            // session still allows a retry; otherwise the button just comes back as it was.
+            // session still allows a retry; otherwise the window retires.
             if (System.Threading.Volatile.Read(ref retired) == 0 && session.CanRetryStart)
             {
                 status.Text = unconfirmed.Message;
                 ActionTitle("Повторить начало");
             }
+            else if (System.Threading.Volatile.Read(ref retired) == 0) Retire(Ui.Error(unconfirmed));
         }
         catch (Exception error)
         {
