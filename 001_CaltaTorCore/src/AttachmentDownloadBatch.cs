@@ -7,19 +7,19 @@ public sealed record AttachmentDownloadProgress(int Current, int Total, int Comp
 public sealed record AttachmentDownloadResult(int Completed, int Failed, int Pending, bool Cancelled, bool Paused);
 public sealed class AttachmentDownloadSource : IDisposable
 {
-    private IDisposable? owner;
+    private IDisposable? lease;
     public AttachmentDownloadSource(string path, Func<CancellationToken, Task> validate, IDisposable? lease = null)
     {
         Path = System.IO.Path.GetFullPath(path);
         Validate = validate;
-        owner = lease;
+        this.lease = lease;
     }
     public string Path { get; }
     public Func<CancellationToken, Task> Validate { get; }
     /// <summary>
     /// Exchange makes Dispose release the lease only once, even if called again.
     /// </summary>
-    public void Dispose() => Interlocked.Exchange(ref owner, null)?.Dispose();
+    public void Dispose() => Interlocked.Exchange(ref lease, null)?.Dispose();
 }
 public sealed class AttachmentDownloadBatch
 {

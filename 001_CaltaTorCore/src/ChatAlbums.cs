@@ -26,8 +26,7 @@ public static class ChatAlbums
     public static string? Scope(Message message)
     {
         Guid groupId = default;
-        DateTimeOffset ignored;
-        bool standard = !message.Visible
+        bool ineligible = !message.Visible
             || string.IsNullOrWhiteSpace(message.Media)
             || Json.Flag(message.Data, "voice_once", false)
             || message.Kind is not ("image" or "video")
@@ -35,14 +34,14 @@ public static class ChatAlbums
             || groupId == Guid.Empty
             || !Guid.TryParse(message.Sender, out _)
             || !Guid.TryParse(Json.Text(message.Data, "conversation_id", ""), out _)
-            || !DateTimeOffset.TryParse(Json.Text(message.Data, "created_at", ""), out ignored)
+            || !DateTimeOffset.TryParse(Json.Text(message.Data, "created_at", ""), out _)
             || Json.Flag(message.Data, "failed", false)
             || Json.Flag(message.Data, "uploading", false)
             || Json.Flag(message.Data, "decryption_error", false)
             || Json.Text(message.Data, "upload_status", "") is "failed" or "uploading"
             || Json.Text(message.Data, "local_status", "") is "failed" or "uploading";
         // Status and music messages never join an album, even when otherwise eligible.
-        if (standard || message.Data["status_id"] is not null || message.Data["status_snapshot"] is not null
+        if (ineligible || message.Data["status_id"] is not null || message.Data["status_snapshot"] is not null
             || Json.Flag(message.Data, "music", false) || !string.IsNullOrEmpty(Json.Text(message.Data, "music_attachment_id", "")))
             return null;
         return $"{Json.Text(message.Data, "conversation_id", "")}/{message.Sender}/{groupId:D}";

@@ -1,7 +1,7 @@
 namespace CaltaTor.Core;
 
 /// <summary>
-/// Redaction-safe reason why MXC media could not be played.
+/// Redaction-safe reason why media could not be played.
 /// </summary>
 public sealed record MediaPlaybackFailure(
     MediaPlaybackFailureKind Kind,

@@ -43,14 +43,13 @@ public sealed class PublicationBatchUpload
         // The size must be between 1 byte and 64 MiB, and the content must start with the
         // signature for its declared type.
         Require(bytes is { Length: > 0 and <= 67_108_864 });
-        bool ok = mime switch
+        Require(mime switch
         {
             "image/jpeg" => bytes.Length >= 3 && bytes[0] == 0xFF && bytes[1] == 0xD8 && bytes[2] == 0xFF,
             "image/png" => bytes.AsSpan().StartsWith((ReadOnlySpan<byte>)new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }),
             "video/mp4" => !poster && bytes.Length >= 12 && bytes.AsSpan(4, 4).SequenceEqual("ftyp"u8),
             _ => false
-        };
-        Require(ok);
+        });
     }
     /// <summary>
     /// Photos yield one part each, and videos yield one part per segment. The whole batch must hold
@@ -69,8 +68,7 @@ public sealed class PublicationBatchUpload
                 for (int i = 0; i < segments.Length; i += 1) expected.Add((item.Id, i, asset.Kind, segments[i].Duration));
             }
         }
-        int count = expected.Count;
-        Require(count is > 0 and <= 8);
+        Require(expected.Count is > 0 and <= 8);
         return expected;
     }
     private static void ValidatePart(string item, int segment, PublicationAssetKind kind, double? expectedDuration, PublicationRenderedPart part, PublicationDestination destination)
@@ -78,15 +76,13 @@ public sealed class PublicationBatchUpload
         Require(part.SourceItemId == item && part.SegmentIndex == segment && part.Kind == kind);
         if (kind == PublicationAssetKind.Image)
         {
-            bool image = part.Mime is "image/jpeg" or "image/png";
-            Require(image && part.Duration is null && part.PosterBytes is null && part.PosterMime is null);
+            Require(part.Mime is "image/jpeg" or "image/png" && part.Duration is null && part.PosterBytes is null && part.PosterMime is null);
         }
         else
         {
-            bool duration = part.Mime == "video/mp4" && part.Duration is { } actual && double.IsFinite(actual) && actual > 0
+            Require(part.Mime == "video/mp4" && part.Duration is { } actual && double.IsFinite(actual) && actual > 0
                 && actual <= (destination == PublicationDestination.Reel ? 180 : 60)
-                && Math.Abs(actual - expectedDuration!.Value) <= 0.05;
-            Require(duration);
+                && Math.Abs(actual - expectedDuration!.Value) <= 0.05);
         }
         Media(part.Bytes, part.Mime);
         // Poster bytes and poster type must be present together or absent together.
@@ -101,7 +97,7 @@ public sealed class PublicationBatchUpload
     {
         // The state is rejected unless it has schema 1, the same owner and origin, a recipe of at
         // most 2 MiB, and a recipe hash that matches.
-        Require(state is { Schema: 1 } && state.Owner == lease.Owner && state.Origin == backend.Origin.AbsoluteUri && state.RecipeJson is { Length: > 0 and <= 2_097_152 } && state.RecipeSha256 == Hash(state.RecipeJson));
+        Require(state is { Schema: 1 } && state.Owner == lease.Owner && state.Origin == backend.Origin.AbsoluteUri && state.RecipeJson is { Length: > 0 and <= PublicationEditorModel.MaximumRecipeBytes } && state.RecipeSha256 == Hash(state.RecipeJson));
         PublicationEditorRecipe recipe = PublicationEditorModel.Deserialize(state.RecipeJson, lease.Owner, state.DraftId);
         var expected = Expected(recipe);
         // Parts must line up one-to-one with the recipe's expected parts and have unique ids.
@@ -115,7 +111,7 @@ public sealed class PublicationBatchUpload
             bytes += part.Bytes.Length + (part.PosterBytes?.Length ?? 0);
             // The running total of media and poster bytes must stay within 128 MiB. Each single
             // buffer must stay within 64 MiB.
-            Require(bytes <= 134_217_728L && part.Sha256 == Hash(part.Bytes));
+            Require(bytes <= PublicationEditorModel.MaximumTotalAssetBytes && part.Sha256 == Hash(part.Bytes));
             Require((part.PosterBytes is null) == (part.PosterSha256 is null) && part.PosterSha256 == (part.PosterBytes is null ? null : Hash(part.PosterBytes)));
             ValidatePart(shape.Item, shape.Segment, shape.Kind, shape.Duration, new PublicationRenderedPart(part.SourceItemId, part.SegmentIndex, state.RecipeSha256, part.Kind, part.Mime, part.Bytes, part.Duration, part.PosterBytes, part.PosterMime), recipe.Destination);
             // The stored row must equal a freshly built one. Each part's created_at is
@@ -215,7 +211,7 @@ public sealed class PublicationBatchUpload
         // immediately.
         if (!gate.Wait(0)) throw new ClientException("Дождитесь завершения текущей отправки.");
         StoredIntent? state = null;
-        byte[]? recipeJson = null; var samples = new List<StoredPart>();
+        byte[]? recipeJson = null; var staged = new List<StoredPart>();
         try
         {
             PublicationEditorModel.Validate(recipe, lease.Owner);
@@ -227,24 +223,24 @@ public sealed class PublicationBatchUpload
             if (Pending(lease) is not null) throw new ClientException("Сначала проверьте или отмените сохранённую отправку.");
             recipeJson = PublicationEditorModel.Serialize(recipe, lease.Owner);
             var expected = Expected(recipe); Require(parts is not null && parts.Count == expected.Count);
-            long total = 0; foreach (PublicationRenderedPart part in parts) { Require(part is not null && part.Bytes is { Length: > 0 and <= 67_108_864 } && (part.PosterBytes is null || part.PosterBytes is { Length: > 0 and <= 67_108_864 })); total += part.Bytes.Length + (part.PosterBytes?.Length ?? 0); Require(total <= 134_217_728L); }
+            long total = 0; foreach (PublicationRenderedPart part in parts) { Require(part is not null && part.Bytes is { Length: > 0 and <= 67_108_864 } && (part.PosterBytes is null || part.PosterBytes is { Length: > 0 and <= 67_108_864 })); total += part.Bytes.Length + (part.PosterBytes?.Length ?? 0); Require(total <= PublicationEditorModel.MaximumTotalAssetBytes); }
             string hash = Hash(recipeJson); long created = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             for (int index = 0; index < parts.Count; index += 1)
             {
                 // The rendered bytes are copied, so the stored part does not share buffers with
                 // the caller.
                 PublicationRenderedPart part = parts[index]; Require(part.RecipeSha256 == hash); byte[] bytes = part.Bytes.ToArray(); byte[]? poster = part.PosterBytes?.ToArray();
-                var sample = new StoredPart(Guid.NewGuid().ToString(), part.SourceItemId, part.SegmentIndex, part.Kind, part.Mime, bytes, Hash(bytes), part.Duration, poster, part.PosterMime, poster is null ? null : Hash(poster), "");
-                samples.Add(sample); var shape = expected[index];
+                var stagedPart = new StoredPart(Guid.NewGuid().ToString(), part.SourceItemId, part.SegmentIndex, part.Kind, part.Mime, bytes, Hash(bytes), part.Duration, poster, part.PosterMime, poster is null ? null : Hash(poster), "");
+                staged.Add(stagedPart); var shape = expected[index];
                 ValidatePart(shape.Item, shape.Segment, shape.Kind, shape.Duration, part with { Bytes = bytes, PosterBytes = poster }, recipe.Destination);
-                // The row is built only after the sample exists, because it embeds the part's
+                // The row is built only after the staged part exists, because it embeds the part's
                 // generated id and URLs.
-                samples[index] = sample with { RowJson = Row(recipe, sample, created + index).ToJsonString() };
+                staged[index] = stagedPart with { RowJson = Row(recipe, stagedPart, created + index).ToJsonString() };
             }
-            state = new(1, lease.Owner, backend.Origin.AbsoluteUri, recipe.DraftId, hash, recipeJson, created, samples.ToArray());
+            state = new(1, lease.Owner, backend.Origin.AbsoluteUri, recipe.DraftId, hash, recipeJson, created, staged.ToArray());
             Validate(state, lease); Save(lease, state); return Summary(state, recipe);
         }
-        finally { if (state is not null) Clear(state); else { if (recipeJson is not null) CryptographicOperations.ZeroMemory(recipeJson); foreach (var part in samples) { CryptographicOperations.ZeroMemory(part.Bytes); if (part.PosterBytes is not null) CryptographicOperations.ZeroMemory(part.PosterBytes); } } gate.Release(); }
+        finally { if (state is not null) Clear(state); else { if (recipeJson is not null) CryptographicOperations.ZeroMemory(recipeJson); foreach (var part in staged) { CryptographicOperations.ZeroMemory(part.Bytes); if (part.PosterBytes is not null) CryptographicOperations.ZeroMemory(part.PosterBytes); } } gate.Release(); }
     }
     private static bool FullRow(System.Text.Json.Nodes.JsonObject actual, System.Text.Json.Nodes.JsonObject expected)
     {
@@ -422,7 +418,6 @@ public sealed class PublicationBatchUpload
                     throw new ClientException("Отправка ещё не подтверждена. Повторите проверку: файлы и идентификаторы сохранены.");
                 }
                 part = part with { Confirmed = true, Unknown = false }; state.Parts[index] = part; Save(lease, state);
-                failure = null; response = null;
             }
             Check(lease, check);
             state = state with { Completed = true };

@@ -126,7 +126,7 @@ public static class PublicationEditorModel
                 Identifier(asset.Id) &&
                 Enum.IsDefined(asset.Kind) &&
                 asset.Sha256 is not null &&
-                asset.Sha256.Length == MaximumElements &&
+                asset.Sha256.Length == 64 &&
                 asset.Sha256.All(static c => c is (>= '0' and <= '9') or (>= 'a' and <= 'f')) &&
                 asset.Size is > 0 and <= MaximumAssetBytes &&
                 asset.Width is > 0 and <= 16384 &&
@@ -330,8 +330,7 @@ public static class PublicationEditorModel
         string expectedOwner,
         string? expectedDraftId = null)
     {
-        var length = bytes.Length;
-        Require(length is > 0 and <= MaximumRecipeBytes);
+        Require(bytes.Length is > 0 and <= MaximumRecipeBytes);
         try
         {
             // Parsing first into a JsonDocument lets duplicate property names be detected. The

@@ -123,7 +123,7 @@ public sealed class ReceivedMediaService
         return media;
     }
 
-    private static MediaPlaybackException Unavailable() => new(new MediaPlaybackFailure(MediaPlaybackFailureKind.NotFound, MediaPlaybackPhase.Input, null), null);
+    private static MediaPlaybackException Unavailable() => new(new MediaPlaybackFailure(MediaPlaybackFailureKind.NotFound, MediaPlaybackPhase.Input));
 
     /// <summary>
     /// True when both URLs point at the same stored object: same scheme, host and path, and for

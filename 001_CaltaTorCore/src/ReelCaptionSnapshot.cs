@@ -212,8 +212,8 @@ public sealed class ReelCaptionService(BackendClient api, Accounts accounts)
         bool authorized = true;
         if (editAck)
         {
-            if (item["media_authorized"] is not System.Text.Json.Nodes.JsonValue value2 || !value2.TryGetValue(out bool gate)) throw Invalid();
-            authorized = gate;
+            if (item["media_authorized"] is not System.Text.Json.Nodes.JsonValue flag || !flag.TryGetValue(out bool mediaAuthorized)) throw Invalid();
+            authorized = mediaAuthorized;
         }
         else if (created > Date(RequiredString(root, "server_now"))) throw Invalid();
         Uri? media = authorized ? api.Media(RequiredString(item, "media_url")) : null;

@@ -11,9 +11,9 @@ public sealed class VoiceOnceService
     private BackendClient api;
     private Accounts accounts;
     /// <summary>
-    /// 32 MiB (32 * 1024 * 1024), the upper bound a draft's byte size may reach.
+    /// 32 MiB, the upper bound a draft's byte size may reach.
     /// </summary>
-    public const int MaximumBytes = 33554432;
+    public const int MaximumBytes = 32 * 1024 * 1024;
     public VoiceOnceService(BackendClient api, Accounts accounts)
     {
         this.api = api;
@@ -26,9 +26,7 @@ public sealed class VoiceOnceService
     /// </summary>
     public static string Identifier(string value)
     {
-        Guid result;
-        var recognized = Guid.TryParseExact(value, "D", out result);
-        if (!recognized || result == Guid.Empty)
+        if (!Guid.TryParseExact(value, "D", out var result) || result == Guid.Empty)
         {
             throw new ClientException("Недопустимый идентификатор записи.");
         }
@@ -42,8 +40,7 @@ public sealed class VoiceOnceService
 
     public async Task<bool> Capabilities(Lease lease)
     {
-        var value = await this.CapabilityState(lease);
-        return value.GetValueOrDefault();
+        return (await this.CapabilityState(lease)).GetValueOrDefault();
     }
 
     /// <summary>
@@ -57,8 +54,8 @@ public sealed class VoiceOnceService
         // request was in flight.
         this.accounts.Check(lease);
         var version = response["version"] as JsonValue;
-        var version_ok = version != null && version.TryGetValue<int>(out int found) && found == 1;
-        if (!version_ok) {
+        if (version == null || !version.TryGetValue<int>(out int found) || found != 1)
+        {
             return null;
         }
         var direct = response["direct"] as JsonValue;
@@ -75,7 +72,6 @@ public sealed class VoiceOnceService
         // These calls exist only to throw on malformed ids; their results are discarded.
         VoiceOnceService.Identifier(message.Id);
         VoiceOnceService.Identifier(Json.Text(message.Data, "conversation_id", ""));
-        VoiceOnceService.Identifier(message.Sender);
         var sender = VoiceOnceService.Identifier(message.Sender);
         // Refuses hidden, non-voice or non-once messages, messages that carry a plain media_url,
         // and the owner's own messages.
@@ -88,8 +84,7 @@ public sealed class VoiceOnceService
 
     internal async Task<byte[]> Prepare(Lease lease, string id, string session)
     {
-        var available = await this.Capabilities(lease);
-        if (!available)
+        if (!await this.Capabilities(lease))
         {
             throw new ClientException("Одноразовые записи пока недоступны на сервере.");
         }
@@ -116,8 +111,7 @@ public sealed class VoiceOnceService
         try
         {
             var current = this.accounts.Capture();
-            var unchanged = current.Owner == original.Owner && current.Generation == original.Generation;
-            if (!unchanged)
+            if (current.Owner != original.Owner || current.Generation != original.Generation)
             {
                 return;
             }
@@ -174,7 +168,7 @@ public sealed class VoiceOnceService
             return false;
         }
         var first = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(0, 4));
-        return first >= 16 && first <= (ulong)bytes.Length;
+        return first >= 16 && first <= bytes.Length;
     }
 
     /// <summary>
@@ -219,8 +213,7 @@ public sealed class VoiceOnceService
 
     private static JsonObject Parameters(VoiceOnceDraft draft, string action)
     {
-        var values = new (string Name, object? Value)[] { ("p_action", action), ("p_id", draft.Id), ("p_conversation", draft.Chat), ("p_duration", draft.Duration), ("p_reply", draft.Reply), ("p_ttl", draft.Ttl) };
-        return Json.Obj(values);
+        return Json.Obj(("p_action", action), ("p_id", draft.Id), ("p_conversation", draft.Chat), ("p_duration", draft.Duration), ("p_reply", draft.Reply), ("p_ttl", draft.Ttl));
     }
 
     private static Message? Acknowledged(JsonObject reply, VoiceOnceDraft draft)
@@ -242,8 +235,7 @@ public sealed class VoiceOnceService
 
     private static bool Uploaded(JsonObject reply, VoiceOnceDraft draft)
     {
-        var path = Json.Text(reply, "path", "") == draft.Owner + "/" + draft.Id + ".m4a";
-        if (!path || !(reply["uploaded"] is JsonValue value) || !value.TryGetValue<bool>(out bool done))
+        if (Json.Text(reply, "path", "") != draft.Owner + "/" + draft.Id + ".m4a" || !(reply["uploaded"] is JsonValue value) || !value.TryGetValue<bool>(out bool done))
         {
             throw new ClientException("Путь одноразовой записи не подтверждён.");
         }
@@ -322,7 +314,6 @@ public sealed class VoiceOnceSession : IDisposable
     void Require(VoiceOnceState expected)
     {
         if (this.state != expected || this.token.IsCancellationRequested) { throw new InvalidOperationException("Сессия прослушивания недоступна."); }
-        return;
     }
 
     public async Task<ReadOnlyMemory<byte>> PrepareAsync()
@@ -363,8 +354,7 @@ public sealed class VoiceOnceSession : IDisposable
             {
                 // Rolls back only if still Preparing, so a concurrent close that set Closed is not
                 // undone.
-                var preparing = this.state == VoiceOnceState.Preparing;
-                if (preparing)
+                if (this.state == VoiceOnceState.Preparing)
                 {
                     this.state = VoiceOnceState.New;
                 }
@@ -385,8 +375,7 @@ public sealed class VoiceOnceSession : IDisposable
     public void ValidatePlayback(TimeSpan duration, bool audioOnly)
     {
         this.Check();
-        var invalid = !audioOnly || duration <= TimeSpan.Zero || duration > TotalMaximum;
-        if (invalid)
+        if (!audioOnly || duration <= TimeSpan.Zero || duration > TotalMaximum)
         {
             // A bad format or length closes the session and releases the server-side hold.
             _ = this.CloseAsync();
@@ -401,12 +390,9 @@ public sealed class VoiceOnceSession : IDisposable
 
     private static bool Terminal(Exception error)
     {
-        var api_error = error as ApiException;
-        var api = api_error != null;
         // Non-retryable 4xx responses (all but 408 and 429), or the lease-expired code, end the
         // session. Network and 5xx errors allow a retry.
-        var terminal = api && ((api_error!.Status >= 400 && api_error!.Status < 500 && api_error!.Status != 408 && api_error!.Status != 429) || api_error!.Code == "VOICE_ONCE_LEASE_EXPIRED");
-        return terminal;
+        return error is ApiException api && ((api.Status >= 400 && api.Status < 500 && api.Status != 408 && api.Status != 429) || api.Code == "VOICE_ONCE_LEASE_EXPIRED");
     }
 
     public async Task StartAsync()
@@ -441,8 +427,7 @@ public sealed class VoiceOnceSession : IDisposable
             }
             lock (this.gate)
             {
-                var starting = this.state == VoiceOnceState.Starting;
-                if (starting)
+                if (this.state == VoiceOnceState.Starting)
                 {
                     this.state = VoiceOnceState.Ready;
                 }
@@ -469,11 +454,11 @@ public sealed class VoiceOnceSession : IDisposable
         {
             if (data != null) { System.Security.Cryptography.CryptographicOperations.ZeroMemory(data); }
             try { this.lifetime.Cancel(); } catch (AggregateException) { }
-            var value = this.Closed;
+            var handlers = this.Closed;
             this.Closed = null;
-            if (value != null)
+            if (handlers != null)
             {
-                foreach (Action callback in value.GetInvocationList())
+                foreach (Action callback in handlers.GetInvocationList())
                 {
                     try { callback(); } catch { }
                 }
