@@ -23,7 +23,7 @@ public sealed class MessageEditUnconfirmed(MessageEditAttempt attempt, Exception
 public sealed class MessageEditService(BackendClient api, Accounts accounts)
 {
     private BackendClient backend = api;
-    private Accounts store = accounts;
+    private Accounts accounts = accounts;
     /// <summary>
     /// The same filter is used for reads and for the update, so both only ever touch the user's own
     /// message in this conversation.
@@ -32,7 +32,7 @@ public sealed class MessageEditService(BackendClient api, Accounts accounts)
     private async Task<Message> Current(Lease lease, string chat, string id)
     {
         var rows = await backend.Rows(lease, "messages", Query(lease, chat, id));
-        store.Check(lease);
+        accounts.Check(lease);
         if (rows.Count != 1) throw new ClientException("Сообщение больше недоступно.");
         var row = new Message(rows[0]);
         RequireEditable(lease, chat, row);
@@ -40,7 +40,7 @@ public sealed class MessageEditService(BackendClient api, Accounts accounts)
     }
     private void RequireEditable(Lease lease, string chat, Message row)
     {
-        store.Check(lease);
+        accounts.Check(lease);
         if (Json.Text(row.Data, "conversation_id", "") != Json.Id(chat) || !MessageActionPolicy.CanEditOwn(row, lease.Owner, backend.Origin) || (row.Kind != "text" && backend.Media(row.Media) is null)) throw new ClientException("Это сообщение нельзя изменить.");
     }
     private async Task RequireWrite(Lease lease, string chat)
@@ -66,7 +66,7 @@ public sealed class MessageEditService(BackendClient api, Accounts accounts)
             var blocks = await backend.Rows(lease, "blocked_users", new() { ["user_id"] = "eq." + lease.Owner, ["blocked_user_id"] = "eq." + user.ToString(), ["select"] = "id", ["limit"] = "1" });
             if (blocks.Count > 0) throw new ClientException("Сначала разблокируйте пользователя.");
         }
-        store.Check(lease);
+        accounts.Check(lease);
     }
     public async Task<Message> Open(Lease lease, string chat, Message original)
     {
@@ -90,7 +90,7 @@ public sealed class MessageEditService(BackendClient api, Accounts accounts)
         var attempt = new MessageEditAttempt(new((System.Text.Json.Nodes.JsonObject)original.Data.DeepClone()), content);
         await RequireWrite(lease, chat);
         var current = await Current(lease, chat, original.Id);
-        store.Check(lease);
+        accounts.Check(lease);
         // The callback runs before the pre-check and again just before the PATCH, so the caller
         // gets a last chance to abort after each wait.
         beforeCommit?.Invoke();
@@ -103,12 +103,12 @@ public sealed class MessageEditService(BackendClient api, Accounts accounts)
         Exception? failure = null;
         try
         {
-            store.Check(lease);
+            accounts.Check(lease);
             beforeCommit?.Invoke();
             // Only one PATCH is sent per call. Its filter also pins conversation_id and sender_id,
             // so a row that has moved or changed owner matches nothing and returns an empty array.
             var value = await backend.Request(lease, "/rest/v1/messages", "PATCH", Json.Obj(("content", content), ("edited_at", DateTimeOffset.UtcNow.ToString("O"))), Query(lease, chat, original.Id), null);
-            store.Check(lease);
+            accounts.Check(lease);
             // A response that is not exactly one acknowledging row is not an error. It falls
             // through to the re-read below.
             if (value is System.Text.Json.Nodes.JsonArray rows && rows.Count == 1 && rows[0] is System.Text.Json.Nodes.JsonObject row && attempt.Acknowledges(new(row), lease.Owner)) return new(row);
@@ -117,11 +117,11 @@ public sealed class MessageEditService(BackendClient api, Accounts accounts)
         catch (Exception ex) { if (!Uncertain(ex)) throw; failure = ex; }
         // The re-read runs both when the response gave no confirmation and when the request failed
         // in an uncertain way. The write may have been stored either way.
-        store.Check(lease);
+        accounts.Check(lease);
         try
         {
             var fresh = await Current(lease, chat, original.Id);
-            store.Check(lease);
+            accounts.Check(lease);
             if (attempt.Acknowledges(fresh, lease.Owner)) return fresh;
         }
         catch (OperationCanceledException) when (lease.Token.IsCancellationRequested) { throw; }

@@ -76,10 +76,10 @@ public static class PublicationEditorGeometry
         PublicationEditorModel.ValidateCrop(crop);
         Canvas(outputWidth, outputHeight);
         // Odd quarter turns swap the asset's axes, so fitting and panning use the rotated width
-        // and height; for 1920x1080 with one turn, rotedW is 1080 and rotedH is 1920.
-        int rotedW = crop.QuarterTurns % 2 == 0 ? asset.Width : asset.Height;
-        int rotedH = crop.QuarterTurns % 2 == 0 ? asset.Height : asset.Width;
-        double aspect = crop.Aspect ?? (double)rotedW / rotedH;
+        // and height; for 1920x1080 with one turn, rotatedWidth is 1080 and rotatedHeight is 1920.
+        int rotatedWidth = crop.QuarterTurns % 2 == 0 ? asset.Width : asset.Height;
+        int rotatedHeight = crop.QuarterTurns % 2 == 0 ? asset.Height : asset.Width;
+        double aspect = crop.Aspect ?? (double)rotatedWidth / rotatedHeight;
         // The viewport is the largest rectangle of this aspect inside the canvas; on 1080x1920
         // with aspect 1, it is 1080x1080, centred at y 420.
         double viewportWidth = Math.Min(outputWidth, outputHeight * aspect);
@@ -96,8 +96,8 @@ public static class PublicationEditorGeometry
         double scale =
             (
                 crop.Fit == PublicationFit.Fill
-                    ? Math.Max(viewportWidth / rotedW, viewportHeight / rotedH)
-                    : Math.Min(viewportWidth / rotedW, viewportHeight / rotedH)
+                    ? Math.Max(viewportWidth / rotatedWidth, viewportHeight / rotatedHeight)
+                    : Math.Min(viewportWidth / rotatedWidth, viewportHeight / rotatedHeight)
             ) * crop.Zoom;
         // Mirroring negates only the first matrix column, so the flip happens along the asset's
         // own x axis before rotation is applied.
@@ -116,9 +116,9 @@ public static class PublicationEditorGeometry
         // Pan moves the centre by at most half the overflow on each axis, so pan values of minus
         // one and one bring an edge to the viewport edge; with no overflow the centre stays put.
         double centerX =
-            outputWidth / 2 + crop.PanX * Math.Max(0, (rotedW * scale - viewportWidth) / 2);
+            outputWidth / 2 + crop.PanX * Math.Max(0, (rotatedWidth * scale - viewportWidth) / 2);
         double centerY =
-            outputHeight / 2 + crop.PanY * Math.Max(0, (rotedH * scale - viewportHeight) / 2);
+            outputHeight / 2 + crop.PanY * Math.Max(0, (rotatedHeight * scale - viewportHeight) / 2);
         // The offsets are chosen so that the asset's own centre lands exactly on the panned
         // centre.
         PublicationAffine matrix =
