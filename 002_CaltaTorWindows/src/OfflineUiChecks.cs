@@ -13,14 +13,14 @@ internal static partial class OfflineUiChecks {
         var root = Path.Combine(Path.GetTempPath(), "zallefen-batch-ui-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root); var folders = new List<string>();
         string Folder(string name){var folder=Path.Combine(root,name);Directory.CreateDirectory(folder);folders.Add(folder);return folder;}
-        void Save(object button)=>AlbumDownload.Save((Button)button);
+        void Save(Button button)=>AlbumDownload.Save(button);
         void PauseStreams()=>streaming.Pause();
         void ResumeStreams()=>streaming.Resume();
         // uniqueLast gives the last child its own media URL, so no cached copy can complete it
         // while the streams are paused; expires lets that child expire five seconds after opening.
-        async Task<(ChatView View,Window Contents)> ContentsFor(int n,string folder,bool uniqueLast,int expires){
+        async Task<(ChatView View,Window Contents)> ContentsFor(int count,string folder,bool uniqueLast,int expires){
             streaming.ClearCounters();
-            return await new AlbumMediaScope{shell=shell,fixture=fixture,source=source,streaming=streaming}.Open(n,folder,uniqueLast,expires);
+            return await new AlbumMediaScope{shell=shell,fixture=fixture,source=source,streaming=streaming}.Open(count,folder,uniqueLast,expires);
         }
         try {
             var selectedFolder=Folder("selected");
@@ -48,7 +48,7 @@ internal static partial class OfflineUiChecks {
             // file in the folder is the sentinel.
             Assert(source.SelectedReads.Distinct().ToArray().SequenceEqual(new[]{ChatAlbumUiFixture.Id(2),ChatAlbumUiFixture.Id(70),ChatAlbumUiFixture.Id(100)}) && Directory.GetFiles(selectedFolder).Length==3,
                 "Selected batch resolves exactly IDs2,70,100 and reports a removed child as partial failure",checks);
-            Assert(((byte[])File.ReadAllBytes(sentinel)).SequenceEqual(new byte[]{9,8,7})&&Directory.GetFiles(selectedFolder).Where(p=>p!=sentinel).All(p=>((byte[])File.ReadAllBytes(p)).SequenceEqual(OfflineFixture.Media("png"))),
+            Assert(File.ReadAllBytes(sentinel).SequenceEqual(new byte[]{9,8,7})&&Directory.GetFiles(selectedFolder).Where(p=>p!=sentinel).All(p=>File.ReadAllBytes(p).SequenceEqual(OfflineFixture.Media("png"))),
                 "Batch download preserves unrelated colliding file and commits exact attachment bytes",checks);
             Snapshot(download,"ui-album-download-partial.png");
             // Clearing deleted_at brings child 70 back, so the retry has something it can succeed
@@ -176,7 +176,7 @@ internal static partial class OfflineUiChecks {
 
     private static async Task CheckAuthEntry(Shell shell, List<string> checks) {
         bool Has(string text)=>Text(shell,text);
-        Button B(string content)=>Native(shell,content);
+        Button NamedButton(string name)=>Native(shell,name);
         var fixture = shell.Services.Fixture.Auth;
         // FailUser and FailProfile make the requests after SMS and after PIN fail. The flow must
         // then offer "Продолжить" without repeating finished steps, and the counters confirm this.
@@ -185,15 +185,15 @@ internal static partial class OfflineUiChecks {
             Assert(Has("Снова на связи") && !Descendants<PasswordBox>(shell).Any(),"Windows starts with phone entry like mobile",checks);
             Descendants<TextBox>(shell).Single(t=>t.Tag as string=="Телефон").Text = "+79990000000";
             Activate(shell,"Далее");
-            await Until(()=>Has("Код из SMS")&&B("Подтвердить").IsEnabled);
+            await Until(()=>Has("Код из SMS")&&NamedButton("Подтвердить").IsEnabled);
             Descendants<TextBox>(shell).Single(t => t.Tag as string == "Код из SMS").Text = "123456";
             Activate(shell,"Подтвердить");
-            await Until(()=>Has("Номер подтверждён")&&B("Продолжить").IsEnabled);
+            await Until(()=>Has("Номер подтверждён")&&NamedButton("Продолжить").IsEnabled);
             // Verifies staying at 1 shows the SMS code was checked only once, even though the
             // following user request failed.
             Assert(fixture.Verifies==1,"Windows retains the verified SMS when the next request fails",checks);
             Activate(shell,"Продолжить");
-            await Until(()=>Has("Создайте PIN")&&B("Сохранить и войти").IsEnabled);
+            await Until(()=>Has("Создайте PIN")&&NamedButton("Сохранить и войти").IsEnabled);
             var fields=Descendants<PasswordBox>(shell).ToArray();
             // Three digits is below the 4–6 range, so the validation message must appear while
             // typing, before any save is attempted.
@@ -201,7 +201,7 @@ internal static partial class OfflineUiChecks {
                 "New PIN gives visible feedback for fewer than four digits",checks);
             fields[0].Password="0123";fields[1].Password="0123";
             Snapshot(shell,"ui-pin-creation.png");Activate(shell,"Сохранить и войти");
-            await Until(()=>Has("Вход подтверждён")&&B("Продолжить").IsEnabled);
+            await Until(()=>Has("Вход подтверждён")&&NamedButton("Продолжить").IsEnabled);
             Assert(fixture.Writes==1 && fixture.Passwords==1,"Profile network failure keeps the completed PIN step",checks);
             Activate(shell,"Продолжить");
             await Until(()=>Descendants<Button>(shell).Any(b=>b.Tag as string=="conversation"));
@@ -214,9 +214,9 @@ internal static partial class OfflineUiChecks {
             shell.Services.Accounts.Logout(); shell.ShowLogin(); fixture.Existing=true; fixture.FailProfile=false;
             await Until(()=>Descendants<TextBox>(shell).Any(t=>t.Tag as string=="Телефон"));
             Descendants<TextBox>(shell).Single(t=>t.Tag as string=="Телефон").Text="+79990000000";Activate(shell,"Далее");
-            await Until(()=>Has("Код из SMS")&&B("Подтвердить").IsEnabled);
+            await Until(()=>Has("Код из SMS")&&NamedButton("Подтвердить").IsEnabled);
             Descendants<TextBox>(shell).Single(t=>t.Tag as string=="Код из SMS").Text="123456";Activate(shell,"Подтвердить");
-            await Until(()=>Has("Введите PIN")&&B("Войти").IsEnabled);
+            await Until(()=>Has("Введите PIN")&&NamedButton("Войти").IsEnabled);
             Assert(!Has("Создайте PIN") && fixture.Writes==1,"Existing account still requires its own PIN after SMS",checks);
         } finally {fixture.Enabled=false;shell.Services.Accounts.Logout();shell.ShowLogin();}
     }
