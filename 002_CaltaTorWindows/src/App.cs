@@ -25,8 +25,8 @@ public sealed class App : Application
             // Only the checks may point the media tools at a folder; a normal start runs the
             // verified bundle or the approved own build.
             // The flag without a directory is reported by the media-component check itself.
-            int tool = Array.IndexOf(args, "--media-tool-root");
-            services = new(new Uri("https://offline-test.invalid/"), null, new WindowsVault(Path.Combine(AppContext.BaseDirectory, "ui-test-vault")), new OfflineFixture(), tool >= 0 && tool + 1 < args.Length ? args[tool + 1] : null);
+            int toolRootIndex = Array.IndexOf(args, "--media-tool-root");
+            services = new(new Uri("https://offline-test.invalid/"), null, new WindowsVault(Path.Combine(AppContext.BaseDirectory, "ui-test-vault")), new OfflineFixture(), toolRootIndex >= 0 && toolRootIndex + 1 < args.Length ? args[toolRootIndex + 1] : null);
         }
         else if (Uri.TryCreate(Environment.GetEnvironmentVariable("CALTATOR_BACKEND_URL"), UriKind.Absolute, out var origin) && origin.Scheme == Uri.UriSchemeHttps)
             services = new(origin, Environment.GetEnvironmentVariable("CALTATOR_BACKEND_KEY"), new WindowsVault(), null, null);

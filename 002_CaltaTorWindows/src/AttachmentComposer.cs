@@ -54,7 +54,7 @@ public sealed class AttachmentComposer : Window
             if (chosen.Count == 0) return;
             queue((chosen.ToArray(), caption.Text.Trim()));
             Close();
-        }, true);
+        });
         Update();
         var header = Ui.Stack(Ui.Label("Отправить в «" + chatTitle + "»", 22, Ui.Text, true),
             Ui.Label(replyToId is null ? "Проверьте файлы перед отправкой." : "Ответ на сообщение · проверьте файлы перед отправкой.", 13, Ui.Muted));

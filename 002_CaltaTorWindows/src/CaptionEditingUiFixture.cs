@@ -61,12 +61,12 @@ internal sealed class CaptionEditingUiFixture {
                 // broader fails the test loudly instead of being applied.
                 if (selected.Length != 1 || q.GetValueOrDefault("sender_id") != "eq.10000000-0000-0000-0000-000000000001")
                     throw new InvalidOperationException("Incorrect edit write scope");
-                var cue = JsonNode.Parse(await request.Content!.ReadAsStringAsync())!.AsObject();
+                var edit = JsonNode.Parse(await request.Content!.ReadAsStringAsync())!.AsObject();
                 // The edit body must carry exactly two fields; they are copied onto the stored row
                 // before any acknowledgement step runs.
-                if (cue.Count != 2)
+                if (edit.Count != 2)
                     throw new InvalidOperationException("Unexpected edit body");
-                foreach (var (k, v) in cue)
+                foreach (var (k, v) in edit)
                     selected[0][k] = v?.DeepClone();
                 // The gate is taken and cleared once, so only the first PATCH waits; AckPending is
                 // true only while that PATCH is held open.
@@ -100,7 +100,7 @@ internal sealed class CaptionEditingUiFixture {
     }
 
     public CaptionEditingUiFixture() {
-        Rows = [Row(1, "image", "", null), Row(2, "video", "Исходная подпись видео", null), Row(3, "text", "Исходный текст", null),
-            Row(4, "text", "Сообщение собеседника", Peer), Row(5, "file", "Документ", null), Row(6, "voice", "Голосовое", null)];
+        Rows = [Row(1, "image", ""), Row(2, "video", "Исходная подпись видео"), Row(3, "text", "Исходный текст"),
+            Row(4, "text", "Сообщение собеседника", Peer), Row(5, "file", "Документ"), Row(6, "voice", "Голосовое")];
     }
 }

@@ -34,7 +34,7 @@ public static class CommunityDialogs
             }
             catch (Exception error) when (error is not OperationCanceledException) { status.Text = Ui.Error(error); }
             finally { create.IsEnabled = true; }
-        }), true);
+        }));
         var root = Ui.Stack(Ui.Label(channel ? "Новый канал" : "Новая группа", 22, Ui.Text, true), name, status, Ui.Row(Ui.Button("Отмена", window.Close, false), create));
         root.Margin = new(20);
         window.Content = root;
@@ -154,7 +154,7 @@ public sealed class ChannelInvitesWindow : Window
         lease = shell.Services.Accounts.Capture();
         Owner = shell; Icon = shell.Icon; Title = "Ссылка-приглашение — CaltaTor"; Width = 520; Height = 600; MinWidth = 400; MinHeight = 480;
         Background = Ui.Background; WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        copy = Ui.Button("Скопировать ссылку", () => { if (url is not null) { Clipboard.SetText(url); status.Text = "Ссылка скопирована."; } }, true);
+        copy = Ui.Button("Скопировать ссылку", () => { if (url is not null) { Clipboard.SetText(url); status.Text = "Ссылка скопирована."; } });
         create = Ui.Button("Создать новую ссылку", () => shell.Run(Replace), false);
         revoke = Ui.Button("Отозвать все ссылки", () => shell.Run(async () =>
         {

@@ -12,11 +12,11 @@ static class ForwardDialog {
         // Every message is validated before any UI is shown, so an invalid item stops the whole
         // batch before anything is sent.
         foreach (var item in messages) ForwardingService.Validate(item);
-        var requestLifetime = shell.Services.Accounts.Capture();
+        var captured = shell.Services.Accounts.Capture();
         // The linked source lets closing this dialog cancel its own work without cancelling the
         // captured account lifetime.
-        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(requestLifetime.Token);
-        var request = requestLifetime with { Token = lifetime.Token };
+        using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(captured.Token);
+        var request = captured with { Token = lifetime.Token };
         var service = new ForwardingService(shell.Services.Api, shell.Services.Accounts, shell.Services.Chats, shell.Services.Crypto, shell.Services.Outbox);
         var status = Ui.Label($"Выберите чат · вложений: {messages.Count}", 14, Ui.Muted);
         var list = new StackPanel();
@@ -78,7 +78,7 @@ static class ForwardDialog {
     }
 
     public static void Show(Shell shell, string sourceChat, Message message) {
-        var l = shell.Services.Accounts.Capture();
+        var lease = shell.Services.Accounts.Capture();
         var service = new ForwardingService(shell.Services.Api, shell.Services.Accounts, shell.Services.Chats, shell.Services.Crypto, shell.Services.Outbox);
         var query = Ui.Input("Поиск чата");
         var list = new StackPanel(); var status = Ui.Label("Выберите чат для пересылки", 13, Ui.Muted);
@@ -101,7 +101,7 @@ static class ForwardDialog {
         // with the window.
         window.Closing += (_, e) => { if (busy) e.Cancel = true; };
         window.Loaded += async (_, _) => {
-            try { chats = await shell.Services.Chats.Inbox(l); Render(); }
+            try { chats = await shell.Services.Chats.Inbox(lease); Render(); }
             catch (Exception e) { status.Text = Ui.Error(e); }
         };
         window.ShowDialog();
@@ -109,17 +109,17 @@ static class ForwardDialog {
         void Render() {
             list.Children.Clear();
             foreach (var chat in chats.Where(x => x.Name.Contains(query.Text, StringComparison.CurrentCultureIgnoreCase))) {
-                var b = Ui.Button(chat.Name, () => {});
-                b.HorizontalContentAlignment = HorizontalAlignment.Left;
-                b.Click += async (_, _) => {
+                var button = Ui.Button(chat.Name, () => {});
+                button.HorizontalContentAlignment = HorizontalAlignment.Left;
+                button.Click += async (_, _) => {
                     if (busy) return;
                     busy = true; list.IsEnabled = query.IsEnabled = false;
                     try {
                         status.Text = "Пересылаем…";
                         // ??= keeps the first prepared item, so another attempt sends that same
                         // entry rather than preparing a new one.
-                        pending ??= await service.Prepare(l, sourceChat, message.Id, chat.Id);
-                        await shell.Services.Outbox.Send(l, pending.Id);
+                        pending ??= await service.Prepare(lease, sourceChat, message.Id, chat.Id);
+                        await shell.Services.Outbox.Send(lease, pending.Id);
                         busy = false; window.Close();
                         shell.Status("Сообщение переслано");
                     }
@@ -129,7 +129,7 @@ static class ForwardDialog {
                     }
                     finally { busy = false; list.IsEnabled = true; query.IsEnabled = pending == null; }
                 };
-                list.Children.Add(b);
+                list.Children.Add(button);
             }
         }
     }

@@ -192,13 +192,13 @@ internal sealed class HistoryPanel : UserControl, IDisposable
       // search with a user-facing error instead of searching unfiltered.
       if (!DateTime.TryParseExact(from.Text, "dd.MM.yyyy",
             System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.None, out DateTime a) ||
+            System.Globalization.DateTimeStyles.None, out DateTime fromDate) ||
           !DateTime.TryParseExact(through.Text, "dd.MM.yyyy",
             System.Globalization.CultureInfo.InvariantCulture,
-            System.Globalization.DateTimeStyles.None, out DateTime b))
+            System.Globalization.DateTimeStyles.None, out DateTime throughDate))
         throw new ClientException("Укажите даты в формате дд.мм.гггг.");
-      first = a;
-      last = b;
+      first = fromDate;
+      last = throughDate;
     }
     return new HistoryFilter(
       query.Text,
@@ -350,8 +350,8 @@ internal sealed class HistoryPanel : UserControl, IDisposable
       // Applied after the decryption check, so a message with empty content falls back to the
       // preview text.
       if (string.IsNullOrWhiteSpace(body)) body = Message.PreviewOf(message.Data);
-      Button open = Ui.Button("Перейти к сообщению", () => _ = Open(message));
-      open.Content = Ui.Stack(
+      Button openButton = Ui.Button("Перейти к сообщению", () => _ = Open(message));
+      openButton.Content = Ui.Stack(
         Ui.Label($"{author} · {date}", 12, Ui.Muted),
         Ui.Label(body),
         Ui.Label(message.Kind switch
@@ -362,13 +362,13 @@ internal sealed class HistoryPanel : UserControl, IDisposable
           "file" => "Файл",
           _ => "Перейти к сообщению",
         }, 12, Ui.Accent));
-      open.Tag = "history-result";
-      open.HorizontalContentAlignment = HorizontalAlignment.Stretch;
-      open.Margin = new Thickness();
-      open.Padding = new Thickness(8);
-      open.Background = System.Windows.Media.Brushes.Transparent;
-      open.BorderThickness = new Thickness();
-      row.Children.Add(open);
+      openButton.Tag = "history-result";
+      openButton.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+      openButton.Margin = new Thickness();
+      openButton.Padding = new Thickness(8);
+      openButton.Background = System.Windows.Media.Brushes.Transparent;
+      openButton.BorderThickness = new Thickness();
+      row.Children.Add(openButton);
       rows.Children.Add(Ui.Box(row, Ui.Card, 8, 23));
     }
     // An empty list means either no matches at all or none in the pages read so far, chosen by

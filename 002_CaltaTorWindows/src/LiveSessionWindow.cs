@@ -33,7 +33,7 @@ public sealed class LiveSessionWindow : Window
     private readonly TextBox input;
     private readonly ScrollViewer scroll;
     private readonly Button send;
-    private readonly Button reconnect;
+    private readonly Button playPrompt;
     private readonly Button mute;
     private readonly Button camera;
     private readonly Button commentsToggle;
@@ -59,7 +59,7 @@ public sealed class LiveSessionWindow : Window
     private bool ended;
     private bool allowClose;
     private bool hasAttempt;
-    private bool enabled = true;
+    private bool commentsEnabled = true;
     private bool muted;
     private bool cameraOn = true;
     private string? pinnedId;
@@ -129,9 +129,9 @@ public sealed class LiveSessionWindow : Window
         layout.Children.Add(main);
         var left = new DockPanel { Margin = new Thickness(0, 0, 18, 0) };
         var playstrip = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
-        reconnect = Ui.Button("Включить звук", () => { if (playRequired) { connection?.Surface.Play(); playRequired = false; reconnect.Visibility = Visibility.Collapsed; } });
-        reconnect.Visibility = Visibility.Collapsed;
-        playstrip.Children.Add(reconnect);
+        playPrompt = Ui.Button("Включить звук", () => { if (playRequired) { connection?.Surface.Play(); playRequired = false; playPrompt.Visibility = Visibility.Collapsed; } });
+        playPrompt.Visibility = Visibility.Collapsed;
+        playstrip.Children.Add(playPrompt);
         mute = Ui.Button("Микрофон вкл.", () => { muted = !muted; connection?.Surface.Mute(muted); mute.Content = muted ? "Микрофон выкл." : "Микрофон вкл."; });
         camera = Ui.Button("Камера вкл.", () => { cameraOn = !cameraOn; connection?.Surface.Camera(cameraOn); camera.Content = cameraOn ? "Камера вкл." : "Камера выкл."; });
         if (publisher)
@@ -167,7 +167,7 @@ public sealed class LiveSessionWindow : Window
         var reactions = new WrapPanel();
         foreach (var emoji in new[] { "❤️", "🔥", "👏", "😂", "👍", "🤝" }) reactions.Children.Add(Ui.Button(emoji, () => _ = React(emoji)));
         compose.Children.Add(reactions);
-        commentsToggle = Ui.Button("Комментарии вкл.", () => _ = Toggle());
+        commentsToggle = Ui.Button("Комментарии вкл.", () => _ = ToggleComments());
         if (publisher)
         {
             compose.Children.Add(commentsToggle);
@@ -269,7 +269,7 @@ public sealed class LiveSessionWindow : Window
         if (value.Phase is not LivePhase.Connected)
         {
             playRequired = false;
-            reconnect.Visibility = Visibility.Collapsed;
+            playPrompt.Visibility = Visibility.Collapsed;
         }
     }
 
@@ -295,7 +295,7 @@ public sealed class LiveSessionWindow : Window
         CancelAttempt();
         ApplyConnectionPresentation(LivePresentation.Ended());
         timer.Stop();
-        enabled = false;
+        commentsEnabled = false;
         input.IsEnabled = send.IsEnabled = false;
     }
 
@@ -362,8 +362,8 @@ public sealed class LiveSessionWindow : Window
                 {
                     playRequired = true;
                     status.Text = "Нажмите, чтобы включить звук эфира.";
-                    reconnect.IsEnabled = true;
-                    reconnect.Visibility = Visibility.Visible;
+                    playPrompt.IsEnabled = true;
+                    playPrompt.Visibility = Visibility.Visible;
                 }
             }
             live.Changed += Changed;
@@ -411,20 +411,20 @@ public sealed class LiveSessionWindow : Window
             var bottom = scroll.VerticalOffset >= scroll.ScrollableHeight - 24;
             foreach (var row in page["items"]!.AsArray())
             {
-                var item2 = row!;
-                var stack = Ui.Stack(Ui.Label(Json.Text(item2, "display_name"), 13, Ui.Accent, true), Ui.Label(Json.Text(item2, "text"), 14, null, false));
+                var comment = row!;
+                var stack = Ui.Stack(Ui.Label(Json.Text(comment, "display_name"), 13, Ui.Accent, true), Ui.Label(Json.Text(comment, "text"), 14, null, false));
                 if (publisher)
                 {
                     var menu = new ContextMenu();
                     var pinItem = new MenuItem { Header = "Закрепить сообщение" };
-                    pinItem.Click += (_, _) => _ = SetPin(Json.Text(item2, "id"));
+                    pinItem.Click += (_, _) => _ = SetPin(Json.Text(comment, "id"));
                     menu.Items.Add(pinItem);
                     stack.ContextMenu = menu;
                 }
                 comments.Children.Add(Ui.Box(stack, Ui.Card, 12, 16));
                 // The cursor advances per row. If a later row throws, the rows already added will
                 // not be fetched again on the next poll.
-                after = item2["sequence"]!.GetValue<long>();
+                after = comment["sequence"]!.GetValue<long>();
             }
             while (comments.Children.Count > 160) comments.Children.RemoveAt(0);
             if (bottom) scroll.ScrollToEnd();
@@ -456,7 +456,7 @@ public sealed class LiveSessionWindow : Window
 
     private async Task Send()
     {
-        if (posting || !enabled || closed || InteractionLocked || string.IsNullOrWhiteSpace(input.Text)) return;
+        if (posting || !commentsEnabled || closed || InteractionLocked || string.IsNullOrWhiteSpace(input.Text)) return;
         posting = true;
         send.IsEnabled = false;
         input.IsEnabled = false;
@@ -489,10 +489,10 @@ public sealed class LiveSessionWindow : Window
         finally
         {
             posting = false;
-            send.IsEnabled = enabled;
+            send.IsEnabled = commentsEnabled;
             // The input unlocks only once nothing is pending, so the text of a failed send cannot
             // be edited before it is retried.
-            input.IsEnabled = enabled && pendingText is null;
+            input.IsEnabled = commentsEnabled && pendingText is null;
             if (pendingText is null) send.Content = "Отправить";
         }
     }
@@ -518,17 +518,17 @@ public sealed class LiveSessionWindow : Window
         // Server-sent control state is ignored once interactions are locked, so a late page cannot
         // re-enable input after the session ends.
         if (closed || InteractionLocked) return;
-        enabled = Json.Flag(page, "comments_enabled");
-        input.IsEnabled = enabled && !posting && pendingText is null;
-        send.IsEnabled = enabled && !posting;
-        commentsToggle.Content = enabled ? "Комментарии вкл." : "Комментарии выкл.";
+        commentsEnabled = Json.Flag(page, "comments_enabled");
+        input.IsEnabled = commentsEnabled && !posting && pendingText is null;
+        send.IsEnabled = commentsEnabled && !posting;
+        commentsToggle.Content = commentsEnabled ? "Комментарии вкл." : "Комментарии выкл.";
         var pinned = page["pinned_comment"];
         pinnedId = pinned is null ? null : Json.Text(pinned, "id");
         pinnedHost.Visibility = pinned is null ? Visibility.Collapsed : Visibility.Visible;
         pin.Text = pinned is null ? "" : "📌 " + Json.Text(pinned, "display_name") + "\n" + Json.Text(pinned, "text");
     }
 
-    private Task Toggle() => UpdateControls(!enabled, null, false);
+    private Task ToggleComments() => UpdateControls(!commentsEnabled, null, false);
 
     private Task SetPin(string? comment) => UpdateControls(null, comment, true);
 

@@ -138,16 +138,16 @@ internal sealed class OfflineFixture : HttpMessageHandler
             // The cursor is a plain offset into the filtered list; a missing or non-numeric cursor
             // starts at 0.
             int offset = int.TryParse(Json.Text(body, "p_cursor"), out int cursor) ? cursor : 0;
-            var pristine = TestComments.Where(c => Json.Text(c, "status_id") == Json.Text(body, "p_status_id") &&
+            var matching = TestComments.Where(c => Json.Text(c, "status_id") == Json.Text(body, "p_status_id") &&
                 Json.Text(c, "parent_id") == Json.Text(body, "p_parent_id")).ToList();
             // Pages hold 40 items. With 90 matching comments, offsets 0 and 40 report has_more
             // with next cursors "40" and "80", and offset 80 returns the last 10 with has_more
             // false.
-            var expected = pristine.Count > offset + 40;
+            var hasMore = matching.Count > offset + 40;
             JsonObject response = Json.Obj(("version", 1), ("status_id", Json.Text(body, "p_status_id")),
                 ("parent_id", body["p_parent_id"]?.DeepClone()), ("audience_revision", "test"),
-                ("items", new JsonArray(pristine.Skip(offset).Take(40).Select(c => c.DeepClone()).ToArray())),
-                ("has_more", expected), ("next_cursor", expected ? (offset + 40).ToString() : null));
+                ("items", new JsonArray(matching.Skip(offset).Take(40).Select(c => c.DeepClone()).ToArray())),
+                ("has_more", hasMore), ("next_cursor", hasMore ? (offset + 40).ToString() : null));
             // The gate is cleared before awaiting, so it holds only this one read and later reads
             // go straight through.
             if (DiscussionGate != null)
@@ -195,11 +195,11 @@ internal sealed class OfflineFixture : HttpMessageHandler
             JsonArray fetched = ack ? [] : [Json.Obj(("id", "40000000-0000-0000-0000-000000000004"), ("conversation_id", Chat),
                 ("sender_id", Owner), ("message_type", "text"), ("content", "Локальная проверка интерфейса. Это тестовые данные, не переписка пользователя."),
                 ("created_at", "2026-11-01T12:00:00Z"))];
-            if (!ack && fetched is JsonArray array) array.Add(Json.Obj(("id", "40000000-0000-0000-0000-000000000005"),
+            if (!ack) fetched.Add(Json.Obj(("id", "40000000-0000-0000-0000-000000000005"),
                 ("conversation_id", Chat), ("sender_id", Owner), ("message_type", "voice"),
                 ("media_url", "chat-media/test.wav"), ("media_duration", 12),
                 ("content", ""), ("created_at", "2026-11-01T12:01:00Z")));
-            if (LastPosted != null && fetched is JsonArray all && !ack) all.Add(LastPosted.DeepClone());
+            if (LastPosted != null && !ack) fetched.Add(LastPosted.DeepClone());
             return new(HttpStatusCode.OK) { Content = new StringContent(fetched.ToJsonString()) };
         }
         if (path.EndsWith("/profiles"))

@@ -27,7 +27,7 @@ public sealed class PublicationEditorWindow : Window
     private readonly CancellationTokenSource lifetime = new();
     private CancellationTokenSource? operation;
     private readonly CancellationTokenRegistration accountCancellation;
-    private readonly TextBlock details = Ui.Label("", 12, Ui.Muted, false);
+    private readonly TextBlock details = Ui.Label("", 12, Ui.Muted);
     private string brushColor = "#FFFFFF";
     private double brushSize = 0.028;
     private bool erasing;
@@ -40,7 +40,7 @@ public sealed class PublicationEditorWindow : Window
     private readonly Viewbox viewport = new() { Stretch = System.Windows.Media.Stretch.Uniform };
     private readonly StackPanel strip = new() { Orientation = Orientation.Horizontal };
     private readonly StackPanel tools = new();
-    private readonly TextBlock status = Ui.Label("", 13, Ui.Muted, false);
+    private readonly TextBlock status = Ui.Label("", 13, Ui.Muted);
     private readonly TextBox caption = Ui.Input("Подпись публикации", "", true);
     private readonly TextBox layerText = Ui.Input("Текст или эмодзи");
     private readonly TextBox trimStart = Ui.Input("Начало, секунды");
@@ -102,11 +102,11 @@ public sealed class PublicationEditorWindow : Window
         // base to compare against.
         persisted = shell.Services.PublicationEditor.Load(lease, destination)
             ?? PublicationEditorModel.Create(lease.Owner, destination);
-        shell.Services.PublicationEditor.Save(lease, persisted, null);
+        shell.Services.PublicationEditor.Save(lease, persisted);
         history = new PublicationEditorHistory(persisted);
         var root = new DockPanel { Margin = new Thickness(20) };
         var footer = new StackPanel();
-        publish = Ui.Button("Опубликовать", () => _ = Publish(), true);
+        publish = Ui.Button("Опубликовать", () => _ = Publish());
         cancel = Ui.Button("Отменить обработку", () => operation?.Cancel(), false);
         cancelSaved = Ui.Button("Отменить сохранённую отправку", () => CancelSaved(), false);
         cancel.Visibility = cancelSaved.Visibility = Visibility.Collapsed;
@@ -119,19 +119,19 @@ public sealed class PublicationEditorWindow : Window
         title.Margin = new Thickness(0, 0, 0, 12);
         DockPanel.SetDock(title, Dock.Top);
         root.Children.Add(title);
-        var stack = new Grid();
-        stack.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        stack.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(335) });
+        var columns = new Grid();
+        columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(335) });
         var left = new DockPanel { Margin = new Thickness(0, 0, 18, 0) };
-        var payload = new ScrollViewer
+        var stripScroll = new ScrollViewer
         {
             Content = strip,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Height = 62
         };
-        DockPanel.SetDock(payload, Dock.Top);
-        left.Children.Add(payload);
+        DockPanel.SetDock(stripScroll, Dock.Top);
+        left.Children.Add(stripScroll);
         canvas.Width = 360; canvas.Height = 640;
         canvas.MouseLeftButtonDown += DrawStart;
         canvas.MouseMove += DrawMove;
@@ -144,12 +144,12 @@ public sealed class PublicationEditorWindow : Window
             CornerRadius = new CornerRadius(12),
             ClipToBounds = true
         });
-        stack.Children.Add(left);
+        columns.Children.Add(left);
         Grid.SetColumn(tools, 1);
-        var tool = Ui.Scroll(tools);
-        Grid.SetColumn(tool, 1);
-        stack.Children.Add(tool);
-        root.Children.Add(stack);
+        var toolScroll = Ui.Scroll(tools);
+        Grid.SetColumn(toolScroll, 1);
+        columns.Children.Add(toolScroll);
+        root.Children.Add(columns);
         Content = root;
 
         tools.Children.Add(Ui.Button(reel ? "Добавить видео" : "Добавить фото или видео", () => _ = Import(false), false));
@@ -216,7 +216,7 @@ public sealed class PublicationEditorWindow : Window
         ];
         foreach (var entry in drawingTools)
         {
-            string name; PublicationElementKind kind; (name, kind) = entry;
+            var (name, kind) = entry;
             drawing.Children.Add(Ui.Button(name, () =>
             {
                 erasing = false; drawTool = kind; status.Text = "Рисуйте на изображении. Один жест — одно действие отмены.";
@@ -303,7 +303,7 @@ public sealed class PublicationEditorWindow : Window
     /// </summary>
     private Slider AddSlider(string label, double min, double max, Func<double> value, Action<double> apply)
     {
-        tools.Children.Add(Ui.Label(label, 12, Ui.Muted, false));
+        tools.Children.Add(Ui.Label(label, 12, Ui.Muted));
         var slider = new Slider { Minimum = min, Maximum = max, Value = value(), Margin = new Thickness(0, 4, 8, 12), Tag = value };
         AutomationProperties.SetName(slider, label);
         var dragging = false;
@@ -787,7 +787,7 @@ public sealed class PublicationEditorWindow : Window
                 // Video is decided by extension only (mp4 or mov).
                 var video = ext is "mp4" or "mov";
                 double duration = 0;
-                BitmapSource revisionPicture;
+                BitmapSource picture;
                 int width, height;
                 if (video)
                 {
@@ -796,15 +796,15 @@ public sealed class PublicationEditorWindow : Window
                     // Reels rejects sources over 180 seconds before storing anything.
                     if (next.Destination == PublicationDestination.Reel && info.Duration > 180) throw new ClientException("Для Reels выберите исходное видео не длиннее 3 минут.");
                     width = info.Width; height = info.Height; duration = info.Duration;
-                    revisionPicture = await Thumbnail(input.Path, 0, operation.Token);
+                    picture = await Thumbnail(input.Path, 0, operation.Token);
                 }
-                else { revisionPicture = PublicationRenderEngine.DecodeImage(bytes, 2160); width = revisionPicture.PixelWidth; height = revisionPicture.PixelHeight; }
+                else { picture = PublicationRenderEngine.DecodeImage(bytes, 2160); width = picture.PixelWidth; height = picture.PixelHeight; }
                 // The asset records a lowercase SHA-256 hex of the exact bytes and their length,
                 // next to the measured size and duration.
                 var asset = new PublicationEditorAsset(Guid.NewGuid().ToString(), video ? PublicationAssetKind.Video : PublicationAssetKind.Image,
                     Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(bytes)), bytes.LongLength, width, height, duration);
                 shell.Services.PublicationEditor.PutSource(lease, next.DraftId, asset, ext, bytes);
-                pictures[asset.Id] = revisionPicture;
+                pictures[asset.Id] = picture;
                 if (video) pictureTimes[asset.Id] = 0;
                 if (overlay)
                 {
@@ -822,7 +822,7 @@ public sealed class PublicationEditorWindow : Window
                 }
                 // Validation runs before the save, so an invalid recipe never reaches disk or
                 // history.
-                PublicationEditorModel.Validate(next, lease.Owner, null);
+                PublicationEditorModel.Validate(next, lease.Owner);
                 shell.Services.PublicationEditor.Save(lease, next, persisted);
                 // history.Set is used directly, not Change, because Run holds busy and Change
                 // would refuse.

@@ -23,7 +23,7 @@ public sealed class PublicationPlayer : Grid, IDisposable
     private readonly ProgressBar downloadProgress = new() { Height = 3, Width = 180, Maximum = 100, IsIndeterminate = true, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 76, 0, 0) };
     private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromMilliseconds(200) };
     private readonly CancellationTokenSource lifetime; private readonly Button retry;
-    private CaltaTor.Windows.Platform.MediaStore.Handle? file; private bool disposed, playing, ready, dragging, checking, userPaused, loading, eventsAttached;
+    private MediaStore.Handle? file; private bool disposed, playing, ready, dragging, checking, userPaused, loading, eventsAttached;
     private int ticks, loadVersion; private double startSeconds, endSeconds, stillSeconds, resumeSeconds; private DateTime lastTick;
     public event Action? Ended;
     public bool Ready => ready;

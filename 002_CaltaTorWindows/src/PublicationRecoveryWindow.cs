@@ -12,7 +12,6 @@ namespace CaltaTor.Windows;
 internal sealed class PublicationRecoveryWindow : Window
 {
     public PublicationRecoveryWindow(Shell shell, Action complete)
-        : base()
     {
         Lease lease = shell.Services.Accounts.Capture();
         PublicationBatchUpload batch = shell.Services.PublicationBatch;
@@ -43,7 +42,7 @@ internal sealed class PublicationRecoveryWindow : Window
         // The token source is disposed here only when idle; otherwise the running recovery
         // disposes it in its finally block.
         Closed += (_, _) => { closed = true; lifetime.Cancel(); retired.Unregister(); if (!busy) lifetime.Dispose(); };
-        async Task recoverAsync(bool cancelRequest)
+        async Task Recover(bool cancelRequest)
         {
             // Guards against re-entry from a second click while an operation is awaiting.
             if (busy) return;
@@ -76,7 +75,7 @@ internal sealed class PublicationRecoveryWindow : Window
             catch (Exception ex) { if (!closed) status.Text = Ui.Error(ex); }
             finally { busy = false; if (closed) lifetime.Dispose(); else check.IsEnabled = cancel.IsEnabled = true; }
         }
-        check.Click += (_, _) => _ = recoverAsync(false);
-        cancel.Click += (_, _) => _ = recoverAsync(true);
+        check.Click += (_, _) => _ = Recover(false);
+        cancel.Click += (_, _) => _ = Recover(true);
     }
 }

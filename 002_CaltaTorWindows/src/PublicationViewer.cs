@@ -63,7 +63,7 @@ public sealed class PublicationFeedView : DockPanel, IDisposable
     private PublicationPlayer? player; private CancellationTokenSource? work;
     private string? feedCursor, commentCursor, failedCursor; private bool feedMore, loadingFeed, disposed;
     private (string Id, string Text)? pendingComment;
-    private int index = -1; private DateTime moved;
+    private int index = -1; private DateTime movedAt;
 
     public string CurrentId => index >= 0 && index < items.Count ? items[index].Id : "";
 
@@ -113,7 +113,7 @@ public sealed class PublicationFeedView : DockPanel, IDisposable
         stage.PreviewMouseWheel += (_, e) =>
         {
             e.Handled = true;
-            if (DateTime.UtcNow - moved < TimeSpan.FromMilliseconds(350)) return;
+            if (DateTime.UtcNow - movedAt < TimeSpan.FromMilliseconds(350)) return;
             Move(e.Delta < 0 ? 1 : -1);
         };
         window.PreviewKeyDown += (_, e) =>
@@ -220,7 +220,7 @@ public sealed class PublicationFeedView : DockPanel, IDisposable
     /// <summary>The previous player is disposed before the next one starts, so only one plays.</summary>
     private void Show(int target)
     {
-        index = target; moved = DateTime.UtcNow;
+        index = target; movedAt = DateTime.UtcNow;
         work?.Cancel(); work?.Dispose(); work = CancellationTokenSource.CreateLinkedTokenSource(lease.Token);
         player?.Dispose();
         var item = items[target];

@@ -21,7 +21,7 @@ public sealed class VoiceOnceWindow : Window
     internal bool PlaybackPlaying => player.Playing;
     internal bool Retired => System.Threading.Volatile.Read(ref retired) != 0;
     internal bool Busy => busy;
-    internal string VisitId => session.SessionId;
+    internal string SessionId => session.SessionId;
     internal void PressActionForCheck() => action.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     private readonly TextBlock status = Ui.Label("Подготовка записи…", 15, Ui.Muted), clock = Ui.Label("", 28, Ui.Text, true);
     private readonly Button action;

@@ -14,7 +14,7 @@ using CaltaTor.Core;
 namespace CaltaTor.Windows.Platform;
 /// <summary>Where the PCM data of a parsed recording lies and how long it plays.</summary>
 internal sealed record OnceVoiceAacParts(int Rate, int Channels, int Offset, int Length, TimeSpan Duration);
-/// <summary>Validates recorded PCM before the sender-local AAC transcodation.</summary>
+/// <summary>Validates recorded PCM before the sender-local AAC transcoding.</summary>
 public static class OnceVoiceAacEncoder
 {
     internal static OnceVoiceAacParts Parse(ReadOnlySpan<byte> wav)
@@ -23,49 +23,49 @@ public static class OnceVoiceAacEncoder
         // own 8-byte header, so a truncated or padded file fails here.
         if (wav.Length < 44 || wav.Length > 125_829_120 || !HasTag(wav[..4], "RIFF") || !HasTag(wav[8..12], "WAVE") || BinaryPrimitives.ReadUInt32LittleEndian(wav[4..]) != wav.Length - 8)
             throw new ClientException("Запись WAV повреждена.");
-        int rate = 0, channels = 0, data = 0, dataLength = 0;
-        bool fmt = false;
+        int rate = 0, channels = 0, dataOffset = 0, dataLength = 0;
+        bool hasFormat = false;
         // Chunks are walked in order from the first header after "WAVE"; unknown chunks are
         // skipped, and "fmt " may appear before or after "data".
-        for (int o = 12; o < wav.Length;)
+        for (int offset = 12; offset < wav.Length;)
         {
-            if (wav.Length - o < 8) throw new ClientException("Неполный WAV.");
-            uint n = BinaryPrimitives.ReadUInt32LittleEndian(wav[(o + 4)..]);
+            if (wav.Length - offset < 8) throw new ClientException("Неполный WAV.");
+            uint size = BinaryPrimitives.ReadUInt32LittleEndian(wav[(offset + 4)..]);
             // The declared size must fit in the remaining bytes, so the later slices and the int
             // cast cannot run past the buffer.
-            if (n > int.MaxValue || n > wav.Length - o - 8) throw new ClientException("Неполный WAV.");
-            int length = (int)n;
-            int start = o + 8;
-            if (HasTag(wav[o..(o + 4)], "fmt "))
+            if (size > int.MaxValue || size > wav.Length - offset - 8) throw new ClientException("Неполный WAV.");
+            int length = (int)size;
+            int start = offset + 8;
+            if (HasTag(wav[offset..(offset + 4)], "fmt "))
             {
                 // Only format tag 1 (integer PCM) with 16 bits per sample is accepted, and a
                 // second "fmt " chunk is rejected.
-                if (fmt || length < 16 || BinaryPrimitives.ReadUInt16LittleEndian(wav[start..]) != 1 || BinaryPrimitives.ReadUInt16LittleEndian(wav[(start + 14)..]) != 16) throw new ClientException("Нужна запись PCM16.");
+                if (hasFormat || length < 16 || BinaryPrimitives.ReadUInt16LittleEndian(wav[start..]) != 1 || BinaryPrimitives.ReadUInt16LittleEndian(wav[(start + 14)..]) != 16) throw new ClientException("Нужна запись PCM16.");
                 channels = BinaryPrimitives.ReadUInt16LittleEndian(wav[(start + 2)..]);
                 rate = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(wav[(start + 4)..]));
                 // Block align must be 2 and byte rate rate*2, e.g. 48000 Hz gives 96000 bytes per
                 // second; anything else is not 16-bit mono.
                 if (channels != 1 || (rate != 44100 && rate != 48000) || BinaryPrimitives.ReadUInt16LittleEndian(wav[(start + 12)..]) != 2 || BinaryPrimitives.ReadUInt32LittleEndian(wav[(start + 8)..]) != (uint)(rate * 2)) throw new ClientException("Для одноразового сообщения нужна запись 44,1 или 48 кГц, моно.");
-                fmt = true;
+                hasFormat = true;
             }
-            else if (HasTag(wav[o..(o + 4)], "data"))
+            else if (HasTag(wav[offset..(offset + 4)], "data"))
             {
-                if (data != 0) throw new ClientException("Несколько звуковых потоков не поддерживаются.");
-                data = start; dataLength = length;
+                if (dataOffset != 0) throw new ClientException("Несколько звуковых потоков не поддерживаются.");
+                dataOffset = start; dataLength = length;
             }
             // Odd-sized chunks are followed by one pad byte, so a 5-byte chunk advances 14 bytes
             // including its header.
-            o = checked(start + length + (length & 1));
-            if (o > wav.Length) throw new ClientException("Неполный WAV.");
+            offset = checked(start + length + (length & 1));
+            if (offset > wav.Length) throw new ClientException("Неполный WAV.");
         }
         // An odd data length would split a 16-bit sample.
-        if (!fmt || data == 0 || dataLength < 2 || dataLength % 2 != 0) throw new ClientException("Запись не содержит PCM-аудио.");
+        if (!hasFormat || dataOffset == 0 || dataLength < 2 || dataLength % 2 != 0) throw new ClientException("Запись не содержит PCM-аудио.");
         // Example: 1,920,000 data bytes at 48000 Hz is 1,920,000 / 96,000 = 20 seconds.
         var duration = TimeSpan.FromSeconds(dataLength / (double)(rate * 2));
         // The limit allows one second over 20 minutes, matching the clamp on the reported
         // duration.
         if (duration.TotalSeconds > 1201) throw new ClientException("Максимальная длительность записи — 20 минут.");
-        return new OnceVoiceAacParts(rate, channels, data, dataLength, duration);
+        return new OnceVoiceAacParts(rate, channels, dataOffset, dataLength, duration);
     }
     public static async Task<OnceVoiceEncoded> EncodeAsync(byte[] wav, CancellationToken ct)
     {

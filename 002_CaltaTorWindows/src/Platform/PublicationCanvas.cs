@@ -13,7 +13,7 @@ public static class PublicationCanvas
     private static System.Windows.Rect Rect(PublicationRect value) => new(value.X, value.Y, value.Width, value.Height);
     private static System.Windows.Media.Matrix Matrix(PublicationAffine value) => new(value.M11, value.M12, value.M21, value.M22, value.OffsetX, value.OffsetY);
 
-    public static System.Windows.Media.Imaging.BitmapSource Render(PublicationEditorRecipe recipe, PublicationEditorItem item, Func<string, System.Windows.Media.Imaging.BitmapSource> source, int width = 1080, int height = 1920)
+    public static System.Windows.Media.Imaging.BitmapSource Render(PublicationEditorRecipe recipe, PublicationEditorItem item, Func<string, System.Windows.Media.Imaging.BitmapSource> source, int width = Width, int height = Height)
     {
         PublicationEditorModel.Validate(recipe, recipe.Owner, null);
         var asset = recipe.Assets.Single(a => a.Id == item.AssetId);
@@ -64,12 +64,12 @@ public static class PublicationCanvas
         return result;
     }
 
-    public static System.Windows.Media.Imaging.BitmapSource Overlay(PublicationEditorRecipe recipe, PublicationOverlay element, Func<string, System.Windows.Media.Imaging.BitmapSource> source, int width = 1080, int height = 1920)
+    public static System.Windows.Media.Imaging.BitmapSource Overlay(PublicationEditorRecipe recipe, PublicationOverlay element, Func<string, System.Windows.Media.Imaging.BitmapSource> source, int width = Width, int height = Height)
     {
         return Draw(width, height, dc => DrawElement(dc, element, recipe, source, width, height));
     }
 
-    public static System.Windows.Media.Imaging.BitmapSource PixelateMask(PublicationOverlay element, int width = 1080, int height = 1920)
+    public static System.Windows.Media.Imaging.BitmapSource PixelateMask(PublicationOverlay element, int width = Width, int height = Height)
     {
         // Opacity maps to a grey level from 0 to 255: 0.5 gives 128 (round 127.5, to even), so the
         // mask carries the strength of the pixelation.

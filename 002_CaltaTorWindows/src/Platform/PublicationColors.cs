@@ -1,7 +1,7 @@
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CaltaTor.Core;
-// ponfolio-ok: Applies the exact publication preset matrices and releases decoded RGBA buffers.
+// Applies the exact publication preset matrices and releases decoded RGBA buffers.
 namespace CaltaTor.Windows.Platform;
 /// <summary>Kernel-owned sender-local publication colour presets.</summary>
 public static class PublicationColors

@@ -197,10 +197,10 @@ public sealed class PublicationEditorStore(IVault vault, Accounts accounts, stri
             var indexed = _vault.Read<List<PublicationEditorAsset>>(indexKey)?.Select(asset => asset.Id) ?? [];
             // Deletes the union of indexed and recipe-listed sources, so entries present in only
             // one list are removed too.
-            foreach (var asset in indexed.Concat(existing.Assets.Select(asset => asset.Id)).Distinct())
+            foreach (var assetId in indexed.Concat(existing.Assets.Select(asset => asset.Id)).Distinct())
             {
                 _accounts.Check(lease);
-                _vault.Delete(SourceKey(lease.Owner, existing.DraftId, Id(asset)));
+                _vault.Delete(SourceKey(lease.Owner, existing.DraftId, Id(assetId)));
             }
             _accounts.Check(lease);
             // The draft is deleted before the index, so a failure in between leaves the index in

@@ -11,15 +11,15 @@ namespace CaltaTor.Windows.Platform;
 
 public sealed class PublicationRenderEngine(PublicationEditorStore store, PublicationMediaTool tools, Accounts accounts, string temporaryRoot)
 {
-    static string N(double number) => number.ToString("0.########", CultureInfo.InvariantCulture);
+    static string FormatNumber(double number) => number.ToString("0.########", CultureInfo.InvariantCulture);
     public static BitmapSource DecodeImage(byte[] bytes, int maximum = 2160)
     {
         // Only JPEG and PNG are accepted, recognised by their fixed leading signature bytes rather
         // than by file name.
-        bool png = bytes.Length >= 8 && bytes.AsSpan(0, 8).SequenceEqual(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
-        bool jpeg = bytes.Length >= 3 && bytes[0] == 255 && bytes[1] == 216 && bytes[2] == 255;
-        if (!png && !jpeg) throw new ClientException("Выберите обычное фото JPEG или PNG. Анимированные изображения не поддерживаются.");
-        if (png)
+        bool isPng = bytes.Length >= 8 && bytes.AsSpan(0, 8).SequenceEqual(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+        bool isJpeg = bytes.Length >= 3 && bytes[0] == 255 && bytes[1] == 216 && bytes[2] == 255;
+        if (!isPng && !isJpeg) throw new ClientException("Выберите обычное фото JPEG или PNG. Анимированные изображения не поддерживаются.");
+        if (isPng)
         {
             int offset = 8;
             // Walks the PNG chunks. Each chunk is a 4-byte length, a 4-byte type, the data and a
@@ -187,17 +187,17 @@ public sealed class PublicationRenderEngine(PublicationEditorStore store, Public
             List<string> graph = [];
             // Trims to the segment, restarts timestamps at zero and forces a constant 30 fps, so
             // the segment start becomes time 0.
-            string video = $"[0:v:0]trim=start={N(segment.Start)}:end={N(segment.End)},setpts=PTS-{N(segment.Start)}/TB,fps=fps=30:start_time=0,format=rgba";
+            string video = $"[0:v:0]trim=start={FormatNumber(segment.Start)}:end={FormatNumber(segment.End)},setpts=PTS-{FormatNumber(segment.Start)}/TB,fps=fps=30:start_time=0,format=rgba";
             // Mirroring is applied before the quarter turns, matching the order used for photos.
             if (item.Crop.Mirror) video += ",hflip";
             video += item.Crop.QuarterTurns switch { 1 => ",transpose=clock", 2 => ",hflip,vflip", 3 => ",transpose=cclock", _ => "" };
             // The frame is scaled to the rounded content bounds, never below 1 pixel per side.
             video += $",scale={Math.Max(1, (int)Math.Round(content.Width))}:{Math.Max(1, (int)Math.Round(content.Height))}:flags=lanczos,{PublicationColors.VideoFilter(item.Filter)}[base]";
             graph.Add(video);
-            graph.Add($"color=c=black:s={PublicationCanvas.Width}x{PublicationCanvas.Height}:r=30:d={N(segment.Duration)}[background]");
+            graph.Add($"color=c=black:s={PublicationCanvas.Width}x{PublicationCanvas.Height}:r=30:d={FormatNumber(segment.Duration)}[background]");
             // shortest=1 ends the output with the shorter of the trimmed video and the black
             // background.
-            graph.Add($"[background][base]overlay=x={N(content.X)}:y={N(content.Y)}:shortest=1:format=auto[placed]");
+            graph.Add($"[background][base]overlay=x={FormatNumber(content.X)}:y={FormatNumber(content.Y)}:shortest=1:format=auto[placed]");
             // Black bars cover whatever lies outside the rounded viewport. With viewport.X = 40, a
             // 40-pixel bar is drawn on the left.
             int viewportX = (int)Math.Round(viewport.X), viewportY = (int)Math.Round(viewport.Y);
@@ -237,7 +237,7 @@ public sealed class PublicationRenderEngine(PublicationEditorStore store, Public
             graph.Add($"[layer{item.Elements.Length}]fps=30,format=nv12[video]");
             // Audio is trimmed like the video. aresample fills timing gaps, and apad pads to the
             // full segment so the audio is never shorter than the video.
-            if (info.HasAudio && !item.Video.Muted) graph.Add($"[0:a:0]atrim=start={N(segment.Start)}:end={N(segment.End)},asetpts=PTS-{N(segment.Start)}/TB,aresample=async=1:first_pts=0,apad=whole_dur={N(segment.Duration)}[audio]");
+            if (info.HasAudio && !item.Video.Muted) graph.Add($"[0:a:0]atrim=start={FormatNumber(segment.Start)}:end={FormatNumber(segment.End)},asetpts=PTS-{FormatNumber(segment.Start)}/TB,aresample=async=1:first_pts=0,apad=whole_dur={FormatNumber(segment.Duration)}[audio]");
             string output = Path.Combine(work, "output.mp4");
             args.AddRange(["-filter_complex", string.Join(';', graph), "-map", "[video]"]);
             if (info.HasAudio && !item.Video.Muted) args.AddRange(["-map", "[audio]", "-c:a", "aac", "-b:a", "128k"]);
@@ -245,7 +245,7 @@ public sealed class PublicationRenderEngine(PublicationEditorStore store, Public
             // -t caps the output at the segment length. Metadata and chapters are dropped, and
             // faststart moves the index to the front of the file.
             args.AddRange([
-                "-c:v", "h264_mf", "-b:v", "2600k", "-t", N(segment.Duration), "-map_metadata", "-1", "-map_chapters", "-1",
+                "-c:v", "h264_mf", "-b:v", "2600k", "-t", FormatNumber(segment.Duration), "-map_metadata", "-1", "-map_chapters", "-1",
                 "-movflags", "+faststart",
                 "-y", output
             ]);
@@ -366,7 +366,7 @@ public sealed class PublicationWorkingDirectory : IDisposable
             // The trailing separator stops a sibling whose name merely begins with this folder's
             // name from matching.
             string owned = System.IO.Path.GetFullPath(directory).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
-            string markerName = System.IO.Path.Combine(directory, MarkerName);
+            string markerPath = System.IO.Path.Combine(directory, MarkerName);
             List<string> directories = [], files = [];
             Stack<string> pending = [];
             pending.Push(directory);
@@ -382,7 +382,7 @@ public sealed class PublicationWorkingDirectory : IDisposable
                     if ((attributes & FileAttributes.ReparsePoint) != 0) throw new IOException("Editor cleanup refuses symbolic links.");
                     // The marker is left out so it stays held until everything else is gone.
                     if ((attributes & FileAttributes.Directory) != 0) { directories.Add(full); pending.Push(full); }
-                    else if (!string.Equals(full, markerName, StringComparison.OrdinalIgnoreCase)) files.Add(full);
+                    else if (!string.Equals(full, markerPath, StringComparison.OrdinalIgnoreCase)) files.Add(full);
                 }
             }
             foreach (string file in files)
@@ -401,7 +401,7 @@ public sealed class PublicationWorkingDirectory : IDisposable
             // The handle must be released before the marker can be deleted, because it was opened
             // without sharing.
             marker.Dispose();
-            File.Delete(markerName);
+            File.Delete(markerPath);
             Directory.Delete(directory, false);
         }
         finally { marker.Dispose(); }

@@ -39,7 +39,7 @@ public sealed class RecordingGesture
 /// </summary>
 public sealed class RecordingSurface : Grid, IDisposable
 {
-    private const int Seconds = 1200;
+    private const int MaximumSeconds = 1200;
     private readonly MemoryStream pcm = new();
     private readonly Stopwatch clock = new();
     private AudioGraph? graph;
@@ -154,7 +154,7 @@ public sealed class RecordingSurface : Grid, IDisposable
         if (paused || finished) return;
         lock (pcm)
         {
-            if (pcm.Length + bytes.Length > (long)rate * 2 * Seconds) return;
+            if (pcm.Length + bytes.Length > (long)rate * 2 * MaximumSeconds) return;
             pcm.Write(bytes);
         }
         Interlocked.Add(ref pcmBytes, bytes.Length);
